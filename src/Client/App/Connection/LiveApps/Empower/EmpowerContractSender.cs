@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Microsoft.VisualStudio.Threading;
+using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
+using Shared.Communication;
+using Shared.Debug;
+using StreamJsonRpc;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower
+{
+    public class EmpowerContractSender
+    {
+        public EmpowerContractSender(JsonRpc jsonRpc) => _jsonRpc = jsonRpc;
+
+        public void SendSetModel(SetModelContract contract)
+        {
+            SendContract("setModel", contract);
+        }
+
+        public void SendStoredSettings(StoredSettingsContract storedSettingsContract)
+        {
+            SendContract("storedSettings", storedSettingsContract);
+        }
+
+        public void SendWeblink(WeblinkContract clientActionDataContract)
+        {
+            SendContract("webLink", clientActionDataContract);
+        }
+
+        public void SendSamlLink(WeblinkContract clientActionDataContract)
+        {
+            SendContract("samlLink", clientActionDataContract);
+        }
+
+        private void SendContract(string method, object contract)
+        {
+            try
+            {
+                using var source = CommunicationHelper.GetTimeoutTokenSource();
+                _jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(source.Token);
+            }
+            catch (Exception e) when (e is IOException or TaskCanceledException or AggregateException)
+            {
+                Log.Error($"Sending empower contract failed: {e.Message}");
+            }
+        }
+
+        private readonly JsonRpc _jsonRpc;
+    }
+}

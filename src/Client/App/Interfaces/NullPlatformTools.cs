@@ -1,0 +1,14 @@
+using Shared.Client.App.Interfaces;
+namespace Shared.Client.App.Interfaces
+{
+    public class NullPlatformTools : IPlatformTools
+    {
+        public bool ShouldIBeRunning => true;
+
+        public bool Pause { set { } }
+
+        public virtual void ClearCookies()
+        {
+        }
+    }
+}

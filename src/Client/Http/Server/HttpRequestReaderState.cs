@@ -1,0 +1,7 @@
+namespace Shared.Http.Server;
+
+public enum HttpRequestReaderState
+{
+    WaitingForHeader,
+    WaitingForPayload
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.Ui.Interfaces;
+
+public interface IShortcutHandler
+{
+    bool HandleUrl(string url);
+
+    event WeblinkActivatedDelegate WeblinkActivated;
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.VpnDriver;
+
+public enum VpnDriverCommunicationStatus
+{
+    Disconnected,
+    Connected
+}

@@ -1,0 +1,15 @@
+using System;
+using System.Threading.Tasks;
+
+namespace Shared.Client.Service;
+
+public interface IServiceListener : IDisposable
+{
+    void Start();
+
+    void Dispose(bool killConnections);
+
+    Task<bool> PingAsync(int timeoutMilliseconds);
+
+    event Action OnShutdown;
+}

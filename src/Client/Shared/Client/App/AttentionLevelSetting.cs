@@ -1,0 +1,10 @@
+namespace Shared.Client.App
+{
+    public enum AttentionLevelSetting
+    {
+        Show,
+        Low,
+        Medium,
+        High
+    }
+}

@@ -1,0 +1,7 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondUnsupportedShortcutContractLogic : EmpowerDefaultUserActionContractLogic {
+    public RespondUnsupportedShortcutContractLogic(RespondGenericContract contract) : base(contract) { }
+}

@@ -1,0 +1,23 @@
+using System.Threading.Tasks;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+public class RespondUserActionBackLogic : EmpowerContractLogic<RespondGenericContract> {
+    public RespondUserActionBackLogic(RespondGenericContract contract) : base(contract) { }
+
+    protected override Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction loginAction, StatusProvider statusProvider, IActionCenterSession actionCenter) {
+        if (!EmpowerDefaultUserActionContractLogic.ValidateUserActionBase(contract.Id, statusProvider, out IUserAction userAction,
+                out EmpowerJsonRpcResult result)) return Task.FromResult(result);
+
+        userAction.RemoveErrorMessage(); // Clear any errors when going back
+        actionCenter.SendCurrentState();
+
+        return Task.FromResult(EmpowerJsonRpcReturnCodes.GeneralSuccess);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.App
+{
+    public enum ShowOrHide
+    {
+        Show,
+        Hide
+    }
+}

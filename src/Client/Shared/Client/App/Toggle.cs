@@ -1,0 +1,9 @@
+namespace Shared.Client.App
+{
+    public enum Toggle
+    {
+        Show,
+        Enabled,
+        Disabled
+    }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Client.Logic.Components.AutoUpdate.Types
+{
+    public enum UpdateClientState
+    {
+        Error,
+        Downloading,
+        Complete
+    }
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.ControlChannel
+{
+    public interface IControlChannelRequestHandler
+    {
+        bool GetResult();
+        bool ResultCollected();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Types
+{
+    public interface IGatewayContract
+    {
+        int Version { get; set; } // Request/response ID number
+    }
+}

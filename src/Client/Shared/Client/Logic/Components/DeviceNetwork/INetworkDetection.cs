@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.DeviceNetwork
+{
+    public delegate void IpAddressChange();
+    public delegate void Resume();
+}

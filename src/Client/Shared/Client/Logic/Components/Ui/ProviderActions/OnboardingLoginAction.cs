@@ -1,0 +1,42 @@
+using System.Threading.Tasks;
+using Shared.Client.App.Interfaces;
+using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Service.Exceptions;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public abstract class OnboardingLoginAction : LoginAction
+    {
+        public override Task ServiceResponseAsync(IConfiguratorManager configurationManager)
+        {
+            throw new OnboardingProviderNotSupportedException("On-boarding with two-factor authentication is not supported");
+        }
+    }
+
+    public class OnBoardingOtpAction : OnboardingLoginAction
+    {
+        public string Message { get; set; }
+        public string Secret { get; set; }
+        public string Barcode { get; set; }
+        public string OtpAuthUrl { get; set; }
+        public string InputType { get; set; }
+        public bool Push { get; set; }
+        public bool FIDO2 { get; set; }
+        public bool FIDO2PinRequired { get; set; }
+        public bool NotSupported { get; set; }
+        public bool WaitingPush { get; set; }
+        public ErrorMessage ExtraErrorMessage { get; set; }
+        public string Otp { get; set; }
+        public string Fido2Pin { get; set; }
+
+        public override void RemoveErrorMessage()
+        {
+            if (NotSupported)
+            {
+                return;
+            }
+            base.RemoveErrorMessage();
+            ExtraErrorMessage = null;
+        }
+    }
+}

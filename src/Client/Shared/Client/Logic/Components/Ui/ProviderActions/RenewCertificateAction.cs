@@ -1,0 +1,19 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class RenewCertificateAction : RenewUserAction
+    {
+        private const string FixedId = "renew-certificate";
+
+        public RenewCertificateAction(string name)
+            : base(FixedId, name)
+        {
+        }
+
+        public override string Type => "renewCertificate";
+
+        public override string ToString()
+        {
+            return "Name: " + Name;
+        }
+    }
+}

@@ -1,0 +1,19 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class RenewOidcTokenAction : RenewUserAction
+    {
+        private const string FixedId = "renew-oidc";
+
+        public RenewOidcTokenAction(string name)
+            : base(FixedId, name)
+        {
+        }
+
+        public override string Type => "renewOidc";
+
+        public override string ToString()
+        {
+            return "Name: " + Name;
+        }
+    }
+}

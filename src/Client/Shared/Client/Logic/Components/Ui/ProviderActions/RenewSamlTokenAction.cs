@@ -1,0 +1,19 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class RenewSamlTokenAction : RenewUserAction
+    {
+        private const string FixedId = "renew-saml";
+
+        public RenewSamlTokenAction(string name)
+            : base(FixedId, name)
+        {
+        }
+
+        public override string Type => "renewSaml";
+
+        public override string ToString()
+        {
+            return "Name: " + Name;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+using Shared.Client.Logic.Utility;
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Ui.Types
+{
+    public class UiSettings { }
+}

@@ -1,0 +1,31 @@
+using Shared.Client.Logic.Components.Gateway.Types;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Spa;
+using Shared.Client.Tokens;
+
+namespace Shared.Client.Logic.Provider;
+
+public static class SiteParser
+{
+    public static Site CreateSite(EntitlementToken entitlementToken, SpaConfigWithMode spaConfigWithMode)
+    {
+        var name = entitlementToken.SiteInfo.Name;
+        var routes = entitlementToken.SiteInfo.Routes ?? new List<string>();
+        var excludedRoutes = entitlementToken.SiteInfo.ExcludedRoutes ?? new List<string>();
+        var allocatedIpv4 = entitlementToken.TokenInfo.AllocatedIpv4;
+        var allocatedIpv6 = entitlementToken.TokenInfo.AllocatedIpv6;
+
+        var gateways = entitlementToken.SiteInfo.Gateways.Select(gatewayInfo => new Gateway(
+                gatewayInfo.Name,
+                gatewayInfo.Host,
+                gatewayInfo.VpnProtocol.ToString().ToLower(),
+                gatewayInfo.Weight))
+            .ToList();
+
+        var connectionBrokers = entitlementToken.SiteInfo.ConnectionBrokers.Select(broker => new ConnectionBroker(broker.Name, broker.Host))
+            .ToList();
+
+        return new Site(name, allocatedIpv4, allocatedIpv6, gateways, connectionBrokers,
+            entitlementToken.SiteInfo.EntitlementBasedRouting, routes, excludedRoutes, spaConfigWithMode);
+    }
+}

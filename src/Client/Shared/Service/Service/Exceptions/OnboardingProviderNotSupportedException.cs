@@ -1,0 +1,8 @@
+namespace Shared.Service.Exceptions;
+
+public class OnboardingProviderNotSupportedException : ProviderNotSupportedException
+{
+    public OnboardingProviderNotSupportedException(string message) : base(message)
+    {
+    }
+}

@@ -1,0 +1,37 @@
+using Shared.Service.Configurator;
+using Shared.Service.Interfaces;
+
+namespace Shared.Service.Headless;
+
+public class HeadlessConnectionFactory : IJsonRpcServiceOnConnectionFactory
+{
+    private readonly ConfigureParser _configureParser;
+    private readonly ServiceUiHandler _serviceUiHandler;
+
+    public HeadlessConnectionFactory(ConfigureParser configureParser, ServiceUiHandler serviceUiHandler)
+    {
+        _configureParser = configureParser;
+        _serviceUiHandler = serviceUiHandler;
+    }
+
+    public object CreateService()
+    {
+        return new HeadlessJsonRpcService(_configureParser, _serviceUiHandler);
+    }
+}
+
+internal class HeadlessJsonRpcService : ConfiguratorJsonRpcService
+{
+    private readonly ServiceUiHandler _serviceUiHandler;
+
+    public HeadlessJsonRpcService(ConfigureParser configureParser, ServiceUiHandler serviceUiHandler)
+        : base(configureParser, serviceUiHandler)
+    {
+        _serviceUiHandler = serviceUiHandler;
+    }
+
+    protected override void Logout()
+    {
+        _serviceUiHandler.RequestLogout();
+    }
+}

@@ -1,0 +1,62 @@
+namespace Shared.Websocket;
+
+using Debug;
+using ByteExtensions;
+
+public static class WebsocketFrameParser
+{
+    public static WebsocketFrame Parse(byte[] data)
+    {
+        WebsocketFrame frame = new()
+        {
+            PayloadOffset = 2,
+            IsFin = (data[0] & 0x80) == 0x80,
+            IsRsv1 = (data[0] & 0x40) == 0x40,
+            IsRsv2 = (data[0] & 0x20) == 0x20,
+            IsRsv3 = (data[0] & 0x10) == 0x10,
+            Opcode = (WebsocketOpcode)(data[0] & 0x0F),
+            IsMasked = (data[1] & 0x80) == 0x80
+        };
+
+        var payloadCode = (byte)(data[1] & 0x7F);
+
+        frame.PayloadLengthHeaderExtraOctetCount = payloadCode < 126
+                                                       ? 0
+                                                       : payloadCode < 127
+                                                           ? 2
+                                                           : 8;
+
+        frame.ExtraHeaderOctetSize = frame.PayloadLengthHeaderExtraOctetCount + (frame.IsMasked ? 4 : 0);
+
+        frame.PayloadLength = payloadCode;
+
+        return frame;
+    }
+
+    public static void ParseExtended(ref WebsocketFrame frame, byte[] data)
+    {
+        if (frame.PayloadLengthHeaderExtraOctetCount > 0)
+        {
+            var payloadLengthHeaderExtra = new byte[frame.PayloadLengthHeaderExtraOctetCount];
+            var currentOffset2 = frame.PayloadOffset;
+
+            Buffer.BlockCopy(data, currentOffset2, payloadLengthHeaderExtra, 0, frame.PayloadLengthHeaderExtraOctetCount);
+            frame.PayloadOffset += frame.PayloadLengthHeaderExtraOctetCount;
+
+            frame.PayloadLength = frame.PayloadLengthHeaderExtraOctetCount == 2
+                                      ? payloadLengthHeaderExtra.ToUInt16(ByteOrder.BigEndian)
+                                      : payloadLengthHeaderExtra.ToUInt64(ByteOrder.BigEndian);
+        }
+
+        if (frame.IsMasked)
+        {
+            frame.MaskingKey = new byte[4];
+            Array.Copy(data, frame.PayloadOffset, frame.MaskingKey, 0, 4);
+            frame.PayloadOffset += 4;
+        }
+        else
+        {
+            frame.MaskingKey = null;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Client.Tokens;
+
+public enum ConnectionHandshake
+{
+    Tls,
+
+    Dtls,
+
+    Quic
+}

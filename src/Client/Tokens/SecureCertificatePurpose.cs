@@ -1,0 +1,7 @@
+namespace Shared.Client.Tokens;
+
+public enum SecureCertificatePurpose
+{
+    Certificate = 0,
+    SmartCardReader
+}

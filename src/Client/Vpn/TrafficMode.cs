@@ -1,0 +1,12 @@
+namespace Shared.Client.Vpn;
+
+public enum TrafficMode
+{
+    None,
+
+    Direct,
+
+    Relay,
+
+    DirectNatTraversal
+}

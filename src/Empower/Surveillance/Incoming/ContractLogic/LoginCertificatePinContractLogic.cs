@@ -1,0 +1,36 @@
+using System.Threading.Tasks;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Extensions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
+{
+    public class LoginCertificatePinContractLogic : EmpowerLoginActionContractLogic<LoginCertificateContract, CertificateLoginAction>
+    {
+        //------------------------------------------------------------
+        #region ***** Constructors *****
+        //--------------------------------------------------------
+
+        public LoginCertificatePinContractLogic(LoginCertificateContract contract)
+            : base(contract)
+        {
+        }
+
+        #endregion
+
+        /// <inheritdoc />
+        protected override Task SetLoginActionDataAsync(CertificateLoginAction action, LoginCertificateContract contract)
+        {
+            if (contract.CancelPin)
+            {
+                action.SetCancelPin();
+            }
+            else
+            {
+                action.Pin = contract.Pin.ToSecureString();
+            }
+
+            return Task.CompletedTask;
+        }
+    }
+}

@@ -1,0 +1,39 @@
+using System.Linq;
+using System.Threading.Tasks;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
+{
+    public class RemoveProfileContractLogic : EmpowerContractLogic<SetProfileContract>
+    {
+        //------------------------------------------------------------
+        #region ***** Constructors *****
+        //--------------------------------------------------------
+
+        public RemoveProfileContractLogic(SetProfileContract contract)
+            : base(contract)
+        {
+        }
+
+        #endregion
+
+        /// <inheritdoc />
+        protected override Task<EmpowerJsonRpcResult> ProcessAsync(SetProfileContract contract, ILoginAction? loginAction, StatusProvider? statusProvider, IActionCenterSession? actionCenter)
+        {
+            var profiles = statusProvider.SetupLogic.ListProfiles();
+            var profile = profiles.FirstOrDefault(x => x.ExtractedId == contract.Profile);
+
+            foreach (var currentProfile in profiles.Where(x => x.Equals(profile) || profile?.Grouping?.GroupId != null && profile.Grouping.GroupId.Equals(x.Grouping?.GroupId)))
+            {
+                statusProvider.ShouldAutoLogin = false;
+                statusProvider.SetupLogic.RemoveProfileAsync(currentProfile);
+            }
+
+            return Task.FromResult(EmpowerJsonRpcReturnCodes.GeneralSuccess);
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using System.Threading.Tasks;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
+{
+    public class RespondReconnectFallbackProfile : EmpowerContractLogic<RespondGenericContract>
+    {
+        //------------------------------------------------------------
+        #region ***** Constructors *****
+        //--------------------------------------------------------
+
+        public RespondReconnectFallbackProfile(RespondGenericContract contract)
+            : base(contract)
+        {
+        }
+
+        #endregion
+
+        /// <inheritdoc />
+        protected override Task<EmpowerJsonRpcResult> ProcessAsync(RespondGenericContract contract, ILoginAction? loginAction, StatusProvider? statusProvider, IActionCenterSession? actionCenter)
+        {
+            statusProvider.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
+
+            statusProvider.SetupLogic.RefreshSelectedProfile();
+
+            return Task.FromResult(EmpowerJsonRpcResult.CreateResult(new RespondGenericContract()));
+        }
+    }
+}

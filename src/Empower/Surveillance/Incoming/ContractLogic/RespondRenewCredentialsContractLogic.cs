@@ -1,0 +1,24 @@
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
+{
+    public class RespondRenewCredentialsContractLogic : EmpowerUserActionContractLogic<RespondCredentialsContract, RenewCredentialsAction>
+    {
+        //------------------------------------------------------------
+        #region ***** Constructors *****
+        //--------------------------------------------------------
+
+        public RespondRenewCredentialsContractLogic(RespondCredentialsContract contract)
+            : base(contract)
+        {
+        }
+        #endregion
+
+        /// <inheritdoc />
+        protected override void SetActionData(RespondCredentialsContract contract, RenewCredentialsAction action)
+        {
+            action.Password = contract.Password;
+        }
+    }
+}

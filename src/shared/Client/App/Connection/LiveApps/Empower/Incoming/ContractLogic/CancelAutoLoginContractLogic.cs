@@ -1,0 +1,18 @@
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using System.Threading.Tasks;
+
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic {
+	public class CancelAutoLoginContractLogic : EmpowerContractLogic<EmptyContract> {
+
+		public CancelAutoLoginContractLogic(EmptyContract contract) : base(contract) { }
+
+		protected override async Task<EmpowerJsonRpcResult> ProcessAsync(EmptyContract contract, ILoginAction loginAction, StatusProvider statusProvider, IActionCenterSession actionCenter) {
+			await actionCenter.CancelAutoLoginAsync().ConfigureAwait(false);
+			return EmpowerJsonRpcReturnCodes.GeneralSuccess;
+		}
+	}
+}

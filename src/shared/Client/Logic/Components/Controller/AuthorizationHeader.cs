@@ -1,0 +1,7 @@
+namespace Shared.Client.Logic.Components.Controller
+{
+    public class AuthorizationHeader
+    {
+        public string Authorization { get; set; }
+    }
+}

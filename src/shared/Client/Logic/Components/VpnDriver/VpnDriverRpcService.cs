@@ -1,0 +1,44 @@
+using System.Collections.Generic;
+using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Vpn;
+using StreamJsonRpc;
+
+namespace Shared.Client.Logic.Components.VpnDriver;
+
+// Here is a list of rpc requests that can be received
+public class VpnDriverRpcService(VpnDriverCommunication vpnDriverCommunication)
+{
+    [JsonRpcMethod("error")]
+    public void Error(int code, string message) => vpnDriverCommunication.HandleError((VpnErrorCode)code, message);
+
+    [JsonRpcMethod("status")]
+    public void Status(string id, Dictionary<string, SiteStatus> sites, string? ip4 = null, string? ip6 = null)
+    {
+        vpnDriverCommunication.HandleOnStatusDelegate(sites, ip4, ip6);
+    }
+
+    [JsonRpcMethod("log")]
+    public void Log(string message) => vpnDriverCommunication.HandleOnLogDelegate(message);
+
+    [JsonRpcMethod("send-to", UseSingleObjectParameterDeserialization = true)]
+    public void SendToMessage(VpnSendToContract contract)
+    {
+        vpnDriverCommunication.HandleOnSendToMessage(contract.id, contract.siteId, contract.message);
+    }
+
+    [JsonRpcMethod("send-to-error")]
+    public void SendToError(string id, string siteId) => vpnDriverCommunication.HandleOnSendToError(id, siteId);
+
+    [JsonRpcMethod("pause")]
+    public void Pause() => vpnDriverCommunication.HandlePauseResume(pause: true);
+
+    [JsonRpcMethod("resume")]
+    public void Resume() => vpnDriverCommunication.HandlePauseResume(pause: false);
+
+    [JsonRpcMethod("network-idle-status")]
+    public void NetworkIdleStatus(uint idle) => vpnDriverCommunication.HandleNetworkIdleStatus(idle);
+
+    [JsonRpcMethod("hello")]
+    public void Hello() => vpnDriverCommunication.HandleHello();
+}
