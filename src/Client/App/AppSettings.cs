@@ -1,5 +1,4 @@
 using System;
-using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts.Login;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Debug;
 using Shared.Ssl;

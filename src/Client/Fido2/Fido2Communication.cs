@@ -23,6 +23,39 @@ public interface IFido2Communication
     bool IsNull();
 }
 
+/// <summary>
+/// FIDO2 communication through the native shimfido2 library (Fido2Wrapper).
+/// </summary>
+public class Fido2Communication : IFido2Communication
+{
+    private static readonly Fido2Wrapper.LogCallback LogCallback = output => Log.Debug($"[fido2] {output}");
+
+    public Fido2Communication(Fido2Wrapper.Fido2ShimLogLevel logLevel = Fido2Wrapper.Fido2ShimLogLevel.Level1)
+    {
+        Fido2Wrapper.shim_fido2_set_log_callback(LogCallback, logLevel);
+    }
+
+    public Task<Fido2Result> RegisterAsync(string request, System.Threading.CancellationToken token)
+    {
+        return Task.Run(() =>
+        {
+            var response = Fido2Wrapper.shim_fido2_register(request, out var error);
+            return new Fido2Result { Response = response, Error = error };
+        }, token);
+    }
+
+    public Task<Fido2Result> AuthenticateAsync(string request, System.Threading.CancellationToken token)
+    {
+        return Task.Run(() =>
+        {
+            var response = Fido2Wrapper.shim_fido2_authenticate(request, out var error);
+            return new Fido2Result { Response = response, Error = error };
+        }, token);
+    }
+
+    public bool IsNull() => false;
+}
+
 public static class Fido2Wrapper
 {
     private const string Dllname = "shimfido2";

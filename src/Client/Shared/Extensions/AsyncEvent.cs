@@ -19,7 +19,7 @@ public static class AsyncEvent
             InvokeCoreAsync(handlers, h => h());
     
         [SuppressMessage("Usage", "VSTHRD003:Avoid awaiting foreign Tasks", Justification = "The whole point of this function is to await foreign tasks blocking such usage is not possible.")]
-        public static Task InvokeAsync<T>(Func<T, Task>? handlers, T arg) =>
+        public static Task InvokeAsync<T>(this Func<T, Task>? handlers, T arg) =>
             InvokeCoreAsync(handlers, h => h(arg));
     
         [SuppressMessage("Usage", "VSTHRD003:Avoid awaiting foreign Tasks", Justification = "The whole point of this function is to await foreign tasks blocking such usage is not possible.")]

@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using Shared.Client.Extensions;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Debug;
 using Shared.Extensions;

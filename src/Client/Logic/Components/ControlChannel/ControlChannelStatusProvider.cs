@@ -1,5 +1,4 @@
 using System;
-using Shared.Client.Extensions;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Debug;

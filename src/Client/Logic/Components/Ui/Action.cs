@@ -16,7 +16,7 @@ public enum ActionState
 
 public interface IAction
 {
-    event Action OnStateUpdated;
+    event System.Action OnStateUpdated;
 
     event Func<Task> OnUserInputAsync;
 

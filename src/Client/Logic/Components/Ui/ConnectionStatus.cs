@@ -7,5 +7,6 @@ public enum ConnectionStatus
     PartiallyConnected,
     NoneConnected,
     Connected,
+    Reconnecting,
     Disconnecting
 }

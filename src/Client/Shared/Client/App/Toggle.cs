@@ -2,6 +2,7 @@ namespace Shared.Client.App
 {
     public enum Toggle
     {
+        Unset,
         Show,
         Enabled,
         Disabled

@@ -3,6 +3,7 @@ namespace Shared.Client.Logic
     public enum LogicStatus
     {
         Working,
-        Idle
+        Idle,
+        Inactive
     }
 }

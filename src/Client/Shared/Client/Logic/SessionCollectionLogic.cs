@@ -1,6 +1,5 @@
 using System.Diagnostics;
 
-using Shared.Base.Extensions;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientIdle;
 using Shared.Client.Logic.Components.Profiles;
@@ -9,7 +8,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Factory;
-using Shared.Client.Logic.Ui.ActionLogic;
 using Shared.Debug;
 using Shared.Extensions;
 
@@ -34,7 +32,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         get => _sessionCollection.CurrentSessionLogic;
         set => _sessionCollection.CurrentSessionLogic = value;
     }
-    public event Action? OnSendCurrentState;
+    public event System.Action? OnSendCurrentState;
     public event FinishProfileSwitchDelegate? OnFinishProfileSwitch;
     public event Action<string?>? OnProfileSelected;
 
@@ -228,7 +226,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         CurrentSessionLogic?.Resume();
     }
 
-    public void Logout(bool removeCredentials, ErrorMessage errorMessage)
+    public void Logout(bool removeCredentials, ErrorMessage errorMessage = null)
     {
         CurrentSessionLogic?.Logout(removeCredentials, errorMessage);
         OnFinishProfileSwitch?.Invoke();

@@ -7,6 +7,11 @@ namespace Shared.Ssl.Exceptions
     /// </summary>
     public class CertificateInvalidException : IOException
     {
+        public CertificateInvalidException(bool invalidCa)
+        {
+            InvalidCa = invalidCa;
+        }
+
         /// <summary>
         /// Certificate is Invalid because it is signed by a unknown Certificate Authority (CA).
         /// </summary>

@@ -11,7 +11,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
 {
     public class EmpowerContractSender
     {
-        public EmpowerContractSender(JsonRpc jsonRpc) => _jsonRpc = jsonRpc;
+        public EmpowerContractSender(StreamJsonRpc.JsonRpc jsonRpc) => _jsonRpc = jsonRpc;
 
         public void SendSetModel(SetModelContract contract)
         {
@@ -46,6 +46,6 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             }
         }
 
-        private readonly JsonRpc _jsonRpc;
+        private readonly StreamJsonRpc.JsonRpc _jsonRpc;
     }
 }

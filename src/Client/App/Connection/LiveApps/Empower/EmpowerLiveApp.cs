@@ -9,7 +9,6 @@ using Shared.Client.Logic.Components.Ui;
 using Shared.Communication;
 using Shared.Communication.Rpc.Factory;
 using Shared.Debug;
-using Shared.Utility.Settings;
 using StreamJsonRpc;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower
@@ -77,9 +76,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
         }
 
         private object JsonRpcService { get; }
-        public event Action OnDisconnect;
+        public event System.Action OnDisconnect;
 
-        private readonly JsonRpc _jsonRpc;
+        private readonly StreamJsonRpc.JsonRpc _jsonRpc;
         private readonly EmpowerIncomingContractLogic _incomingContractLogic;
         private readonly EmpowerOutgoingContractLogic _outgoingContractLogic;
     }

@@ -4,7 +4,7 @@ using StreamJsonRpc.Protocol;
 
 namespace Shared.Client.App.Connection.LiveApps.Empower
 {
-    public class NoStackTraceJsonRpc : JsonRpc
+    public class NoStackTraceJsonRpc : StreamJsonRpc.JsonRpc
     {
         public NoStackTraceJsonRpc(IJsonRpcMessageHandler messageHandler, object target) : base(messageHandler, target)
         {

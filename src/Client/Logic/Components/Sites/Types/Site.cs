@@ -4,5 +4,6 @@ public enum SiteState
 {
     Disconnected,
     Connected,
-    Up
+    Up,
+    Down
 }

@@ -1,4 +1,3 @@
-using Shared.Http.Attributes;
 using System.Diagnostics;
 using Shared.Base.Types;
 using Shared.Client.App.Interfaces;

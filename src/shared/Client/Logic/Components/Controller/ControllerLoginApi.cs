@@ -16,14 +16,11 @@ using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Client.Tokens;
-using Shared.Client.Tokens.Interfaces;
 using Shared.Debug;
 using Shared.Http.Exceptions;
 using Shared.Ssl.Exceptions;
 using Shared.Utility;
-using Shared.Utility.Collections;
 using Shared.Utility.Json;
-using Shared.Utility.Networking;
 using Shared.Cryptography;
 
 namespace Shared.Client.Logic.Components.Controller;
@@ -573,7 +570,7 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         return ControllerApi.InitializeOnBoardingOtpSeed(_identityProvider);
     }
 
-    private static bool IsMobile => OperatingSystem.IsAndroid() || OperatingSystem.IsIOS();
+    private static bool IsMobile => System.OperatingSystem.IsAndroid() || System.OperatingSystem.IsIOS();
 
     /// <summary>
     /// Checks if the DNS server can resolve the controller URL.

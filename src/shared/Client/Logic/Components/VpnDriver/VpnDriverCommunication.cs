@@ -10,7 +10,6 @@ using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Communication.Rpc;
 using Shared.Debug;
-using Shared.Service.Communication;
 using Shared.Service.Interfaces;
 using Shared.Ssl;
 using Shared.Vpn;

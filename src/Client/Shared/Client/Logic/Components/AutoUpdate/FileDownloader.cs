@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.IO;
 using Microsoft.VisualStudio.Threading;
-using Debug = Shared.Debug.Log;
+using Log = Shared.Debug.Log;
 
 using Shared.Utility.Version;
 
@@ -55,10 +55,10 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             try {
                 if (this._lastETag != null) {
-                    Debug.Info($"We already have a file with ETag: {this._lastETag}. Downloading file headers only to compare tags.");
+                    Log.Info($"We already have a file with ETag: {this._lastETag}. Downloading file headers only to compare tags.");
                     using (var response = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url))) {
                         if (this._lastETag.Equals(response.Headers.ETag)) {
-                            Debug.Info("File with same ETag already exists. Skip download but re-trigger update logic.");
+                            Log.Info("File with same ETag already exists. Skip download but re-trigger update logic.");
                             this._downloading = false;
                             await AsyncEvent.InvokeAsync(this.OnDownloadCompletedAsync, filePath, forceUpdate, true);
                             return;
@@ -67,7 +67,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 }
                 if (File.Exists(filePath))
                 {
-                    Debug.Info("Same update file exists. Backing it up in case the new download fails.");
+                    Log.Info("Same update file exists. Backing it up in case the new download fails.");
                     previousFilePath = filePath + "_backup";
                     File.Delete(previousFilePath);
                     File.Move(filePath, previousFilePath);
@@ -90,7 +90,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                         foreach (byte b in hash) {
                             formatted.AppendFormat("{0:x2}", b);
                         }
-                        Debug.Info($"Download completed, file is in '{filePath}'. filesize: {size} sha256: {formatted}");
+                        Log.Info($"Download completed, file is in '{filePath}'. filesize: {size} sha256: {formatted}");
                     }
                 await AsyncEvent.InvokeAsync(this.OnDownloadCompletedAsync, filePath, forceUpdate, false);
                 if (previousFilePath != null)
@@ -99,7 +99,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 }
             } catch (Exception e) {
                 _downloading = false;
-                Debug.Error($"Error during file download. {e}");
+                Log.Error($"Error during file download. {e}");
                 try
                 {
                     File.Delete(filePath);
@@ -114,7 +114,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 }
                 catch (Exception exception)
                 {
-                    Debug.Warn("Failed to delete failed download in " + filePath + ". " + exception.Message);
+                    Log.Warn("Failed to delete failed download in " + filePath + ". " + exception.Message);
                 }
                 await AsyncEvent.InvokeAsync(this.OnDownloadErroredAsync, e).ConfigureAwait(false);
             }
@@ -124,7 +124,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
         public void Download(string url, bool forceUpdate) {
             if (_downloading) {
-                Debug.Warn("New url is queued while download in progress.");
+                Log.Warn("New url is queued while download in progress.");
                 return;
             }
             _downloading = true;
@@ -133,7 +133,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             DirectoryInfo? directoryInfo = Directory.GetParent(downloadDestinationPath);
 
             if (directoryInfo == null){
-                Debug.Error("Failed to get parent directory for download path: " + downloadDestinationPath);
+                Log.Error("Failed to get parent directory for download path: " + downloadDestinationPath);
                 _downloading = false;
                 return;
             }
@@ -147,13 +147,13 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             string base_filename = Path.GetFileName(filename);
 
             if (string.IsNullOrWhiteSpace(base_filename)) {
-                Debug.Error("Download url doesn't contain a filename: '" + url + "'");
+                Log.Error("Download url doesn't contain a filename: '" + url + "'");
                 _downloading = false;
                 return;
             }
 
             downloadDestinationPath = Path.Combine(downloadDestinationPath, base_filename);
-            Debug.Info($"Starting package download to '{downloadDestinationPath}' from '{url}'.");
+            Log.Info($"Starting package download to '{downloadDestinationPath}' from '{url}'.");
 
             DownloadFile(url, downloadDestinationPath, forceUpdate);
         }

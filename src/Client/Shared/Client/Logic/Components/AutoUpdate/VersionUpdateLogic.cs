@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.Ui.Types;
-using Debug = Shared.Debug.Log;
+using Log = Shared.Debug.Log;
 
 using Shared.Utility.Version;
 
@@ -47,7 +47,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
 
             if (!VerifyInstaller(downloadFilePath))
             {
-                Debug.Warn("Installer was downloaded but not verified");
+                Log.Warn("Installer was downloaded but not verified");
                 try
                 {
                     System.IO.File.Delete(downloadFilePath);
@@ -56,7 +56,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 return;
             }
 
-            Debug.Info($"Package download finished to '{downloadFilePath}'");
+            Log.Info($"Package download finished to '{downloadFilePath}'");
 
             try
             {
@@ -79,7 +79,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             var (success, errorMessage) = await StartUpdatingAsync().ConfigureAwait(false);
             if(!success)
             {
-                Debug.Error(errorMessage?.Message ?? "Automatic software upgrade failed." );
+                Log.Error(errorMessage?.Message ?? "Automatic software upgrade failed." );
                 await AsyncEvent.InvokeAsync(UpdateStateChangedAsync, new UpdateClientResult(UpdateClientState.Error))
                 .ConfigureAwait(false);
             }

@@ -12,7 +12,6 @@ using Shared.Client.App.Configuration;
 using Shared.Client.App.Connection.LiveApps.Empower.Outgoing.Contracts;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
-using Shared.Client.Factory.Inbound;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ClientApps;
@@ -43,7 +42,6 @@ using Shared.Client.Vpn;
 using Shared.Cryptography;
 using Shared.Debug;
 using Shared.Extensions;
-using Shared.INA;
 using Shared.Utility.Json;
 
 namespace Shared.Client.Logic.Components.Session;
@@ -314,7 +312,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
     public enum ConnectedSitesStatus
     {
         None,
-        Partially,
+        Some,
         All
     }
 
@@ -782,7 +780,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
             ClearLoginSettings();
             _platformTools.ClearCookies();
             _statusProvider.AppSettings.Setup.ClearRememberMe();
-            (Profile.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+            (Profile.IdentityProvider as IdentityProviders.CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
         }
 
         Logout();

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
-using Evsatix.Vpn;
+using Shared.Vpn;
 using Shared.Client.Logic.Components.Gateway.Interfaces;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.ClientApps;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Vpn;
-using Shared.Configuration;
 using Shared.Debug;
 using Shared.Extensions;
 

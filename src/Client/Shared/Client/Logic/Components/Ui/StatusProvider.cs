@@ -12,7 +12,6 @@ using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.IdentityProviders;
-using Shared.Client.Logic.Utility;
 using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.Utility;
@@ -78,7 +77,7 @@ namespace Shared.Client.Logic.Components.Ui
         public event SamlLinkDelegate OnSendSamlLink;
         public event WeblinkActivatedDelegate OnSendWeblink;
         public event LogoutDelegate OnLogout;
-        public event Action OnWebStatusUpdated;
+        public event System.Action OnWebStatusUpdated;
         public SetupLogic SetupLogic { get; }
 		public SessionCollectionLogic SessionCollectionLogic
 		{
@@ -274,7 +273,7 @@ namespace Shared.Client.Logic.Components.Ui
         {
             if (Log.IsDebugEnabled)
             {
-                Log.Debug($"NotifyOnReady with '{Json.Serializer.ToJson(readyParams)}'");
+                Log.Debug($"NotifyOnReady with '{Shared.Utility.Json.Serializer.ToJson(readyParams)}'");
             }
 
             Log.Trace("Received ready");

@@ -15,7 +15,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 public class RenewTokenHandler(UserActionLifeCycleLogic logic) : UserActionLifeCycleHandler(logic)
 {
     private ProviderHandler? _providerHandler;
-    private Action? _done;
+    private System.Action? _done;
     private RenewUserAction? _renewUserAction;
 
     public override async Task ConsumeAsync(IConsumable action, ConsumableProperties? props)

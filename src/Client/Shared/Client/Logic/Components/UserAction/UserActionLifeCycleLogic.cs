@@ -1,6 +1,4 @@
-using Shared.Client.Exceptions;
 using Shared.Client.Logic.Components.ClientApps.Interfaces;
-using Shared.Client.Logic.Components.Controller.Contracts.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.UserAction.Interfaces;
 using Shared.Client.Logic.Components.UserAction.Types;

@@ -5,7 +5,6 @@ using JetBrains.Annotations;
 using Microsoft.VisualStudio.Threading;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Communication;
-using Shared.Communication.Rpc.Context;
 using Shared.Communication.Rpc.Factory;
 using Shared.Debug;
 using Shared.Service.Interfaces;

@@ -9,7 +9,6 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler.Factory;
 using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Profiles.Types;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;

@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using Shared.Client.App;
+using Shared.Client.Logic.Components.Controller.Interfaces;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Debug;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
@@ -20,6 +23,19 @@ public class ConnectSamlLoginHandler : ConnectLoginHandler<ExternalLoginAction>
 
     private ProviderHandler? _providerHandler;
     private bool _tryProviderLogin;
+
+    public ConnectSamlLoginHandler(
+        IActionCenter actionCenter,
+        AppSettings appSettings,
+        IControllerLoginApi loginApi,
+        ProviderHandlerFactory providerHandlerFactory,
+        LoginData loginData,
+        SamlProvider provider)
+        : base(actionCenter, appSettings, loginApi, loginData, new SamlAuthenticationDisplayMessages())
+    {
+        _providerHandlerFactory = providerHandlerFactory;
+        _provider = provider;
+    }
 
     protected override async Task HandleCancelAsync(ExternalLoginAction action)
     {

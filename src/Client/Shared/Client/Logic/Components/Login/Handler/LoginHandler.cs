@@ -128,9 +128,9 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         await FinishAsync(LoginState.Setup).ConfigureAwait(false);
     }
 
-    protected Task FinishAsync(LoginState state)
+    protected Task FinishAsync(LoginState on = LoginState.LoggingIn)
     {
-        return FinishAsync(new LoginHandlerResult(state));
+        return FinishAsync(new LoginHandlerResult(on));
     }
 
     protected async Task FinishAsync(LoginHandlerResult result)

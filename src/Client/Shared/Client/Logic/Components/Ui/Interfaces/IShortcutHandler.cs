@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using Shared.Debug;
-using Shared.Client.Logic.Components.UserAction.Shortcut;
 using Shared.Extensions;
 
 namespace Shared.Client.Logic.Components.Ui.Interfaces

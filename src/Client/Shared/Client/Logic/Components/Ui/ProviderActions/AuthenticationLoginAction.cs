@@ -1,4 +1,3 @@
-using Shared.Client.Logic.Components.UserAction.Contracts;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Tokens;
 using Shared.Cryptography;
@@ -72,7 +71,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         }
     }
 
-    public class DisplayMessageAction : UserAction.UserAction
+    public class DisplayMessageAction : UserAction
     {
 
         public DisplayMessageAction(string id, string message, string groupId) : base(id, message, null, groupId) { }
@@ -85,24 +84,44 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public override string Type => "displayMessage";
     }
 
-    public class EnterPasswordCertificateAction : UserAction.UserAction
+    public class EnterPasswordCertificateAction : UserAction
     {
-        public UserAction.Types.RemedyProperties RemedyProperties { get; }
+        public EnterPasswordCertificateAction(string id, string message, Shared.Client.Logic.Components.UserAction.Types.RemedyProperties remedyProperties,
+            System.Func<SignedData> createSignedDataFunction, string groupId) : base(id, message, null, groupId)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
+
+        public Shared.Client.Logic.Components.UserAction.Types.RemedyProperties RemedyProperties { get; }
         public System.Func<SignedData> CreateSignedDataFunction { get; }
         public override string Type => "enterPasswordCertificate";
     }
 
-    public class EnterPasswordCertificatePinAction : UserAction.UserAction
+    public class EnterPasswordCertificatePinAction : UserAction
     {
-        public UserAction.Types.RemedyProperties RemedyProperties { get; }
+        public EnterPasswordCertificatePinAction(string id, string message, Shared.Client.Logic.Components.UserAction.Types.RemedyProperties remedyProperties,
+            System.Func<string, SignedData> createSignedDataFunction, string groupId) : base(id, message, null, groupId)
+        {
+            RemedyProperties = remedyProperties;
+            CreateSignedDataFunction = createSignedDataFunction;
+        }
+
+        public Shared.Client.Logic.Components.UserAction.Types.RemedyProperties RemedyProperties { get; }
         public System.Func<string, SignedData> CreateSignedDataFunction { get; }
         public string Pin { get; set; }
         public override string Type => "enterPasswordCertificatePin";
     }
 
-    public class EnterPasswordCredentialsAction : UserAction.UserAction
+    public class EnterPasswordCredentialsAction : UserAction
     {
-        public UserAction.Types.RemedyProperties RemedyProperties { get; }
+        public EnterPasswordCredentialsAction(string id, string message, Shared.Client.Logic.Components.UserAction.Types.RemedyProperties remedyProperties, string groupId)
+            : base(id, message, null, groupId)
+        {
+            RemedyProperties = remedyProperties;
+        }
+
+        public Shared.Client.Logic.Components.UserAction.Types.RemedyProperties RemedyProperties { get; }
         public string Password { get; set; }
 
         public override string ToString()
@@ -114,9 +133,16 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
     }
 
-    public class EnterPasswordExternalAction : UserAction.UserAction
+    public class EnterPasswordExternalAction : UserAction
     {
-        public UserAction.Types.RemedyProperties RemedyProperties { get; }
+        public EnterPasswordExternalAction(string id, string message, Shared.Client.Logic.Components.UserAction.Types.RemedyProperties remedyProperties, string name, string groupId)
+            : base(id, message, null, groupId)
+        {
+            RemedyProperties = remedyProperties;
+            Name = name;
+        }
+
+        public Shared.Client.Logic.Components.UserAction.Types.RemedyProperties RemedyProperties { get; }
         public string Name { get; }
 
         public override string Type => "enterPasswordExternal";

@@ -1,6 +1,6 @@
 namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
-    public class MessageOfTheDayAction : UserAction.UserAction
+    public class MessageOfTheDayAction : UserAction
     {
         private const string FixedId = "message-of-the-day";
 

@@ -4,7 +4,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
     public abstract class UserAction : ProcessingAction, IUserAction
     {
-        protected UserAction(string id, string message, string source, string groupId = null, bool prioritized = false)
+        protected UserAction(string id, string message, string source = null, string groupId = null, bool prioritized = false)
         {
             Id = id;
             Message = message;

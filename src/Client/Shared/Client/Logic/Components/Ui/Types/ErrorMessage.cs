@@ -23,6 +23,8 @@ namespace Shared.Client.Logic.Components.Ui.Types
         /// </summary>
         public int Code { get; }
 
+        public static implicit operator ErrorMessage(string message) => message == null ? null : new ErrorMessage(message);
+
         /// <summary>
         /// The message as a string
         /// </summary>

@@ -1,4 +1,3 @@
-using Shared.Client.Logic.Utility;
 using System.Text.Json.Serialization;
 
 namespace Shared.Client.Logic.Components.Ui.Types

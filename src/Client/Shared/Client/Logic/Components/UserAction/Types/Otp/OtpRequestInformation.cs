@@ -2,7 +2,7 @@ using Shared.Extensions;
 
 namespace Shared.Client.Logic.Components.UserAction.Types.Otp;
 
-public struct OtpRequestInformation(RemedyProperties remedyProperties, string otp, string state, int timeout, bool push, bool fido2, bool sendPassword)
+public struct OtpRequestInformation(RemedyProperties remedyProperties, string otp, string state, int timeout, bool isPush, bool isFido2, bool sendPassword)
 {
     public readonly RemedyProperties RemedyProperties => remedyProperties;
 
@@ -12,9 +12,9 @@ public struct OtpRequestInformation(RemedyProperties remedyProperties, string ot
 
     public readonly int Timeout => timeout;
 
-    public readonly bool Push => push;
+    public readonly bool Push => isPush;
 
-    public readonly bool FIDO2 => fido2;
+    public readonly bool FIDO2 => isFido2;
 
     public readonly bool SendPassword => sendPassword;
 

@@ -1,0 +1,3 @@
+namespace Shared.Debug;
+
+public delegate void LogLevelChangedDelegate(LogLevel logLevel);

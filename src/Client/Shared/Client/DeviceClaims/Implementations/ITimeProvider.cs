@@ -1,9 +1,0 @@
-using System;
-
-namespace Shared.Client.DeviceClaims.Implementations
-{
-    public interface ITimeProvider
-    {
-        public DateTime UtcNow { get; }
-    }
-}

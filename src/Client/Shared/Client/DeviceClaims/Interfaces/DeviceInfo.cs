@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.DeviceClaims.Interfaces
+{
+    /// <summary>
+    /// Identity of this device as sent to the controller.
+    /// </summary>
+    public class DeviceInfo
+    {
+        [JsonPropertyName("deviceId")]
+        public string DeviceId { get; set; }
+
+        [JsonPropertyName("machineName")]
+        public string MachineName { get; set; }
+
+        [JsonPropertyName("platform")]
+        public string Platform { get; set; }
+    }
+}

@@ -1,0 +1,4 @@
+namespace Shared.Client.Logic.Components.ClientApps
+{
+    public delegate void ClientAppSourceChangedDelegate(string id);
+}

@@ -1,0 +1,19 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts
+{
+    /// <summary>
+    /// A downloaded device script; <see cref="File"/> is base64 in JSON.
+    /// </summary>
+    public class DeviceScriptFileContract
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; }
+
+        [JsonPropertyName("filename")]
+        public string Filename { get; set; }
+
+        [JsonPropertyName("file")]
+        public byte[] File { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Logic.Components.Controller.Contracts.Error
+{
+    /// <summary>
+    /// Password expiration warning sent with an authentication.
+    /// </summary>
+    public class PasswordWarningContract
+    {
+        [JsonPropertyName("message")]
+        public string Message { get; set; }
+
+        [JsonPropertyName("expires")]
+        public string Expires { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Client.Tokens;
+
+/// <summary>
+/// A connection broker of a site.
+/// </summary>
+public class ConnectionBrokerInfo
+{
+    [JsonPropertyName("name")]
+    public string Name { get; set; }
+
+    [JsonPropertyName("host")]
+    public string Host { get; set; }
+}
