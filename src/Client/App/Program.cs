@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Shared.Client.App.Configuration;
 using Shared.Client.App.Platform;
+using Shared.Client.DeviceClaims;
 using Shared.Client.DeviceClaims.Implementations;
 using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Factory;

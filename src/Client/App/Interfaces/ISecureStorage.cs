@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.Tokens;
 
 namespace Shared.Client.App.Interfaces
@@ -37,6 +38,34 @@ namespace Shared.Client.App.Interfaces
         }
 
         public bool HasCertificatePinDialogue => false;
+
+        /// <summary>
+        /// The user's authentication certificates: those with a private key in the current user's "My" store
+        /// (Id = thumbprint).
+        /// </summary>
+        public List<SecureCertificate> FetchAuthenticationCertificates()
+        {
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            var certificates = new List<SecureCertificate>();
+            foreach (var certificate in store.Certificates)
+            {
+                using (certificate)
+                {
+                    if (certificate.HasPrivateKey)
+                    {
+                        certificates.Add(new SecureCertificate
+                        {
+                            Id = certificate.Thumbprint,
+                            Name = certificate.GetNameInfo(X509NameType.SimpleName, false),
+                            Purpose = SecureCertificatePurpose.Certificate
+                        });
+                    }
+                }
+            }
+
+            return certificates;
+        }
 
         public void SaveFromBlob(string blob)
         {

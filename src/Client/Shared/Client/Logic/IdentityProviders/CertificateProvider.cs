@@ -31,6 +31,7 @@ namespace Shared.Client.Logic.IdentityProviders
 
         private SignedData _signedData;
 
+        [JsonIgnore]
         public override string Type => ProviderType;
 
         [JsonPropertyName("secureCertificate")]
@@ -125,7 +126,7 @@ namespace Shared.Client.Logic.IdentityProviders
 
         private static void ApplyPin(AsymmetricAlgorithm key, SecureString pin)
         {
-            if (pin == null || pin.Length == 0 || key is not (RSACng or ECDsaCng) || !OperatingSystem.IsWindows())
+            if (pin == null || pin.Length == 0 || key is not (RSACng or ECDsaCng) || !System.OperatingSystem.IsWindows())
             {
                 return;
             }

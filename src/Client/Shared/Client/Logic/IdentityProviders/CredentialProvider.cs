@@ -18,6 +18,7 @@ namespace Shared.Client.Logic.IdentityProviders
     {
         public const string ProviderType = "Credentials";
 
+        [JsonIgnore]
         public override string Type => ProviderType;
 
         [JsonIgnore]
@@ -26,6 +27,7 @@ namespace Shared.Client.Logic.IdentityProviders
         [JsonPropertyName("rememberMe")]
         public bool RememberMe { get; set; }
 
+        [JsonIgnore]
         public override bool RequireUiAction => Credentials == null || Credentials.IsNullOrEmpty();
 
         public override ILoginHandler CreateLoginHandler(IActionCenter actionCenter, AppSettings appSettings,

@@ -18,6 +18,7 @@ namespace Shared.Client.Logic.IdentityProviders
     {
         public const string ProviderType = "Oidc";
 
+        [JsonIgnore]
         public override string Type => ProviderType;
 
         [JsonIgnore]

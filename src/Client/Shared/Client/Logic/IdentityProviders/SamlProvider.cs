@@ -17,12 +17,13 @@ namespace Shared.Client.Logic.IdentityProviders
     {
         public const string ProviderType = "Saml";
 
+        [JsonIgnore]
         public override string Type => ProviderType;
 
         [JsonIgnore]
         public string Token { get; set; }
 
-        [JsonIgnore]
+        [JsonPropertyName("redirectUrl")]
         public string RedirectUrl { get; set; }
 
         [JsonPropertyName("username")]

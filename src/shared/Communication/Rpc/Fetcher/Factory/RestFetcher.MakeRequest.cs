@@ -54,7 +54,7 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
                             throw;
                     }
 
-                    Log.Warn($"REST request failed: {e.Message}. Retrying on a new connection.");
+                    Log.Warn($"REST request failed ({e.Message}), retrying on a new connection.");
                 }
             }
         }

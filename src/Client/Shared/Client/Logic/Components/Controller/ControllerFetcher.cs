@@ -201,7 +201,7 @@ namespace Shared.Client.Logic.Components.Controller
         {
             try
             {
-                return string.IsNullOrEmpty(body) ? 0 : Utility.Json.Serializer.ToObject<VersionErrorResponse>(body)?.MaxVersion ?? 0;
+                return string.IsNullOrEmpty(body) ? 0 : Shared.Utility.Json.Serializer.ToObject<VersionErrorResponse>(body)?.MaxVersion ?? 0;
             }
             catch (FormatException)
             {

@@ -16,7 +16,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static Shared.Client.Logic.Constants.ClonedAppConstants;
 using Base64 = Shared.Base.Types.Base64;
 using HttpException = Shared.Http.Exceptions.HttpException;
 

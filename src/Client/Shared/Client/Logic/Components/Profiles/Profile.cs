@@ -71,7 +71,12 @@ namespace Shared.Client.Logic.Components.Profiles
 
         public ProfileMetaDataContract CreateOutgoingContract()
         {
-            throw new NotImplementedException();
+            return new ProfileMetaDataContract
+            {
+                Id = ExtractedId,
+                Name = Name,
+                GroupId = Grouping?.GroupId
+            };
         }
 
         public override bool Equals(object obj)

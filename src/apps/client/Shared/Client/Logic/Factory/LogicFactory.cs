@@ -4,7 +4,6 @@ using System;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.App;
 using Shared.Client.App.Configuration;
-using Shared.Client.App.EmpowerLiveApp;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.AutoUpdate;

@@ -153,7 +153,7 @@ public class ConnectOidcLoginHandler(
             else
             {
                 action.LoginInProgress = true;
-                _providerHandler = _providerHandlerFactory.CreateProviderHandler(_provider, register: false);
+                _providerHandler = _providerHandlerFactory.CreateProviderHandler(_provider, isRemedy: false);
                 try
                 {
                     _blockRetry = true;

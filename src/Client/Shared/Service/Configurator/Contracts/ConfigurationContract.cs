@@ -1,0 +1,34 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Service.Configurator.Contracts
+{
+    /// <summary>
+    /// New headless configuration ("send-config").
+    /// </summary>
+    public class ConfigurationContract
+    {
+        [JsonPropertyName("profileLink")]
+        public string ProfileLink { get; set; }
+
+        [JsonPropertyName("username")]
+        public string Username { get; set; }
+
+        [JsonPropertyName("password")]
+        public string Password { get; set; }
+
+        [JsonPropertyName("authenticationCertificatePath")]
+        public string AuthenticationCertificatePath { get; set; }
+
+        [JsonPropertyName("authenticationCertificatePassword")]
+        public string AuthenticationCertificatePassword { get; set; }
+
+        [JsonPropertyName("localComputerCertificateName")]
+        public string LocalComputerCertificateName { get; set; }
+
+        /// <summary>
+        /// One of Dump, Trace, Debug, Info, Warn, Error, Fatal.
+        /// </summary>
+        [JsonPropertyName("logLevel")]
+        public string LogLevel { get; set; }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Collections.Generic;
+using System.Text.Json.Serialization;
+
+namespace Shared.Service.Configurator.Contracts
+{
+    public class ConfigurationResponseContract
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("results")]
+        public List<ParseResultContract> Results { get; set; }
+    }
+}

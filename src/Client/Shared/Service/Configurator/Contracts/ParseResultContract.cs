@@ -1,0 +1,16 @@
+using System.Text.Json.Serialization;
+
+namespace Shared.Service.Configurator.Contracts
+{
+    /// <summary>
+    /// Outcome of applying one configuration parameter.
+    /// </summary>
+    public class ParseResultContract
+    {
+        [JsonPropertyName("success")]
+        public bool Success { get; set; }
+
+        [JsonPropertyName("response")]
+        public string Response { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Shared.Service.Interfaces
+{
+    /// <summary>
+    /// Creates the JSON-RPC target object for each accepted connection.
+    /// </summary>
+    public interface IJsonRpcServiceOnConnectionFactory
+    {
+        object CreateService();
+    }
+}
