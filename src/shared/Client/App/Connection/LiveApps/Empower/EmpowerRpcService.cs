@@ -513,6 +513,6 @@ public class EmpowerRpcService(StatusProvider statusProvider, EmpowerIncomingCon
             return;
 
         Log.Warn($"Web Client attempted an API that is not allowed.");
-        throw new RemoteInvocationException("Not allowed", -10, (Exception?)null);
+        throw new RemoteInvocationException("Not allowed", -10, (object?)null);
     }
 }

@@ -30,12 +30,12 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.JsonRpc {
 		}
 
 		public static EmpowerJsonRpcResult CreateError(Int32 code, String error) {
-			return new EmpowerJsonRpcResult(new RemoteInvocationException(error, code, null));
+			return new EmpowerJsonRpcResult(new RemoteInvocationException(error, code, (object)null));
 		}
 
 		public static EmpowerJsonRpcResult CreateErrorWithCustomMessage(String error) {
 			return new EmpowerJsonRpcResult(
-				new RemoteInvocationException(error, EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, null));
+				new RemoteInvocationException(error, EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, (object)null));
 		}
 	}
 }

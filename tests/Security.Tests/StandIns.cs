@@ -1,0 +1,126 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Starts the program and the stand-ins as the README does, as processes, and drives the program through stubs/ui
+    /// </summary>
+    public sealed class StandIn : IDisposable
+    {
+        public static readonly string Repo = FindRepo();
+        private readonly Process _process;
+        private readonly List<string> _output = new();
+
+        public int Port { get; }
+        public string Folder { get; }
+
+        private StandIn(string dll, int port, string folder, string readyText, params string[] args)
+        {
+            Port = port;
+            Folder = folder;
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+            start.ArgumentList.Add(dll);
+            foreach (var arg in args) start.ArgumentList.Add(arg);
+            _process = Process.Start(start)!;
+            _process.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
+            _process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_output) _output.Add(e.Data); };
+            _process.BeginOutputReadLine();
+            _process.BeginErrorReadLine();
+            WaitFor(readyText, 60);
+        }
+
+        /// <summary>The client core on a free UI port, with its own data folder (kept over a restart when given)</summary>
+        public static StandIn Client(string token = "token", string? dataFolder = null, int vpnDriverPort = 1)
+        {
+            var port = FreePort();
+            dataFolder ??= NewFolder();
+            return new(Path.Combine(AppContext.BaseDirectory, "Security.dll"), port, dataFolder, "Started listening",
+                "--ui-port", port.ToString(), "--ui-token", token, "--data", dataFolder, "--vpn-driver", $"localhost:{vpnDriverPort}", "--log-level", "debug");
+        }
+
+        /// <summary>The controller stand-in with the given config (a file under stubs/controller)</summary>
+        public static StandIn Controller(string config = "controller.example.json", string? state = null)
+        {
+            var port = FreePort();
+            state ??= NewFolder();
+            return new(Dll("controller"), port, state, "profile-link:", "--port", port.ToString(),
+                "--config", Path.Combine(Repo, "stubs", "controller", config), "--state", state);
+        }
+
+        /// <summary>The VPN driver and gateway stand-in, checking tokens with the controller's signing key</summary>
+        public static StandIn VpnDriver(StandIn controller)
+        {
+            var port = FreePort();
+            return new(Dll("vpndriver"), port, controller.Folder, "listening", "--port", port.ToString(),
+                "--controller-key", Path.Combine(controller.Folder, "token-signing-public.pem"));
+        }
+
+        public string ProfileLink => WaitFor("profile-link:", 1).Substring("profile-link:".Length).Trim();
+
+        public bool HasExited => _process.WaitForExit(15000);
+
+        public string[] Output { get { lock (_output) return _output.ToArray(); } }
+
+        /// <summary>Sends a line to the stand-in's commands (e.g. push, pause, resume)</summary>
+        public void Command(string line) => _process.StandardInput.WriteLine(line);
+
+        /// <summary>Waits for an output line that contains the text, and returns it</summary>
+        public string WaitFor(string text, int seconds)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (DateTime.UtcNow < until)
+            {
+                var line = Output.FirstOrDefault(l => l.Contains(text));
+                if (line != null) return line;
+                if (_process.HasExited) break;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException($"'{text}' not seen in:\n" + string.Join("\n", Output.TakeLast(40)));
+        }
+
+        /// <summary>Runs stubs/ui with the calls, and returns its output lines</summary>
+        public static string[] Ui(int port, string? token, params string[] callsAndOptions)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Dll("ui"));
+            start.ArgumentList.Add("--port");
+            start.ArgumentList.Add(port.ToString());
+            if (token != null)
+            {
+                start.ArgumentList.Add("--token");
+                start.ArgumentList.Add(token);
+            }
+            foreach (var call in callsAndOptions) start.ArgumentList.Add(call);
+            using var ui = Process.Start(start)!;
+            var output = ui.StandardOutput.ReadToEnd();
+            ui.WaitForExit();
+            return output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
+        }
+
+        public string[] Ui(params string[] callsAndOptions) => Ui(Port, "token", callsAndOptions);
+
+        public void Dispose()
+        {
+            if (!_process.HasExited) _process.Kill(true);
+            _process.Dispose();
+        }
+
+        public static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "security-tests", Guid.NewGuid().ToString("N"))).FullName;
+
+        private static string Dll(string stub) => Path.Combine(Repo, "stubs", stub, "bin", "Debug", "net10.0", stub + ".dll");
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static string FindRepo([System.Runtime.CompilerServices.CallerFilePath] string file = "") =>
+            Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file)!, "..", ".."));
+    }
+}
