@@ -4,8 +4,9 @@
 // (AuthenticationData, AuthorizationData, ProviderNameObject, OtpInitializationResponseContract, DeviceScriptFileContract,
 // OnBoardingRestErrorContract, AuthenticationErrorContract, RestErrorContract). JSON is camelCase.
 // Status codes the client tells apart: 303 (SAML without a token), 401, 402 (licence), 404 (no next CA, unknown
-// provider), 406 (API version, body {"maxVersion": n}), 412 (on-boarding OTP required). Not implemented here: SAML,
-// OIDC and certificate authentication, push and FIDO2 OTP; those answer 501 with a RestErrorContract.
+// provider), 406 (API version, body {"maxVersion": n}), 412 (on-boarding OTP required). SAML and OIDC are checked
+// against Idp.cs, certificates against UserCertificates.cs. Not implemented here: push and FIDO2 OTP; those answer 501
+// with a RestErrorContract.
 
 using System.Security.Cryptography;
 using System.Text;
@@ -30,7 +31,14 @@ public sealed class Api
         _settings = settings;
         _pki = pki;
         _tokens = new Tokens(pki.TokenKey);
+        Idp = new Idp(settings);
+        _userCertificates = new UserCertificates(pki.StateDir, settings);
     }
+
+    private readonly UserCertificates _userCertificates;
+
+    /// <summary>The SAML and OIDC identity providers this controller trusts (Idp.cs).</summary>
+    public Idp Idp { get; }
 
     private sealed record Session(string Username, string Provider);
 
@@ -188,6 +196,7 @@ public sealed class Api
         {
             return Error(401, "The user of the claims token no longer exists.");
         }
+        Console.WriteLine($"controller: authorize '{user.Username}' with device claims {Tokens.Decode(body?.DeviceClaimsToken)?.ToJsonString() ?? "none"}");
         lock (_lock)
         {
             if (!_licensedUsers.Contains(user.Username))
@@ -234,7 +243,11 @@ public sealed class Api
             siteEntitlements.Add(new { name = site.Name, entitlements = granted });
         }
 
-        return Results.Json(new { tokens, siteEntitlements, messageOfTheDay = _settings.MessageOfTheDay }, Settings.Json);
+        return Results.Json(new
+        {
+            tokens, siteEntitlements, messageOfTheDay = _settings.MessageOfTheDay, profileSettings = _settings.ProfileSettings,
+            clientUpdateUrl = _settings.ClientUpdate?.Url, forceClientUpdate = _settings.ClientUpdate?.Force ?? false
+        }, Settings.Json);
     }
 
     private async Task<IResult> InitializeOnBoardingOtp(HttpContext ctx)
@@ -337,13 +350,23 @@ public sealed class Api
         {
             return Error(400, "Unknown user, no JSON body or no claim suffix.");
         }
-        if (body.Password == null)
+        var provider = _settings.FindProvider(user.Provider)!;
+        string? reason = "The password is not valid.";
+        var valid = provider.Type switch
         {
-            return Error(501, "Only password remedies are implemented by this controller stand-in.");
+            "Credentials" when body.Password != null => PasswordMatches(user, body.Password),
+            "Saml" when body.SamlToken != null => Idp.CheckSamlResponse(provider, body.SamlToken, out reason) == user,
+            "Oidc" when body.IdToken != null => Idp.CheckIdToken(provider, body.IdToken, out reason) == user,
+            "Certificate" when body.SignedData != null => _userCertificates.Check(provider, body.SignedData, out reason) == user,
+            _ => (bool?)null
+        };
+        if (valid == null)
+        {
+            return Error(501, $"This remedy for a '{provider.Type}' provider is not implemented by this controller stand-in.");
         }
-        if (!PasswordMatches(user, body.Password))
+        if (valid == false)
         {
-            return Error(401, "The password is not valid.");
+            return Error(401, reason);
         }
         return Results.Json(new { claimsToken = Reissue(claims, body.ClaimSuffix) }, Settings.Json);
     }
@@ -428,6 +451,7 @@ public sealed class Api
             return Error(401, "The claims token is missing, invalid or expired.");
         }
         await Task.CompletedTask;
+        Console.WriteLine($"controller: logout of claims token {claims["jti"]}");
         lock (_lock)
         {
             if (_sessions.Remove(claims["jti"]!.GetValue<string>(), out var session) &&
@@ -469,6 +493,18 @@ public sealed class Api
                     ? Error(501, "The SAML provider has no redirect URL.")
                     : new StatusWithLocation(303, provider.RedirectUrl);
                 return false;
+            case "Saml":
+                user = Idp.CheckSamlResponse(provider, body.SamlResponse!, out var samlReason);
+                failure = user == null ? Error(401, samlReason) : null;
+                return user != null;
+            case "Oidc" when !string.IsNullOrEmpty(body.IdToken):
+                user = Idp.CheckIdToken(provider, body.IdToken, out var oidcReason);
+                failure = user == null ? Error(401, oidcReason) : null;
+                return user != null;
+            case "Certificate":
+                user = _userCertificates.Check(provider, body.SignedData, out var certificateReason);
+                failure = user == null ? Error(401, certificateReason) : null;
+                return user != null;
             default:
                 failure = Error(501, $"Authentication with a '{provider.Type}' provider is not implemented by this controller stand-in.");
                 return false;
@@ -515,6 +551,7 @@ public sealed class Api
                 name = s.Name, filename = s.Filename,
                 checksumSha256 = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(s.Content)))
             }),
+            passwordWarning = _settings.PasswordWarning,
             inactivityTimeoutMinutes = _settings.InactivityTimeoutMinutes,
             networkInactivityTimeoutEnabled = _settings.NetworkInactivityTimeoutEnabled
         }, Settings.Json);

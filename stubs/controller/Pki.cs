@@ -129,7 +129,7 @@ public sealed class Pki
         return X509CertificateLoader.LoadPkcs12(withKey.Export(X509ContentType.Pkcs12), null);
     }
 
-    private static (X509Certificate2 Certificate, ECDsa Key) LoadOrCreateCa(string certPath, string keyPath, string subject)
+    internal static (X509Certificate2 Certificate, ECDsa Key) LoadOrCreateCa(string certPath, string keyPath, string subject)
     {
         if (File.Exists(certPath) && File.Exists(keyPath))
         {

@@ -83,8 +83,12 @@ public static class Program
                     listen.UseHttps(pki.ServerCertificate);
                 }
             });
+            UserActions.Listen(kestrel, settings);
         });
         var app = builder.Build();
+        api.Idp.Resolve($"{(http ? "http" : "https")}://127.0.0.1:{port}");
+        api.Idp.Map(app);
+        UserActions.Map(app, settings);
 
         // API version negotiation, before any route.
         app.Use(async (ctx, next) =>
@@ -124,6 +128,7 @@ public static class Program
         File.WriteAllText(Path.Combine(pki.StateDir, "profile-link.txt"), link + "\n");
 
         app.Start();
+        UserActions.Resolve(app, settings, port);
         Console.WriteLine($"controller: listening on {scheme}://127.0.0.1:{port}/, state in {pki.StateDir}");
         Console.WriteLine($"profile-link: {link}");
         Console.Out.Flush();

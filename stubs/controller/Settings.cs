@@ -19,12 +19,17 @@ public sealed class Settings
     /// <summary>Create and serve a next CA (GetNextCaCertificate answers 404 otherwise).</summary>
     public bool NextCa { get; set; }
 
-    public int ClaimsTokenMinutes { get; set; } = 60;
+    public double ClaimsTokenMinutes { get; set; } = 60;
     public int EntitlementTokenMinutes { get; set; } = 60;
     public int VpnCertificateDays { get; set; } = 30;
     public int InactivityTimeoutMinutes { get; set; }
     public bool NetworkInactivityTimeoutEnabled { get; set; }
     public string? MessageOfTheDay { get; set; }
+
+    /// <summary>User actions of a session (UserActions.cs): a client update, a password-expiry warning, a profile configuration.</summary>
+    public ClientUpdateSettings? ClientUpdate { get; set; }
+    public PasswordWarningSettings? PasswordWarning { get; set; }
+    public System.Text.Json.Nodes.JsonObject? ProfileSettings { get; set; }
 
     /// <summary>Identity providers; the first one is the one in the printed profile link.</summary>
     public List<ProviderSettings> IdentityProviders { get; set; } = new();
@@ -77,10 +82,14 @@ public sealed class ProviderSettings
     public Guid Id { get; set; }
     public string Name { get; set; } = "";
 
-    /// <summary>"Credentials" (implemented); "Certificate", "Saml", "Oidc" are described but not yet authenticated.</summary>
+    /// <summary>"Credentials", "Saml", "Oidc" (Idp.cs) and "Certificate" (UserCertificates.cs) are authenticated.</summary>
     public string Type { get; set; } = "Credentials";
 
+    /// <summary>SAML: the IdP sign-in page (default: the stand-in IdP of this controller, Idp.cs).</summary>
     public string? RedirectUrl { get; set; }
+
+    /// <summary>SAML: where the IdP posts the response, the client's local listener (default http://127.0.0.1:29001/saml).</summary>
+    public string? AcsUrl { get; set; }
     public List<CertificatePrioritySettings>? CertificatePriorities { get; set; }
     public string? Issuer { get; set; }
     public string? ClientId { get; set; }
@@ -101,6 +110,9 @@ public sealed class UserSettings
     /// <summary>Name of the identity provider the user belongs to.</summary>
     public string Provider { get; set; } = "";
     public List<string> Groups { get; set; } = new();
+
+    /// <summary>Users of a certificate provider: the password of their PKCS#12 file, the PIN the client asks for (UserCertificates.cs).</summary>
+    public string? Pin { get; set; }
 
     /// <summary>Base32 TOTP secret (RFC 6238, SHA-1, 6 digits, 30 s). When set, sign-in needs on-boarding with an OTP.</summary>
     public string? OtpSecret { get; set; }

@@ -14,6 +14,11 @@
 // Usage: ui --port P [--token T] [--wait SECONDS] [--timeout SECONDS]
 //           [--browser-user USER --browser-password PW [--browser-ca CA.pem]] call1 call2 ...
 //   call = method | method:<json params, array or object>     e.g. ready:[true,null] setLocale:["de"]
+//   until:["text"] is no call: it waits until a printed line contains the text (e.g. "view":"Login")
+//   sleep:[seconds] is no call either: it waits that long (e.g. while a stand-in is stopped or started)
+//   next:["text"] is like until, but only for lines printed since the last call was sent
+//   file:["path"] is no call either: it waits until the file exists (a signal from a test driving the stand-ins)
+//   --timeout bounds each reply and until (120 s) and the websocket handshake (at most 10 s)
 // Output (one line each): `http <status>`, `reply <method> <result>`, `error <method> <error>`,
 //   `notify <method> <params>`, `request <method> <params>` (client→UI request, answered with -32601),
 //   `closed ...`, `browser ...`.
@@ -46,10 +51,13 @@ internal static class Program
     private static string? _browserUser, _browserPassword, _browserCa;
     private static volatile bool _closed, _closing;
 
+    private static readonly List<string> Printed = new();
+
     internal static void Out(string line)
     {
         lock (OutLock)
         {
+            Printed.Add(line);
             Console.Out.WriteLine(line);
             Console.Out.Flush();
         }
@@ -104,15 +112,45 @@ internal static class Program
         }
         if (port <= 0) return Usage("--port is required");
 
-        var ws = await ConnectAsync(port, token);
+        var ws = await ConnectAsync(port, token, Math.Min(10, timeout));
         if (ws == null) return 3;
         _ws = ws;
 
         var receiver = Task.Run(ReceiveLoopAsync);
         var exit = 0;
         long id = 0;
+        var mark = 0;
         foreach (var (method, p) in calls)
         {
+            if (method is "until" or "next")
+            {
+                // pseudo call until:["text"]: waits until a printed line (e.g. a setModel) contains the text
+                var text = JsonDocument.Parse(p ?? "[\"\"]").RootElement[0].GetString()!;
+                var end = DateTime.UtcNow.AddSeconds(timeout);
+                var from = method == "next" ? mark : 0;
+                bool Seen() { lock (OutLock) return Printed.Skip(from).Any(l => l.Contains(text)); }
+                while (!Seen() && DateTime.UtcNow < end && !_closed) await Task.Delay(50);
+                if (!Seen())
+                {
+                    Out($"timeout {method} {text}");
+                    exit = 4;
+                    break;
+                }
+                continue;
+            }
+            if (method == "file")
+            {
+                var path = JsonDocument.Parse(p!).RootElement[0].GetString()!;
+                var end = DateTime.UtcNow.AddSeconds(timeout);
+                while (!File.Exists(path) && DateTime.UtcNow < end && !_closed) await Task.Delay(50);
+                continue;
+            }
+            if (method == "sleep")
+            {
+                await Task.Delay(TimeSpan.FromSeconds(JsonDocument.Parse(p ?? "[1]").RootElement[0].GetDouble()));
+                continue;
+            }
+            lock (OutLock) mark = Printed.Count;
             var myId = ++id;
             var tcs = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
             Pending[myId] = (method, tcs);
@@ -173,7 +211,7 @@ internal static class Program
     internal static string Json(JsonElement e) => JsonSerializer.Serialize(e, Compact);
 
     // --- websocket handshake (hand-written so the exact status and headers of the client's reply are visible) ---
-    private static async Task<WebSocket?> ConnectAsync(int port, string? token)
+    private static async Task<WebSocket?> ConnectAsync(int port, string? token, double handshakeSeconds)
     {
         var tcp = new TcpClient { NoDelay = true };
         try
@@ -203,7 +241,7 @@ internal static class Program
         // (the client's status text carries a stray "\r").
         var head = new List<byte>();
         var one = new byte[1];
-        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
+        using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(handshakeSeconds)))
         {
             try
             {

@@ -96,12 +96,14 @@ public sealed class ClientConnection
         catch (IOException)
         {
         }
+        int dropped;
         lock (_stateLock)
         {
+            dropped = _sites.Count;
             _sites.Clear();
         }
         _socket.Dispose();
-        Program.Print($"{_name} disconnected");
+        Program.Print($"{_name} disconnected, {dropped} site(s) dropped");
     }
 
     public void Send(JsonNode message)
@@ -290,7 +292,18 @@ public sealed class ClientConnection
     private void BringUp(DeployedSite site)
     {
         site.State = SiteState.Up;
-        site.Gateway = new Gateway(site.Name, _tokens, $"{_name} site '{site.Name}' gateway '{site.CurrentGateway!.Name}'");
+        var gateway = new Gateway(site.Name, _tokens, $"{_name} site '{site.Name}' gateway '{site.CurrentGateway!.Name}'");
+        gateway.Push = message =>
+        {
+            lock (_stateLock)
+            {
+                if (site.Gateway == gateway && site.State == SiteState.Up)
+                {
+                    SendTo(site.Name, message);
+                }
+            }
+        };
+        site.Gateway = gateway;
     }
 
     private void SendToGateway(JsonObject? parameters)

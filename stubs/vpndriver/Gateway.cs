@@ -16,6 +16,7 @@
 // revoked; the entitlement token's site.name must be this site and its "sub" the claims token's "sub". The
 // untrusted claims token (unsigned, alg none) must only decode to a JSON object.
 // Anything else from the client (answers to pushed requests, notifications) is printed.
+// When half of a session's claims token lifetime is left, "token-renewal-notification" {id, timeLeft} is pushed.
 
 using System.IO.Compression;
 using System.Security.Cryptography;
@@ -48,6 +49,10 @@ public sealed class Gateway(string siteName, TokenChecker tokens, string label)
 
     private JsonObject? _claims;
     private JsonObject? _entitlement;
+    private Timer? _renewalTimer;
+
+    /// <summary>Sends a message from this gateway to the client (set by the connection).</summary>
+    public Action<JsonObject>? Push { get; set; }
 
     /// <summary>Handles one control-channel message from the client; returns the answer, or null if none is due.</summary>
     public JsonObject? Handle(JsonObject message)
@@ -96,6 +101,7 @@ public sealed class Gateway(string siteName, TokenChecker tokens, string label)
         CheckPair(claims, entitlement);
         _claims = claims;
         _entitlement = entitlement;
+        ScheduleRenewal(claims);
         Program.Print($"{label}: session for '{Text(claims["sub"])}' (claims {Text(claims["jti"])}, entitlement {Text(entitlement["jti"])}, version {p["version"]?.ToJsonString() ?? "-"})");
         return true;
     }
@@ -119,7 +125,31 @@ public sealed class Gateway(string siteName, TokenChecker tokens, string label)
         CheckPair(claims, entitlement);
         _claims = claims;
         _entitlement = entitlement;
+        ScheduleRenewal(claims);
         return true;
+    }
+
+    // When half of the session's claims token lifetime is left, the gateway tells the client with a
+    // "token-renewal-notification" {id: jti, timeLeft: seconds} (ControlChannelClientRpcService).
+    private void ScheduleRenewal(JsonObject claims)
+    {
+        var jti = Text(claims["jti"]);
+        var left = (claims["exp"]?.GetValue<long>() ?? 0) - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        _renewalTimer?.Dispose();
+        _renewalTimer = new Timer(_ =>
+        {
+            if (_claims == null || Text(_claims["jti"]) != jti)
+            {
+                return;
+            }
+            var timeLeft = Math.Max(0, (_claims["exp"]?.GetValue<long>() ?? 0) - DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            Program.Print($"{label}: token-renewal-notification for claims token {jti} ({timeLeft} s left)");
+            Push?.Invoke(new JsonObject
+            {
+                ["jsonrpc"] = "2.0", ["method"] = "token-renewal-notification",
+                ["params"] = new JsonObject { ["id"] = jti, ["timeLeft"] = timeLeft }
+            });
+        }, null, TimeSpan.FromSeconds(Math.Max(0, left / 2.0)), Timeout.InfiniteTimeSpan);
     }
 
     private JsonNode UnreachableSites(JsonNode? parameters)

@@ -49,6 +49,14 @@ namespace Security.Tests
                 "--config", Path.Combine(Repo, "stubs", "controller", config), "--state", state);
         }
 
+        /// <summary>The controller stand-in started again on the port and state folder of a stopped one (same CA, same link)</summary>
+        public static StandIn ControllerAgain(StandIn stopped, string config = "controller.example.json") =>
+            new(Dll("controller"), stopped.Port, stopped.Folder, "profile-link:", "--port", stopped.Port.ToString(),
+                "--config", Path.Combine(Repo, "stubs", "controller", config), "--state", stopped.Folder);
+
+        /// <summary>Stops (SIGSTOP: it accepts connections but answers nothing) or continues the stand-in process</summary>
+        public void Freeze(bool frozen) => Process.Start("kill", $"-{(frozen ? "STOP" : "CONT")} {_process.Id}")!.WaitForExit();
+
         /// <summary>The VPN driver and gateway stand-in, checking tokens with the controller's signing key</summary>
         public static StandIn VpnDriver(StandIn controller)
         {
@@ -100,6 +108,26 @@ namespace Security.Tests
         }
 
         public string[] Ui(params string[] callsAndOptions) => Ui(Port, "token", callsAndOptions);
+
+        /// <summary>The headless client (--headless) with its own data folder (kept over a restart when given); its configurator socket is Folder/service.sock</summary>
+        public static StandIn Headless(string? dataFolder = null, int vpnDriverPort = 1)
+        {
+            dataFolder ??= NewFolder();
+            return new(Path.Combine(AppContext.BaseDirectory, "Security.dll"), 0, dataFolder, "Started listening",
+                "--headless", "--data", dataFolder, "--vpn-driver", $"localhost:{vpnDriverPort}", "--log-level", "debug");
+        }
+
+        /// <summary>Runs stubs/configurator with one call on this headless client's socket, and returns its answer line</summary>
+        public string Configurator(string method, string? parameters = null)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            foreach (var arg in new[] { Dll("configurator"), "--socket", Path.Combine(Folder, "service.sock"), "--timeout", "10", method }) start.ArgumentList.Add(arg);
+            if (parameters != null) start.ArgumentList.Add(parameters);
+            using var configurator = Process.Start(start)!;
+            var output = configurator.StandardOutput.ReadToEnd();
+            configurator.WaitForExit();
+            return output.Trim();
+        }
 
         public void Dispose()
         {

@@ -16,7 +16,7 @@ namespace Shared.Client.App
         private readonly ServiceUiHandler _serviceUiHandler;
 
         public ServiceApp(StatusProvider statusProvider, IServiceServerCommunicationFactory communicationServerFactory, IConfiguratorManager configurationManager,
-            IPlatformTools platformTools, LogicFactory logicFactory, string workingDirectory = null) : base(logicFactory)
+            IPlatformTools platformTools, LogicFactory logicFactory, string workingDirectory = null) : base(logicFactory, false)
         {
             _serviceUiHandler = new ServiceUiHandler(statusProvider, configurationManager, platformTools);
             _serviceListener = new ServiceListener(communicationServerFactory, new HeadlessConnectionFactory(new ConfigureParser(configurationManager, statusProvider.AppSettings.Setup), _serviceUiHandler), workingDirectory);

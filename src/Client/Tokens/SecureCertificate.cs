@@ -18,6 +18,9 @@ public class SecureCertificate
 
     public SecureCertificatePurpose Purpose { get; set; }
 
+    /// <summary>The PKCS#12 file that holds the certificate and its key, where the platform keeps them in files (else null).</summary>
+    public string Pkcs12File { get; set; }
+
     /// <summary>A copy of the cached PIN, or null.</summary>
     public SecureString FetchCertificatePin()
     {

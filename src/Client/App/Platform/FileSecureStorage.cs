@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.App.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Utility.Json;
@@ -12,6 +14,7 @@ namespace Shared.Client.App.Platform
     public class FileSecureStorage : ISecureStorage
     {
         private readonly string _path;
+        private readonly string _certificatesFolder;
         private readonly object _lock = new object();
         private Values _values;
 
@@ -20,6 +23,7 @@ namespace Shared.Client.App.Platform
         public FileSecureStorage(string dataDirectory)
         {
             _path = Path.Combine(dataDirectory, "secure.json");
+            _certificatesFolder = Path.Combine(dataDirectory, "certificates");
             _values = File.Exists(_path) ? File.ReadAllText(_path).ToObject<Values>() : new Values();
         }
 
@@ -74,6 +78,46 @@ namespace Shared.Client.App.Platform
         public string FetchClientCertificate(string distinguishedName) => Fetch(_values.ClientCertificates, distinguishedName);
 
         public void RemoveClientCertificate(string distinguishedName) => Save(() => _values.ClientCertificates.Remove(distinguishedName));
+
+        /// <summary>
+        /// The user's authentication certificates: the PKCS#12 files certificates/*.p12 of the data folder
+        /// (Id = file name, Name = file name without ".p12"). A file that opens only with a password asks for it as PIN.
+        /// </summary>
+        public List<SecureCertificate> FetchAuthenticationCertificates() =>
+            !Directory.Exists(_certificatesFolder)
+                ? new List<SecureCertificate>()
+                : Directory.GetFiles(_certificatesFolder, "*.p12").Order(StringComparer.Ordinal).Select(file => new SecureCertificate
+                {
+                    Id = Path.GetFileName(file),
+                    Name = Path.GetFileNameWithoutExtension(file),
+                    Purpose = OpensWithoutPassword(file) ? SecureCertificatePurpose.Certificate : SecureCertificatePurpose.SmartCardReader,
+                    Pkcs12File = file
+                }).ToList();
+
+        /// <summary>
+        /// Keeps the certificate with its key as certificates/&lt;its subject's name&gt;.p12 without a password (no PIN
+        /// asked), and returns that name
+        /// </summary>
+        public string StoreAuthenticationCertificate(X509Certificate2 certificate)
+        {
+            var name = certificate.GetNameInfo(X509NameType.SimpleName, false);
+            Directory.CreateDirectory(_certificatesFolder, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            File.WriteAllBytes(Path.Combine(_certificatesFolder, name + ".p12"), certificate.Export(X509ContentType.Pkcs12));
+            return name;
+        }
+
+        private static bool OpensWithoutPassword(string file)
+        {
+            try
+            {
+                X509CertificateLoader.LoadPkcs12FromFile(file, null).Dispose();
+                return true;
+            }
+            catch (CryptographicException)
+            {
+                return false;
+            }
+        }
 
         public List<string> FetchProfileIds() => _values.Profiles.Keys.ToList();
 

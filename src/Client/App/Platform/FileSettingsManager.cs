@@ -15,8 +15,9 @@ namespace Shared.Client.App.Platform
         private readonly object _lock = new object();
         private Values _values;
 
-        public FileSettingsManager(string dataDirectory)
+        public FileSettingsManager(string dataDirectory, bool isService = false)
         {
+            IsService = isService;
             _path = Path.Combine(dataDirectory, "settings.json");
             _values = File.Exists(_path) ? File.ReadAllText(_path).ToObject<Values>() : new Values();
             ScriptsPath = Path.Combine(dataDirectory, "scripts");
@@ -25,6 +26,14 @@ namespace Shared.Client.App.Platform
         public TimeoutSettings TimeoutSettings { get; } = new TimeoutSettings();
 
         public string ScriptsPath { get; }
+
+        public bool IsService { get; }
+
+        public string PreferredAuthenticationCertificateName
+        {
+            get => _values.PreferredAuthenticationCertificateName;
+            set => Save(() => _values.PreferredAuthenticationCertificateName = value);
+        }
 
         public Uri ControllerUrl { get => _values.ControllerUrl; set => Save(() => _values.ControllerUrl = value); }
 
@@ -38,7 +47,7 @@ namespace Shared.Client.App.Platform
 
         public bool HasPendingVersionUpdate { get => _values.HasPendingVersionUpdate; set => Save(() => _values.HasPendingVersionUpdate = value); }
 
-        public bool HasUserApproval { get => _values.HasUserApproval; set => Save(() => _values.HasUserApproval = value); }
+        public bool HasUserApproval { get => IsService || _values.HasUserApproval; set => Save(() => _values.HasUserApproval = value); }
 
         public string Profile { get => _values.Profile; set => Save(() => _values.Profile = value); }
 
@@ -80,6 +89,7 @@ namespace Shared.Client.App.Platform
             public bool HasPendingVersionUpdate { get; set; }
             public bool HasUserApproval { get; set; }
             public string Profile { get; set; }
+            public string PreferredAuthenticationCertificateName { get; set; }
             public string ConfirmedMessageOfTheDay { get; set; }
             public UiControllerSettingsContract UiControllerSettings { get; set; }
             public List<string> ProfilesControlledByAdminCollectives { get; set; }

@@ -134,6 +134,6 @@ namespace Shared.Service
         }
 
         [JsonRpcMethod("logout")]
-        protected abstract void Logout();
+        public abstract void Logout();
     }
 }

@@ -8,7 +8,7 @@ namespace Shared.Service.Interfaces
     public interface IServiceServerCommunicationFactory
     {
         /// <summary>
-        /// Returns a server that is already listening.
+        /// Returns the server, which ServiceListener starts.
         /// </summary>
         ICommunicationServer Create(string workingDirectory, bool restrictAccess);
     }

@@ -77,7 +77,7 @@ namespace Shared.Service
         {
             infos = [];
 
-            var profilesControlledByAdminCollectives = _statusProvider.ProfilesControlledByAdminCollectives;
+            var profilesControlledByAdminCollectives = _statusProvider.ProfilesControlledByAdminCollectives ?? [];
             if (profilesControlledByAdminCollectives.Any() && (_statusProvider.CurrentCollective is null || profilesControlledByAdminCollectives.CaseInsensitiveContains(_statusProvider.CurrentCollective)))
             {
                 infos.Add("Client profile configuration is controlled by Collective. Please use reload service command to re-claim control.");

@@ -30,6 +30,7 @@ public class ServiceListener : IDisposable
     {
         _communicationServer = _communicationServerFactory.Create(_workingDirectory, true);
         _communicationServer.OnConnectionOpen += OnConnectionOpen;
+        _communicationServer.Start();
     }
 
     private void OnConnectionOpen(ICommunication communication)

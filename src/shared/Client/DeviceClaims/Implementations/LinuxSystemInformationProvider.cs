@@ -95,7 +95,8 @@ namespace Shared.Client.DeviceClaims.Implementations
 
         public IEnumerable<(string, string)> GetLogPaths()
         {
-            return new (string, string)[] { (_dataDirectory, "application") };
+            // The log file only: the data folder also holds the secure storage.
+            return string.IsNullOrEmpty(Log.LogFile) ? [] : new (string, string)[] { (Log.LogFile, "application") };
         }
 
         private string ReadDeviceId()

@@ -14,6 +14,7 @@ using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Login.Handler;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
 using Shared.Client.Tokens;
 using Shared.Debug;
 
@@ -22,8 +23,8 @@ namespace Shared.Client.Logic.IdentityProviders
     /// <summary>
     /// Authentication with a certificate (or smart card) of the user. The proof sent to the controller is
     /// <see cref="SignedData"/>: a fresh challenge (UTF-8 "&lt;unix time&gt;:&lt;random guid&gt;") signed with SHA-256
-    /// by the private key of the certificate whose thumbprint is <see cref="SecureCertificate"/>.Id (RSA: PKCS#1 v1.5,
-    /// ECDSA: IEEE P1363), found in the current user's "My" store.
+    /// by the private key of the chosen <see cref="SecureCertificate"/> (RSA: PKCS#1 v1.5, ECDSA: IEEE P1363): its
+    /// PKCS#12 file opened with the PIN as password, or the certificate with that thumbprint in the current user's "My" store.
     /// </summary>
     public class CertificateProvider : IdentityProvider
     {
@@ -93,15 +94,7 @@ namespace Shared.Client.Logic.IdentityProviders
                 throw new CryptographicException("No authentication certificate selected.");
             }
 
-            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly);
-            var found = store.Certificates.Find(X509FindType.FindByThumbprint, SecureCertificate.Id, false);
-            if (found.Count == 0)
-            {
-                throw new CryptographicException($"Authentication certificate '{SecureCertificate.Name}' was not found.");
-            }
-
-            using var certificate = found[0];
+            using var certificate = LoadCertificate(pin);
             var data = Encoding.UTF8.GetBytes($"{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}:{Guid.NewGuid()}");
             byte[] signature;
             using (var rsa = certificate.GetRSAPrivateKey())
@@ -122,6 +115,30 @@ namespace Shared.Client.Logic.IdentityProviders
                 Signature = Convert.ToBase64String(signature)
             };
             return _signedData;
+        }
+
+        /// <summary>The certificate with its key: from its PKCS#12 file (opened with the PIN), else from the "My" store.</summary>
+        private X509Certificate2 LoadCertificate(SecureString pin)
+        {
+            var file = SecureCertificate.Pkcs12File;
+            if (file != null && File.Exists(file))
+            {
+                try
+                {
+                    return X509CertificateLoader.LoadPkcs12FromFile(file, pin == null ? null : new System.Net.NetworkCredential(string.Empty, pin).Password);
+                }
+                catch (CryptographicException e)
+                {
+                    throw new CryptographicException(DisplayMessages.CertificatePinNotValid, e);
+                }
+            }
+
+            using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            var found = store.Certificates.Find(X509FindType.FindByThumbprint, SecureCertificate.Id, false);
+            return file == null && found.Count > 0
+                ? found[0]
+                : throw new CryptographicException($"Authentication certificate '{SecureCertificate.Name}' was not found.");
         }
 
         private static void ApplyPin(AsymmetricAlgorithm key, SecureString pin)

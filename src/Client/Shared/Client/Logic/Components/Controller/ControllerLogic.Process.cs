@@ -69,6 +69,13 @@ namespace Shared.Client.Logic.Components.Controller
                 _updateDeviceClaimsRetryTimer.RestartTimer(currentTime);
                 await _controllerApi.StartScheduledDeviceClaimUpdateAsync().ConfigureAwait(false);
             }
+
+            // A gateway's send-logs request (ControlChannelReceiver) left a log package: upload it.
+            if (_controllerApi.IsInitialized && _tokenProvider.ClaimsToken != null && _tokenProvider.SendLogs is var (_, id, hostname, zipPath))
+            {
+                _tokenProvider.SendLogs = null;
+                await _controllerApi.UploadLogsAsync(id, hostname, zipPath).ConfigureAwait(false);
+            }
         }
 
         private void UpdateTokenUpdateStatusFromValidity()

@@ -64,14 +64,13 @@ namespace Shared.Client.Logic.Components.Profiles
             get => _currentSessionLogic;
             set
             {
-                if (ReferenceEquals(_currentSessionLogic, value))
+                if (!ReferenceEquals(_currentSessionLogic, value))
                 {
-                    return;
+                    // Raised before the change, so listeners can still detach from the previous session.
+                    OnSessionChanging?.Invoke(value);
+                    _currentSessionLogic = value;
                 }
 
-                // Raised before the change, so listeners can still detach from the previous session.
-                OnSessionChanging?.Invoke(value);
-                _currentSessionLogic = value;
                 if (value != null)
                 {
                     lock (_lock)
@@ -234,7 +233,8 @@ namespace Shared.Client.Logic.Components.Profiles
         }
 
         /// <summary>
-        /// Queues the switch to <paramref name="profile"/>; an unknown profile is added to the collection.
+        /// Queues the switch to <paramref name="profile"/>; an unknown profile is added to the collection. It becomes the
+        /// selected profile when its session (or one of its group) becomes the current one.
         /// </summary>
         public void QueueSessionSelection(Profile profile)
         {
@@ -252,7 +252,6 @@ namespace Shared.Client.Logic.Components.Profiles
                     known = profile;
                 }
 
-                _selectedProfile = known;
                 _queuedSelections.Enqueue(known);
             }
 

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Shared.Client.Logic.Components.Session;
 
 namespace Shared.Client.Logic.Components.Profiles
@@ -7,10 +8,13 @@ namespace Shared.Client.Logic.Components.Profiles
     /// </summary>
     public class SessionDetails
     {
+        [JsonPropertyName("portalBannerShown")]
         public bool PortalBannerShown { get; set; }
 
+        [JsonPropertyName("state")]
         public SessionState State { get; set; }
 
+        [JsonPropertyName("suspendedByPolicy")]
         public bool SuspendedByPolicy { get; set; }
     }
 }

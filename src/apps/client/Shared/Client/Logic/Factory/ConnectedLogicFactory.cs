@@ -3,7 +3,9 @@ using Shared.Base.Types;
 using Shared.Client.App.Configuration;
 using Shared.Client.DeviceClaims;
 using Shared.Client.Logic.Components.ClientApps;
+using Shared.Client.Logic.Components.ControlChannel.Factory;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Gateway;
 using Shared.Client.Logic.Components.DeviceNetwork;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
@@ -28,6 +30,11 @@ public class ConnectedLogicFactory
     /// How often the controller logic sends the device claims again, in seconds.
     /// </summary>
     private const int UpdateDeviceClaimsFrequencySeconds = 300;
+
+    /// <summary>
+    /// The version the control-channel messages to the gateways carry.
+    /// </summary>
+    private const int ControlChannelApiVersion = 4;
 
     private readonly ITokenProvider _tokenProvider;
     private readonly CertificateProvider _certificateProvider;
@@ -97,14 +104,16 @@ public class ConnectedLogicFactory
             loginData.ControllerUrl);
     }
 
-    /// <summary>
-    /// Needs an <see cref="Components.Gateway.Interfaces.IGatewayLogicFactory"/> (the control-channel logic per
-    /// gateway), of which no implementation exists yet.
-    /// </summary>
     public SitesLogic CreateSitesLogic(ITokenProvider tokenProvider, UserActionLifeCycleLogic userActionLifeCycleLogic,
         SiteStatusProvider siteStatusProvider)
     {
-        throw new NotImplementedException("No IGatewayLogicFactory implementation exists to connect to the gateways.");
+        return new SitesLogic(new GatewayLogicFactory(ControlChannelApiVersion,
+            new VpnDriverTextCommunicationFactory(_vpnDriver),
+            userActionLifeCycleLogic,
+            siteStatusProvider,
+            tokenProvider,
+            _deviceClaimsHandler,
+            _logPackageHandler));
     }
 
     public ClientAppLogic CreateClientAppLogic(ITokenProvider tokenProvider, SitesLogic sitesLogic,

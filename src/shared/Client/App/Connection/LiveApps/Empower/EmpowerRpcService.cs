@@ -242,12 +242,13 @@ public class EmpowerRpcService(StatusProvider statusProvider, EmpowerIncomingCon
         incomingContractLogic.Shutdown();
     }
 
-    public async Task<object> respondMotdAsync(string id)
+    public async Task<object> respondMotdAsync(string id, bool hideMessage = false)
     {
         Log.Debug("respondMotd with id: " + id);
         return await incomingContractLogic.ContractResponseAsync(new RespondMotdContractLogic(new MessageOfTheDayContract
         {
-            Id = id
+            Id = id,
+            HideMessage = hideMessage
         })).ConfigureAwait(false);
     }
 

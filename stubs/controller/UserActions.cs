@@ -1,0 +1,74 @@
+// STAND-IN for the controller, written from the client core's code in src/ (not the real product).
+// What the controller asks of the user during a session, when its configuration says so:
+//   "messageOfTheDay": "text"                              Authorize answers messageOfTheDay (AuthorizationData)
+//   "passwordWarning": {"message": "..", "expires": ".."}   the authentication answers carry passwordWarning
+//                                                           (AuthenticationData, PasswordWarningContract)
+//   "profileSettings": {"controlledByAdmin": true, "force": false, "profiles": [{"url": "<profile link>"}]}
+//                                                           Authorize answers it as is (ProfileSettingsContract)
+//   "clientUpdate": {"file": "install.sh", "content": "#!/bin/sh\n...", "force": false}
+//                                                           Authorize answers clientUpdateUrl and forceClientUpdate; the
+//     installer is served at GET /client-update/<file> on a second, plain-HTTP loopback port of its own (the client
+//     downloads it with .NET's HttpClient and the system's trust, not the controller's CA); "url" overrides the address.
+// Log uploads from the client (a gateway's send-logs request) are taken by Api.UploadLogs (state dir, logs/).
+
+using System.Net;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Server.Kestrel.Core;
+
+namespace ControllerStub;
+
+public sealed class ClientUpdateSettings
+{
+    public string File { get; set; } = "install.sh";
+    public string Content { get; set; } = "";
+    public bool Force { get; set; }
+
+    /// <summary>The client update URL; by default that of the installer on the plain-HTTP port.</summary>
+    public string? Url { get; set; }
+}
+
+public sealed class PasswordWarningSettings
+{
+    public string Message { get; set; } = "";
+    public string Expires { get; set; } = "";
+}
+
+public static class UserActions
+{
+    private const string Route = "/client-update/";
+
+    /// <summary>A plain-HTTP loopback listener on a free port, for the installer.</summary>
+    public static void Listen(KestrelServerOptions kestrel, Settings settings)
+    {
+        if (settings.ClientUpdate is { Url: null })
+        {
+            kestrel.Listen(IPAddress.Loopback, 0, listen => listen.Protocols = HttpProtocols.Http1);
+        }
+    }
+
+    public static void Map(WebApplication app, Settings settings)
+    {
+        var update = settings.ClientUpdate;
+        if (update == null)
+        {
+            return;
+        }
+        app.MapGet(Route + "{file}", (string file) => file == update.File
+            ? Results.Bytes(System.Text.Encoding.UTF8.GetBytes(update.Content), "application/octet-stream")
+            : Api.Error(404, "No such file."));
+    }
+
+    /// <summary>After the start: the client update URL on the port the plain-HTTP listener got.</summary>
+    public static void Resolve(WebApplication app, Settings settings, int mainPort)
+    {
+        if (settings.ClientUpdate is not { Url: null } update)
+        {
+            return;
+        }
+        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses
+            .Select(a => new Uri(a)).First(a => a.Scheme == "http" && a.Port != mainPort);
+        update.Url = $"http://127.0.0.1:{address.Port}{Route}{Uri.EscapeDataString(update.File)}";
+        Console.WriteLine($"controller: client update at {update.Url}");
+    }
+}
