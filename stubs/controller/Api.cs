@@ -197,6 +197,7 @@ public sealed class Api
             return Error(401, "The user of the claims token no longer exists.");
         }
         Console.WriteLine($"controller: authorize '{user.Username}' with device claims {Tokens.Decode(body?.DeviceClaimsToken)?.ToJsonString() ?? "none"}");
+        Console.WriteLine($"controller: authorize '{user.Username}' with remedy claims {claims["claims"]?.ToJsonString() ?? "none"}");
         lock (_lock)
         {
             if (!_licensedUsers.Contains(user.Username))

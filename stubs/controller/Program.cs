@@ -128,7 +128,7 @@ public static class Program
         File.WriteAllText(Path.Combine(pki.StateDir, "profile-link.txt"), link + "\n");
 
         app.Start();
-        UserActions.Resolve(app, settings, port);
+        UserActions.Resolve(app, settings, port, $"{scheme}://127.0.0.1:{port}", pki.CaFingerprint);
         Console.WriteLine($"controller: listening on {scheme}://127.0.0.1:{port}/, state in {pki.StateDir}");
         Console.WriteLine($"profile-link: {link}");
         Console.Out.Flush();

@@ -4,7 +4,8 @@
 //   "passwordWarning": {"message": "..", "expires": ".."}   the authentication answers carry passwordWarning
 //                                                           (AuthenticationData, PasswordWarningContract)
 //   "profileSettings": {"controlledByAdmin": true, "force": false, "profiles": [{"url": "<profile link>"}]}
-//                                                           Authorize answers it as is (ProfileSettingsContract)
+//                                                           Authorize answers it (ProfileSettingsContract); in a url
+//                                                           "{controller}" is this controller's address, "{ca}" its CA fingerprint
 //   "clientUpdate": {"file": "install.sh", "content": "#!/bin/sh\n...", "force": false}
 //                                                           Authorize answers clientUpdateUrl and forceClientUpdate; the
 //     installer is served at GET /client-update/<file> on a second, plain-HTTP loopback port of its own (the client
@@ -59,9 +60,13 @@ public static class UserActions
             : Api.Error(404, "No such file."));
     }
 
-    /// <summary>After the start: the client update URL on the port the plain-HTTP listener got.</summary>
-    public static void Resolve(WebApplication app, Settings settings, int mainPort)
+    /// <summary>After the start: the profile links of the profile configuration, the client update URL on the port the plain-HTTP listener got.</summary>
+    public static void Resolve(WebApplication app, Settings settings, int mainPort, string controller, string caFingerprint)
     {
+        foreach (var profile in (settings.ProfileSettings?["profiles"] as System.Text.Json.Nodes.JsonArray ?? new()).OfType<System.Text.Json.Nodes.JsonObject>())
+        {
+            profile["url"] = profile["url"]?.GetValue<string>().Replace("{controller}", controller).Replace("{ca}", caFingerprint);
+        }
         if (settings.ClientUpdate is not { Url: null } update)
         {
             return;

@@ -16,6 +16,15 @@
 //   push <site> <json>   sends <json> (a JSON-RPC request or notification; "jsonrpc":"2.0" is added if missing) to the
 //                        client as from that site's gateway, in a "send-to" notification, on every connection where
 //                        that site is deployed and up. The client's answer to a request is printed.
+//                        Requests the client's ControlChannelClientRpcService takes (params one object):
+//                          {"id":1,"method":"reason","params":{"message":"Why?","actionIdentifier":"a1","claimSuffix":"reason1","displayName":"Intranet"}}
+//                          {"id":2,"method":"password-authentication","params":{"message":"..","actionIdentifier":"a2","claimSuffix":"pw1","providerId":"<provider id>","displayName":".."}}
+//                          {"id":3,"method":"display-message","params":{"message":"Hello","actionIdentifier":"a3"}}
+//                          {"id":4,"method":"send-logs","params":{"id":"<upload id>","hostname":"gateway-1"}}
+//                          {"method":"app-update","params":{"apps":{"<entitlement>":{"displayName":"..","status":"Available|Remedy|Blocked",
+//                            "appData":{"name":"Wiki","url":"https://..","description":"..","groupName":"..","colorCode":".."},
+//                            "remedies":[{"type":"Reason|PasswordAuthentication|DisplayMessage|OtpAuthentication","active":true,
+//                            "actionIdentifier":"r1","message":"..","claimSuffix":"..","providerId":".."}]}}}}
 //   pause | resume       sends the driver notification "pause" / "resume" to every connection.
 //   send <json>          sends <json> as is, as a driver -> client line, to every connection (e.g. "error",
 //                        "network-idle-status", "send-to-error", "status", "hello", "log").

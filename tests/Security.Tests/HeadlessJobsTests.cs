@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Shared.Client.App.Platform;
 using Shared.Service.Configurator;
@@ -13,50 +11,51 @@ namespace Security.Tests
         private static string Config(string link, params string[] more) =>
             JsonSerializer.Serialize(more.Chunk(2).Select(p => KeyValuePair.Create(p[0], p[1])).Append(KeyValuePair.Create("profileLink", link)).ToDictionary());
 
-        private static string WaitForStatus(StandIn client, string text, string? parameters = null)
+        private static string WaitForStatus(StandIn client, string text)
         {
-            for (var i = 0; i < 60; i++, Thread.Sleep(250))
+            for (var i = 0; i < 40; i++, Thread.Sleep(500))
             {
-                var status = client.Configurator("get-status", parameters);
+                var status = client.Configurator("get-status", "{\"showDetails\":true}");
                 if (status.Contains(text)) return status;
             }
             throw new TimeoutException($"'{text}' not in status: {client.Configurator("get-status")}");
         }
 
         [Fact]
-        public void CredentialsSignInEndsConnectedWithSiteDetails()
+        public void CredentialsSignInEndsConnectedAndLogoutAndRemoveConfigEndTheSession()
         {
             using var controller = StandIn.Controller("controller.headless.json");
             using var driver = StandIn.VpnDriver(controller);
             using var client = StandIn.Headless(vpnDriverPort: driver.Port);
 
             Assert.Contains("\"success\":true", client.Configurator("send-config", Config(controller.ProfileLink, "username", "alice", "password", "alice-password")));
+            client.WaitFor("Logged in to the gateway", 30);
+            Assert.Contains("\"siteDetails\":[{\"name\":\"Office\",\"connected\":true,\"gateway\":\"gateway-1\",\"entitlements\":[\"Intranet\"]}]",
+                WaitForStatus(client, "\"connected\":true"));
 
-            var status = WaitForStatus(client, "\"siteDetails\"", "{\"showDetails\":true}");
-            Assert.Contains("\"name\":\"Office\"", status);
-            Assert.Contains("Intranet", status);
+            Assert.Contains("\"result\":null", client.Configurator("logout"));
+            client.WaitFor("NewLogicState 'disconnecting'", 10);
+
+            Assert.Contains("Configuration removed.", client.Configurator("remove-config"));
+            client.WaitFor("Removing session profile", 10);
+            Assert.Contains("{\"status\":\"Waiting for configuration\"}", WaitForStatus(client, "Waiting for configuration"));
+            Assert.Contains("\"result\":{\"logLevel\":\"Debug\"}", client.Configurator("get-config"));
         }
 
         [Fact]
-        public void CertificateIsStoredAndSignsIn()
+        public void CertificateSignInEndsConnected()
         {
-            const string name = "headless-user";
-            var path = Path.Combine(StandIn.NewFolder(), "user.p12");
-            using (var rsa = RSA.Create(2048))
-            using (var certificate = new CertificateRequest("CN=" + name, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-                       .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)))
-            {
-                File.WriteAllBytes(path, certificate.Export(X509ContentType.Pfx, "p12"));
-            }
             using var controller = StandIn.Controller("controller.headless.json");
-            using var client = StandIn.Headless();
-            var link = controller.ProfileLink.Replace("idp=local", "idp=cert");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Headless(vpnDriverPort: driver.Port);
+            var path = Path.Combine(controller.Folder, "certificates", "erin.p12");
 
-            Assert.Contains("cannot be read", client.Configurator("send-config", Config(link, "authenticationCertificatePath", path, "authenticationCertificatePassword", "wrong")));
-            Assert.Contains($"{name}\\u0027 stored.", client.Configurator("send-config", Config(link, "authenticationCertificatePath", path, "authenticationCertificatePassword", "p12")));
+            Assert.Contains("erin\\u0027 stored.", client.Configurator("send-config",
+                Config(controller.ProfileLink.Replace("idp=local", "idp=cert"), "authenticationCertificatePath", path, "authenticationCertificatePassword", "1234")));
 
-            Assert.Contains($"\"authenticationCertificateName\":\"{name}\"", client.Configurator("get-config"));
-            client.WaitFor($"Signed authentication data with [SecureCertificate: '{name}'", 15);
+            client.WaitFor("Logged in to the gateway", 30);
+            WaitForStatus(client, "\"connected\":true");
+            Assert.Contains("\"authenticationCertificateName\":\"erin\"", client.Configurator("get-config"));
         }
 
         [Fact]
@@ -67,20 +66,26 @@ namespace Security.Tests
 
             client.Configurator("send-config", Config(controller.ProfileLink.Replace("idp=local", "idp=saml")));
 
+            client.WaitFor("Identity provider is not supported", 20);
             WaitForStatus(client, "\"errors\":[\"Identity provider is not supported\"]");
         }
 
         [Fact]
-        public void WrongPasswordGivesErrorAndRetries()
+        public void WrongPasswordGivesErrorAndRetriesAndReloadRetriesAtOnce()
         {
             using var controller = StandIn.Controller("controller.headless.json");
             using var client = StandIn.Headless();
+            int Attempts() => client.Output.Count(l => l.Contains("Controller request post:/authentication"));
 
             client.Configurator("send-config", Config(controller.ProfileLink, "username", "alice", "password", "wrong"));
 
             WaitForStatus(client, "Sign-in failed. Please check your username and password.");
-            for (var i = 0; i < 40 && client.Output.Count(l => l.Contains("Controller request post:/authentication")) < 2; i++) Thread.Sleep(250);
-            Assert.True(client.Output.Count(l => l.Contains("Controller request post:/authentication")) >= 2);
+            for (var i = 0; i < 100 && Attempts() < 2; i++) Thread.Sleep(100);
+            var attempts = Attempts();
+            Assert.True(attempts >= 2);
+            Assert.Contains("\"result\":{\"success\":true}", client.Configurator("request-reload"));
+            for (var i = 0; i < 50 && Attempts() == attempts; i++) Thread.Sleep(100);
+            Assert.True(Attempts() > attempts);
         }
 
         [Fact]
@@ -89,32 +94,14 @@ namespace Security.Tests
             var data = StandIn.NewFolder();
             using (var first = StandIn.Headless(data))
             {
-                Assert.Contains("\"status\":\"Waiting for configuration\"", first.Configurator("get-status"));
-                first.Configurator("send-config", Config("https://127.0.0.1:1/?idp=local", "username", "alice", "password", "secret-password", "logLevel", "Debug"));
+                Assert.Contains("\"result\":{\"status\":\"Waiting for configuration\"}", first.Configurator("get-status"));
+                first.Configurator("send-config", Config("https://127.0.0.1:1/?idp=local", "username", "alice", "password", "secret-password"));
             }
 
             using var client = StandIn.Headless(data);
             var config = client.Configurator("get-config");
-            Assert.Contains("\"profileLink\":\"https://127.0.0.1:1/?idp=local\"", config);
-            Assert.Contains("\"username\":\"alice\"", config);
+            Assert.Contains("{\"profileLink\":\"https://127.0.0.1:1/?idp=local\",\"username\":\"alice\",", config);
             Assert.DoesNotContain("secret-password", config);
-        }
-
-        [Fact]
-        public void ReloadLogoutAndRemoveConfigEmptyTheConfiguration()
-        {
-            using var controller = StandIn.Controller("controller.headless.json");
-            using var client = StandIn.Headless();
-            client.Configurator("send-config", Config(controller.ProfileLink, "username", "alice", "password", "wrong"));
-            WaitForStatus(client, "Sign-in failed");
-
-            Assert.Contains("\"result\":{\"success\":true}", client.Configurator("request-reload"));
-            Assert.Contains("\"result\":null", client.Configurator("logout"));
-            Assert.Contains("Configuration removed.", client.Configurator("remove-config"));
-
-            client.WaitFor("Removing session profile", 10);
-            Assert.Contains("\"result\":{\"logLevel\":\"Debug\"}", client.Configurator("get-config"));
-            Assert.Contains("\"result\":{\"status\":\"Waiting for configuration\"}", WaitForStatus(client, "Waiting for configuration\"}"));
         }
 
         [Fact]

@@ -29,10 +29,12 @@ namespace Security.Tests
         }
 
         /// <summary>The program on a copy of the prepared data folder</summary>
-        public StandIn Client()
+        public StandIn Client() => Copy(Data);
+
+        internal static StandIn Copy(string data)
         {
             var copy = StandIn.NewFolder();
-            foreach (var file in Directory.GetFiles(Data).Where(f => !f.EndsWith(".log")))
+            foreach (var file in Directory.GetFiles(data).Where(f => !f.EndsWith(".log")))
                 File.Copy(file, Path.Combine(copy, Path.GetFileName(file)));
             return StandIn.Client(dataFolder: copy);
         }
@@ -40,6 +42,38 @@ namespace Security.Tests
         public void Dispose()
         {
             First.Dispose();
+            Second.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// A profile group (Primary on one controller, Fallback with weight 0 on another) and an ungrouped profile (Plain)
+    /// on the second controller, added by a first run of the program
+    /// </summary>
+    public sealed class GroupProfiles : IDisposable
+    {
+        public StandIn Primary = StandIn.Controller();
+        public readonly StandIn Second = StandIn.Controller();
+        public readonly string Data = StandIn.NewFolder();
+        public readonly string PrimaryId, PlainId;
+
+        public GroupProfiles()
+        {
+            string[] added;
+            using (var client = StandIn.Client(dataFolder: Data))
+                added = client.Ui("ready:[false,null]", "verifyUserApproval:[]",
+                    $"setMimeUrl:[\"{Primary.ProfileLink}&name=Primary&group=g&weight=100\",false]",
+                    $"setMimeUrl:[\"{ProfileJobsTests.Local(Second)}&name=Fallback&group=g&weight=0\",false]",
+                    $"setMimeUrl:[\"{ProfileJobsTests.Local(Second)}&name=Plain\",false]");
+            var ids = added.Where(l => l.StartsWith("reply setMimeUrl ")).Select(l => Regex.Match(l, "\"id\":\"(\\w+)\"").Groups[1].Value).ToArray();
+            (PrimaryId, PlainId) = (ids[0], ids[2]);
+        }
+
+        public StandIn Client() => TwoProfiles.Copy(Data);
+
+        public void Dispose()
+        {
+            Primary.Dispose();
             Second.Dispose();
         }
     }
@@ -172,6 +206,85 @@ namespace Security.Tests
             public Task<byte[]> ReadAsync() => Task.FromResult(Read());
             public void Connect(string ipAddress = null) { }
             public void Dispose() { }
+        }
+    }
+
+    public class ProfileGroupJobsTests : IClassFixture<GroupProfiles>
+    {
+        private const string Login = "until:[\"\\\"view\\\":\\\"Login\\\"\"]";
+        private readonly GroupProfiles _group;
+
+        public ProfileGroupJobsTests(GroupProfiles group) => _group = group;
+
+        private static void WaitLog(StandIn client, string text, int count = 1)
+        {
+            for (var i = 0; i < 300; i++)
+            {
+                if (Regex.Matches(File.ReadAllText(Path.Combine(client.Folder, "client.log")), Regex.Escape(text)).Count >= count) return;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException(text);
+        }
+
+        private static string Signal(StandIn client, string name) => $"file:[\"{Path.Combine(client.Folder, name)}\"]";
+
+        private static void Give(StandIn client, string name) => File.WriteAllText(Path.Combine(client.Folder, name), "");
+
+        [Fact]
+        public void AbortProfileSelectionKeepsThePreviousProfile()
+        {
+            using var client = _group.Client();
+            _group.Primary.Freeze(true); // its controller takes connections but answers nothing: the selection waits
+            Task<string[]> ui;
+            try
+            {
+                ui = Task.Run(() => client.Ui("ready:[false,null]", Login, $"setProfile:[\"{_group.PrimaryId}\"]", Signal(client, "probing"),
+                    "abortProfileSelection:[]", "next:[\"\\\"profileSelectionOngoing\\\":false\"]"));
+                WaitLog(client, "Checking whether the controller of profile 'Primary'");
+                Give(client, "probing");
+                WaitLog(client, "AbortProfileSelection");
+            }
+            finally
+            {
+                _group.Primary.Freeze(false);
+            }
+
+            Assert.DoesNotContain(ui.Result, l => l.StartsWith("timeout"));
+            WaitLog(client, "Profile selection was aborted by user. Keeping the previous profile.");
+            Assert.Contains($"\"selectedProfile\":\"{_group.PlainId}\"", ui.Result.Last(l => l.StartsWith("notify setModel ")));
+        }
+
+        [Fact]
+        public void TheFallbackProfileReconnectsToItsPrimaryControllerOrStays()
+        {
+            using var client = _group.Client();
+            _group.Primary.Dispose();
+            var ui = Task.Run(() => client.Ui("--timeout", "40", "ready:[false,null]", Login, $"setProfile:[\"{_group.PrimaryId}\"]",
+                "until:[\"\\\"isSessionFallback\\\":true\"]", Signal(client, "up"),
+                "respondReconnectFallbackProfile:[\"r\"]", Signal(client, "probing"), "respondCancelReconnectFallbackProfile:[\"r\"]", Signal(client, "kept"),
+                "respondReconnectFallbackProfile:[\"r\"]", "next:[\"\\\"isSessionFallback\\\":false\"]"));
+
+            WaitLog(client, "Switched to profile 'Fallback'");
+            _group.Primary = StandIn.ControllerAgain(_group.Primary);
+            _group.Primary.Freeze(true);
+            try
+            {
+                Give(client, "up");
+                WaitLog(client, "Checking whether the controller of profile 'Primary'", 2);
+                Give(client, "probing");
+                WaitLog(client, "respondCancelReconnectFallbackProfile");
+            }
+            finally
+            {
+                _group.Primary.Freeze(false);
+            }
+            WaitLog(client, "Switched to profile 'Fallback'", 2);
+            Give(client, "kept");
+
+            Assert.DoesNotContain(ui.Result, l => l.StartsWith("timeout"));
+            Assert.Contains("Profile selection was aborted by user", File.ReadAllText(Path.Combine(client.Folder, "client.log")));
+            Assert.Contains($"\"isSessionFallback\":false,", ui.Result.Last(l => l.StartsWith("notify setModel ")));
+            Assert.Contains($"\"selectedProfile\":\"{_group.PrimaryId}\"", ui.Result.Last(l => l.StartsWith("notify setModel ")));
         }
     }
 }

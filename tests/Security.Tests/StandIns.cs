@@ -49,6 +49,15 @@ namespace Security.Tests
                 "--config", Path.Combine(Repo, "stubs", "controller", config), "--state", state);
         }
 
+        /// <summary>The controller stand-in with the given config (a file under stubs/controller, or a full path) and more options (e.g. --http)</summary>
+        public static StandIn Controller(string config, string? state, params string[] options)
+        {
+            var port = FreePort();
+            state ??= NewFolder();
+            return new(Dll("controller"), port, state, "profile-link:", new[] { "--port", port.ToString(),
+                "--config", Path.Combine(Repo, "stubs", "controller", config), "--state", state }.Concat(options).ToArray());
+        }
+
         /// <summary>The controller stand-in started again on the port and state folder of a stopped one (same CA, same link)</summary>
         public static StandIn ControllerAgain(StandIn stopped, string config = "controller.example.json") =>
             new(Dll("controller"), stopped.Port, stopped.Folder, "profile-link:", "--port", stopped.Port.ToString(),

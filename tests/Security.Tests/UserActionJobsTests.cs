@@ -10,6 +10,64 @@ namespace Security.Tests
 {
     public class UserActionJobsTests
     {
+        private static string Until(string text) => $"until:[{System.Text.Json.JsonSerializer.Serialize(text)}]";
+
+        private static string[] SignIn(StandIn controller) => new[] { "ready:[false,null]", "verifyUserApproval",
+            $"setMimeUrl:[\"{controller.ProfileLink}\",false]", Until("\"credentials\""), "loginCredentials:[\"alice\",\"alice-password\"]",
+            Until("\"view\":\"Connected\"") };
+
+        private static string LastModel(string[] output) => output.Last(l => l.StartsWith("notify setModel "));
+
+        [Fact]
+        public void ControllerActionsAreAnsweredAndTakeEffect()
+        {
+            using var controller = StandIn.Controller("controller.useractions.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+
+            var output = client.Ui(SignIn(controller).Concat(new[] { Until("message-of-the-day"), "respondMotd:[\"message-of-the-day\"]",
+                "respondMessage:[\"password-expiration\"]", "respondProfileConfigurationUpdate:[\"profile-configuration-update\"]",
+                Until("127.0.0.1 (2)"), Until("\"hasPendingVersionUpdate\":true"), "respondClientUpdate" }).ToArray());
+
+            foreach (var call in new[] { "respondMotd", "respondMessage", "respondProfileConfigurationUpdate", "respondClientUpdate" })
+                Assert.Contains($"reply {call} true", output);
+            Assert.Contains("\"userActions\":[]", LastModel(output));
+            var mark = Path.Combine(client.Folder, "update", "install.sh.done");
+            for (var i = 0; i < 50 && !File.Exists(mark); i++) Thread.Sleep(100);
+            Assert.True(File.Exists(mark));
+        }
+
+        [Fact]
+        public void GatewayRequestsAreAnsweredAndReachTheController()
+        {
+            using var controller = StandIn.Controller("controller.useractions.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+            var provider = new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes("provider:local")));
+
+            var ui = Task.Run(() => client.Ui(SignIn(controller).Concat(new[] {
+                Until("Password again"), "respondEnterPassword:[\"a2\",\"alice-password\"]",
+                Until("Why?"), "respondReason:[\"a1\",\"for the audit\"]", Until("Hello"), "respondMessage:[\"a3\"]",
+                Until("\"appShortcuts\":[{"), "appTriggered:[\"Office/Intranet/Wiki\"]", Until("webLink"),
+                "appTriggered:[\"Office/Intranet/Shell\"]", Until("\"unsupported-shortcut\""), "respondUnsupportedShortcut:[\"unsupported-shortcut\"]",
+                "sleep:[1]" }).ToArray()));
+            driver.WaitFor("login -> true", 60);
+            foreach (var push in new[] {
+                $"{{\"id\":2,\"method\":\"password-authentication\",\"params\":{{\"message\":\"Password again\",\"actionIdentifier\":\"a2\",\"claimSuffix\":\"pw1\",\"providerId\":\"{provider}\"}}}}",
+                "{\"id\":1,\"method\":\"reason\",\"params\":{\"message\":\"Why?\",\"actionIdentifier\":\"a1\",\"claimSuffix\":\"reason1\"}}",
+                "{\"id\":3,\"method\":\"display-message\",\"params\":{\"message\":\"Hello\",\"actionIdentifier\":\"a3\"}}",
+                "{\"method\":\"app-update\",\"params\":{\"apps\":{\"Intranet\":{\"status\":\"Available\",\"appDatas\":[{\"name\":\"Wiki\",\"url\":\"https://wiki.example/\"},{\"name\":\"Shell\",\"url\":\"ssh://host.example\"}]}}}}",
+                "{\"id\":4,\"method\":\"send-logs\",\"params\":{\"id\":\"up1\",\"hostname\":\"gateway-1\"}}" })
+                driver.Command("push Office " + push);
+            var output = ui.Result;
+
+            Assert.Contains("notify webLink {\"url\":\"https://wiki.example/\"}", output);
+            Assert.DoesNotContain(new[] { "\"a1\"", "\"a2\"", "\"a3\"", "unsupported-shortcut" }, LastModel(output).Contains);
+            controller.WaitFor("remedy claims {\"pw1\"", 10);
+            controller.WaitFor("\"reason\":{\"reason1\":\"for the audit\"}", 10);
+            controller.WaitFor("logs stored", 10);
+        }
+
         [Fact]
         public void SaveLogsGivesAZipOfTheLogFile()
         {

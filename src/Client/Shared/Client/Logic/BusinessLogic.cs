@@ -125,10 +125,14 @@ public class BusinessLogic : IStateLogic
         return Task.CompletedTask;
     }
 
-    public Task DiscardStateAsync(IInternalState internalState)
+    public async Task DiscardStateAsync(IInternalState internalState)
     {
         Log.Debug($"Discard state '{internalState.PrintClassName()}'");
-        return Task.CompletedTask;
+        if (internalState is ProfileState)
+        {
+            // The sessions of removed profiles end before the setup is loaded again
+            await _sessionCollectionLogic.ProcessAsync(Time.GetTimeInSecondsSinceStart());
+        }
     }
 
     private void QueueState(BusinessLogicState queuedState)

@@ -126,6 +126,7 @@ namespace Shared.Client.Logic.Components.Controller
                 var response = await _controllerApi.UpdateClaimsTokenAsync(_identityProvider).ConfigureAwait(false);
                 _tokenProvider.ClaimsTokenValidity = TokenValidity.Valid;
                 await HandleNewClaimsTokenAsync(response).ConfigureAwait(false);
+                await _userActionLifeCycleLogic.TokenRenewalResultAsync(null).ConfigureAwait(false);
                 OnRefreshSelectedProfile?.Invoke();
             }
             catch (HttpPreconditionFailedException e)

@@ -51,6 +51,9 @@ public class RenewTokenHandler(UserActionLifeCycleLogic logic) : UserActionLifeC
                 if (_providerHandler!.Provider is CertificateProvider cert)
                     cert.RenewalPin = renewCertificatePinAction.Pin.ToSecureString();
                 break;
+            case RenewCertificateAction:
+                await _providerHandler!.RenewTokenAsync(() => Task.CompletedTask).ConfigureAwait(false);
+                break;
             case RenewSamlTokenAction or RenewOidcTokenAction:
                 await HandleExternalAsync(action).ConfigureAwait(false);
                 return;

@@ -1,0 +1,111 @@
+using System.Text.RegularExpressions;
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Tokens;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// Sign-in with a certificate (PKCS#12 files in DATA/certificates) and its remedies, through the program with the
+    /// controller stand-in (controller.certificate.json: erin without PIN, frank and gina with PIN 1234, untrusted)
+    /// </summary>
+    public class CertificateSignInJobsTests
+    {
+        private const string Connected = "until:[\"view\\\":\\\"Connected\"]";
+
+        private static string[] SignIn(StandIn client, StandIn controller, params string[] calls) =>
+            client.Ui(new[] { "--timeout", "40", "ready:[false,null]", "verifyUserApproval", $"setMimeUrl:[\"{controller.ProfileLink}\",false]",
+                "until:[\"certificates\"]" }.Concat(calls).ToArray());
+
+        private static void Give(StandIn client, StandIn controller, params string[] names)
+        {
+            Directory.CreateDirectory(Path.Combine(client.Folder, "certificates"));
+            foreach (var name in names)
+            {
+                File.Copy(Path.Combine(controller.Folder, "certificates", name + ".p12"), Path.Combine(client.Folder, "certificates", name + ".p12"));
+            }
+        }
+
+        [Fact]
+        public void CertificateWithoutPinConnectsAndAnUntrustedOneIsRefused()
+        {
+            using var controller = StandIn.Controller("controller.certificate.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+            Give(client, controller, "erin", "untrusted");
+
+            var output = SignIn(client, controller, "loginCertificate:[\"untrusted.p12\"]", "until:[\"errorMessage\"]", "loginCertificate:[\"erin.p12\"]", Connected);
+
+            Assert.Contains(output, l => l.Contains("\"errorMessage\":\"Sign-in with the certificate failed."));
+            driver.WaitFor("session for 'erin'", 5);
+        }
+
+        [Fact]
+        public void PinCertificateAsksForThePinAndConnectsWithTheRightOne()
+        {
+            using var controller = StandIn.Controller("controller.certificate.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+            Give(client, controller, "frank");
+
+            var output = SignIn(client, controller, "loginCertificate:[\"frank.p12\"]", "until:[\"showPinUi\\\":true\"]", "loginCertificatePinCancel",
+                "next:[\"showPinUi\\\":false\"]", "loginCertificate:[\"frank.p12\"]", "next:[\"showPinUi\\\":true\"]",
+                "loginCertificatePin:[\"0000\"]", "until:[\"errorMessage\"]", "loginCertificatePin:[\"1234\"]", Connected);
+
+            Assert.Contains(output, l => l.Contains("\"errorMessage\":\"The PIN of the certificate is not valid."));
+            driver.WaitFor("session for 'frank'", 5);
+        }
+
+        [Fact]
+        public void RefreshListsACertificateAddedToTheFolder()
+        {
+            using var controller = StandIn.Controller("controller.certificate.json");
+            using var client = StandIn.Client();
+            Give(client, controller, "frank");
+
+            var ui = Task.Run(() => SignIn(client, controller, "sleep:[2]", "loginCertificateRefresh", "until:[\"erin.p12\"]"));
+            client.WaitFor("Request new input for 'CertificateLoginAction'", 30);
+            Give(client, controller, "erin");
+
+            Assert.Contains("\"certificates\":[{\"id\":\"frank.p12\",\"name\":\"frank\"},{\"id\":\"erin.p12\",\"name\":\"erin\"}]", ui.Result.Last());
+        }
+
+        [Theory]
+        [InlineData("erin", "enterPasswordCertificate", "respondEnterPasswordCertificate:[\"remedy-1\"]", "renewCertificate", "respondRenewCertificate:[\"renew-certificate\"]")]
+        [InlineData("frank", "enterPasswordCertificatePin", "respondEnterPasswordCertificate:[\"remedy-1\",\"1234\"]", "renewCertificatePin", "respondRenewCertificatePin:[\"renew-certificate-pin\",\"1234\"]")]
+        public void RemediesAreClearedAndTheSessionStaysConnected(string user, string enterPassword, string respondEnterPassword, string renew, string respondRenew)
+        {
+            using var controller = StandIn.Controller("controller.certificate.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+            Give(client, controller, user);
+            var noActions = "next:[\"userActions\\\":[]\"]";
+
+            var pin = user == "frank" ? new[] { "until:[\"showPinUi\\\":true\"]", "loginCertificatePin:[\"1234\"]" } : [];
+
+            var ui = Task.Run(() => SignIn(client, controller, new[] { $"loginCertificate:[\"{user}.p12\"]" }.Concat(pin).Concat(new[] { Connected,
+                $"until:[\"{enterPassword}\"]", respondEnterPassword, noActions, $"until:[\"{renew}\\\"\"]", respondRenew, noActions, Connected }).ToArray()));
+            driver.WaitFor("login -> true", 30);
+            driver.Command("push Office {\"method\":\"password-authentication\",\"params\":{\"message\":\"Confirm\",\"actionIdentifier\":\"remedy-1\"," +
+                           "\"claimSuffix\":\"step-up\",\"providerId\":\"6443cde0-43d6-6ed1-b6d2-bcefff0da2d9\"}}");
+            client.WaitFor("RemoveRequest 'EnterPasswordCertificate", 30);
+            var jti = Regex.Matches(string.Join("\n", client.Output), @"Claims token updated \[TokenId: ([0-9a-f-]+)").Last().Groups[1].Value;
+            driver.Command($"push Office {{\"method\":\"token-renewal-notification\",\"params\":{{\"id\":\"{jti}\",\"timeLeft\":0}}}}");
+
+            var output = ui.Result;
+            Assert.Contains("\"view\":\"Connected\"", output.Last());
+            Assert.Contains("\"userActions\":[]", output.Last());
+        }
+
+        [Fact]
+        public void CertificatesAreSortedByPriorityThenKeptInOrder()
+        {
+            var certificates = new[] { "a", "b", "c", "d" }.Select(name => new SecureCertificate { Id = name, Name = name }).ToList();
+            var priorities = new List<CertificatePrioritiesContract> { new() { Name = "C", Priority = 1 }, new() { Name = "b", Priority = 2 } };
+
+            Assert.Equal("c b a d", string.Join(" ", certificates.SortCertificates(priorities).Select(c => c.Name)));
+            Assert.Equal("c", certificates.GetFirstPrioritizedCertificate(priorities).Name);
+            Assert.Null(certificates.GetFirstPrioritizedCertificate([]));
+        }
+    }
+}
