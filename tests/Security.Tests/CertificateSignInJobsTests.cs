@@ -7,7 +7,7 @@ namespace Security.Tests
 {
     /// <summary>
     /// Sign-in with a certificate (PKCS#12 files in DATA/certificates) and its remedies, through the program with the
-    /// controller stand-in (controller.certificate.json: erin without PIN, frank and gina with PIN 1234, untrusted)
+    /// controller stand-in (controller.certificate.json: erin without PIN, frank with PIN 1234, untrusted)
     /// </summary>
     public class CertificateSignInJobsTests
     {
