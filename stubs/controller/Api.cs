@@ -5,8 +5,7 @@
 // OnBoardingRestErrorContract, AuthenticationErrorContract, RestErrorContract). JSON is camelCase.
 // Status codes the client tells apart: 303 (SAML without a token), 401, 402 (licence), 404 (no next CA, unknown
 // provider), 406 (API version, body {"maxVersion": n}), 412 (on-boarding OTP required). SAML and OIDC are checked
-// against Idp.cs, certificates against UserCertificates.cs. Not implemented here: push and FIDO2 OTP; those answer 501
-// with a RestErrorContract.
+// against Idp.cs, certificates against UserCertificates.cs, second factors (TOTP, push, FIDO2) against Mfa.cs.
 
 using System.Security.Cryptography;
 using System.Text;
@@ -22,9 +21,9 @@ public sealed class Api
     private readonly Pki _pki;
     private readonly Tokens _tokens;
     private readonly object _lock = new();
+    private int _authorizations;
     private readonly Dictionary<string, Session> _sessions = new();      // active claims tokens by jti
     private readonly HashSet<string> _licensedUsers = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<string> _otpRegistered = new(StringComparer.OrdinalIgnoreCase);
 
     public Api(Settings settings, Pki pki)
     {
@@ -33,7 +32,10 @@ public sealed class Api
         _tokens = new Tokens(pki.TokenKey);
         Idp = new Idp(settings);
         _userCertificates = new UserCertificates(pki.StateDir, settings);
+        _mfa = new Mfa(pki.StateDir);
     }
+
+    private readonly Mfa _mfa;
 
     private readonly UserCertificates _userCertificates;
 
@@ -155,7 +157,7 @@ public sealed class Api
         {
             return failure!;
         }
-        if (user!.OtpSecret != null && !ValidOnBoardingCookie(body.OnBoardingCookie, user, body.DeviceInfo))
+        if (Mfa.Method(user!) != null && !ValidOnBoardingCookie(body.OnBoardingCookie, user, body.DeviceInfo))
         {
             return Results.Json(new
             {
@@ -246,7 +248,7 @@ public sealed class Api
 
         return Results.Json(new
         {
-            tokens, siteEntitlements, messageOfTheDay = _settings.MessageOfTheDay, profileSettings = _settings.ProfileSettings,
+            tokens, siteEntitlements, messageOfTheDay = _settings.MessageOfTheDay, profileSettings = UserActions.ProfileSettings(_settings, Interlocked.Increment(ref _authorizations)),
             clientUpdateUrl = _settings.ClientUpdate?.Url, forceClientUpdate = _settings.ClientUpdate?.Force ?? false
         }, Settings.Json);
     }
@@ -292,17 +294,13 @@ public sealed class Api
         {
             return Results.Json(new { failureType = "Login", message = "The first authentication is not valid any more." }, Settings.Json, statusCode: 401);
         }
-        if (user!.OtpSecret == null)
+        if (Mfa.Method(user!) == null)
         {
-            return Error(400, "This user has no one-time password.");
+            return Error(400, "This user has no second factor.");
         }
-        if (!Totp.Verify(user.OtpSecret, body.Otp))
+        if (await _mfa.CheckAsync(user!, body.Otp) is { } reason)
         {
-            return Results.Json(new { failureType = "Otp", message = "The one-time password is not valid." }, Settings.Json, statusCode: 401);
-        }
-        lock (_lock)
-        {
-            _otpRegistered.Add(user.Username);
+            return Results.Json(new { failureType = "Otp", message = reason }, Settings.Json, statusCode: 401);
         }
         var cookie = _tokens.Sign(new JsonObject
         {
@@ -327,13 +325,13 @@ public sealed class Api
         {
             return Error(400, "Unknown user, no JSON body or no claim suffix.");
         }
-        if (body.Push || body.Fido2)
+        if (Mfa.Method(user) == null)
         {
-            return Error(501, "Push and FIDO2 are not implemented by this controller stand-in.");
+            return Error(400, "This user has no second factor.");
         }
-        if (user.OtpSecret == null || !Totp.Verify(user.OtpSecret, body.Otp))
+        if (await _mfa.CheckAsync(user, body.Otp) is { } reason)
         {
-            return Error(401, "The one-time password is not valid.");
+            return Error(401, reason);
         }
         return Results.Json(new { claimsToken = Reissue(claims, body.ClaimSuffix) }, Settings.Json);
     }
@@ -487,6 +485,11 @@ public sealed class Api
                     failure = Error(401, "Invalid username or password.");
                     return false;
                 }
+                if (user.NextPassword != null)
+                {
+                    Console.WriteLine($"controller: password of '{user.Username}' changed");
+                    (user.Password, user.NextPassword) = (user.NextPassword, null);
+                }
                 return true;
             case "Saml" when string.IsNullOrEmpty(body.SamlResponse):
                 // The client answers a 303 by opening the browser flow (ConnectSamlLoginHandler).
@@ -607,28 +610,8 @@ public sealed class Api
     private UserSettings? UserOf(JsonObject claims) =>
         _settings.FindUser(claims["provider"]?.GetValue<string>(), claims["username"]?.GetValue<string>());
 
-    private IResult Seed(UserSettings user)
-    {
-        if (user.OtpSecret == null)
-        {
-            return Error(400, "This user has no one-time password.");
-        }
-        bool registered;
-        lock (_lock)
-        {
-            registered = _otpRegistered.Contains(user.Username);
-        }
-        if (registered)
-        {
-            return Results.Json(new { type = "Registered", inputType = "Numeric" }, Settings.Json);
-        }
-        var label = Uri.EscapeDataString(Tokens.Issuer + ":" + user.Username);
-        return Results.Json(new
-        {
-            type = "Secret", secret = user.OtpSecret, inputType = "Numeric",
-            otpAuthUrl = $"otpauth://totp/{label}?secret={user.OtpSecret}&issuer={Uri.EscapeDataString(Tokens.Issuer)}"
-        }, Settings.Json);
-    }
+    private IResult Seed(UserSettings user) =>
+        Mfa.Method(user) == null ? Error(400, "This user has no second factor.") : Results.Json(_mfa.Seed(user), Settings.Json);
 
     private static async Task<T?> Body<T>(HttpContext ctx) where T : class
     {

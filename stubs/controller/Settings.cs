@@ -107,6 +107,9 @@ public sealed class UserSettings
     public string Username { get; set; } = "";
     public string Password { get; set; } = "";
 
+    /// <summary>When set, the password changes to this one after the user's first sign-in (the client's next silent re-authentication is refused).</summary>
+    public string? NextPassword { get; set; }
+
     /// <summary>Name of the identity provider the user belongs to.</summary>
     public string Provider { get; set; } = "";
     public List<string> Groups { get; set; } = new();
@@ -116,6 +119,12 @@ public sealed class UserSettings
 
     /// <summary>Base32 TOTP secret (RFC 6238, SHA-1, 6 digits, 30 s). When set, sign-in needs on-boarding with an OTP.</summary>
     public string? OtpSecret { get; set; }
+
+    /// <summary>Second factor (Mfa.cs): "Totp" (the default when OtpSecret is set), "Push" or "Fido2". When set, sign-in needs on-boarding with it.</summary>
+    public string? Mfa { get; set; }
+
+    /// <summary>Push: how long the controller holds the request open for the approval.</summary>
+    public int PushTimeoutSeconds { get; set; } = 30;
 }
 
 public sealed class SiteSettings

@@ -5,7 +5,9 @@
 //                                                           (AuthenticationData, PasswordWarningContract)
 //   "profileSettings": {"controlledByAdmin": true, "force": false, "profiles": [{"url": "<profile link>"}]}
 //                                                           Authorize answers it (ProfileSettingsContract); in a url
-//                                                           "{controller}" is this controller's address, "{ca}" its CA fingerprint
+//                                                           "{controller}" is this controller's address, "{ca}" its CA fingerprint;
+//                                                           a profile with "authorizations": N is only in the first N answers,
+//                                                           later ones leave it out (the controller pushes its removal)
 //   "clientUpdate": {"file": "install.sh", "content": "#!/bin/sh\n...", "force": false}
 //                                                           Authorize answers clientUpdateUrl and forceClientUpdate; the
 //     installer is served at GET /client-update/<file> on a second, plain-HTTP loopback port of its own (the client
@@ -58,6 +60,18 @@ public static class UserActions
         app.MapGet(Route + "{file}", (string file) => file == update.File
             ? Results.Bytes(System.Text.Encoding.UTF8.GetBytes(update.Content), "application/octet-stream")
             : Api.Error(404, "No such file."));
+    }
+
+    /// <summary>The profile configuration of the n-th authorization: without the profiles whose "authorizations" are used up.</summary>
+    public static System.Text.Json.Nodes.JsonObject? ProfileSettings(Settings settings, int authorization)
+    {
+        if (settings.ProfileSettings?["profiles"] is not System.Text.Json.Nodes.JsonArray profiles)
+        {
+            return settings.ProfileSettings;
+        }
+        var answer = settings.ProfileSettings.DeepClone().AsObject();
+        answer["profiles"] = new System.Text.Json.Nodes.JsonArray(profiles.Where(p => !(p?["authorizations"]?.GetValue<int>() < authorization)).Select(p => p!.DeepClone()).ToArray());
+        return answer;
     }
 
     /// <summary>After the start: the profile links of the profile configuration, the client update URL on the port the plain-HTTP listener got.</summary>

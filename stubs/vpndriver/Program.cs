@@ -19,6 +19,8 @@
 //                        Requests the client's ControlChannelClientRpcService takes (params one object):
 //                          {"id":1,"method":"reason","params":{"message":"Why?","actionIdentifier":"a1","claimSuffix":"reason1","displayName":"Intranet"}}
 //                          {"id":2,"method":"password-authentication","params":{"message":"..","actionIdentifier":"a2","claimSuffix":"pw1","providerId":"<provider id>","displayName":".."}}
+//                          {"id":5,"method":"otp-authentication","params":{"message":"..","actionIdentifier":"m1","claimSuffix":"mfa1","providerId":"<provider id>"}}
+//                            (an MFA remedy: its kind - code, push or FIDO2 - is the user's second factor at the controller)
 //                          {"id":3,"method":"display-message","params":{"message":"Hello","actionIdentifier":"a3"}}
 //                          {"id":4,"method":"send-logs","params":{"id":"<upload id>","hostname":"gateway-1"}}
 //                          {"method":"app-update","params":{"apps":{"<entitlement>":{"displayName":"..","status":"Available|Remedy|Blocked",

@@ -1,6 +1,9 @@
-using System.Text.RegularExpressions;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Tokens;
+using Shared.Extensions;
 using Xunit;
 
 namespace Security.Tests
@@ -89,12 +92,49 @@ namespace Security.Tests
             driver.Command("push Office {\"method\":\"password-authentication\",\"params\":{\"message\":\"Confirm\",\"actionIdentifier\":\"remedy-1\"," +
                            "\"claimSuffix\":\"step-up\",\"providerId\":\"6443cde0-43d6-6ed1-b6d2-bcefff0da2d9\"}}");
             client.WaitFor("RemoveRequest 'EnterPasswordCertificate", 30);
-            var jti = Regex.Matches(string.Join("\n", client.Output), @"Claims token updated \[TokenId: ([0-9a-f-]+)").Last().Groups[1].Value;
-            driver.Command($"push Office {{\"method\":\"token-renewal-notification\",\"params\":{{\"id\":\"{jti}\",\"timeLeft\":0}}}}");
+            driver.PushTokenRenewal(client);
 
             var output = ui.Result;
             Assert.Contains("\"view\":\"Connected\"", output.Last());
             Assert.Contains("\"userActions\":[]", output.Last());
+        }
+
+        [Theory]
+        [InlineData("true", "renewCertificate\\\"", "respondRenewCertificate:[\"renew-certificate\"]")]
+        [InlineData("false", "renewCertificatePin", "respondRenewCertificatePin:[\"renew-certificate-pin\",\"0000\"]", "next:[\"errorMessage\"]",
+            "respondRenewCertificatePin:[\"renew-certificate-pin\",\"1234\"]")]
+        public void WithPinCachingTheNextSignInDoesNotAskForThePinWithoutItAWrongPinIsAskedAgain(string caching, string renew, params string[] respond)
+        {
+            using var controller = StandIn.Controller("controller.certificate.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+            Give(client, controller, "frank");
+
+            var ui = Task.Run(() => SignIn(client, controller, new[] { $"setPinCaching:[{caching}]", "loginCertificate:[\"frank.p12\"]",
+                "until:[\"showPinUi\\\":true\"]", "loginCertificatePin:[\"1234\"]", Connected, $"until:[\"{renew}\"]" }
+                .Concat(respond).Concat(new[] { "next:[\"userActions\\\":[]\"]", Connected }).ToArray()));
+            driver.WaitFor("login -> true", 30);
+            driver.PushTokenRenewal(client);
+
+            var output = ui.Result;
+            Assert.Contains("reply setPinCaching true", output);
+            Assert.Equal(caching == "false", output.Any(l => l.Contains("renewCertificatePin")));
+            Assert.Equal(caching == "false", output.Any(l => l.Contains("\"errorMessage\":\"The PIN of the certificate is not valid.")));
+            Assert.Contains("\"userActions\":[]", output.Last());
+        }
+
+        [Fact]
+        public void ACachedPinIsUsedInsteadOfAskingForIt()
+        {
+            var provider = new CertificateProvider { Name = "certs", SecureCertificate = new SecureCertificate { Id = "rule", Purpose = SecureCertificatePurpose.SmartCardReader } };
+            var handler = new CertificateHandler(provider, true);
+            Assert.IsType<RenewCertificatePinAction>(handler.CreateRenewAction());
+
+            provider.SecureCertificate.StoreCertificatePin("1234".ToSecureString());
+
+            Assert.IsType<RenewCertificateAction>(handler.CreateRenewAction());
+            Assert.IsType<EnterPasswordCertificateAction>(handler.CreateEnterPasswordAction("id", "message", null, null));
+            provider.SecureCertificate.RemoveCertificatePin();
         }
 
         [Fact]

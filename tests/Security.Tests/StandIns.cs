@@ -17,10 +17,16 @@ namespace Security.Tests
         public string Folder { get; }
 
         private StandIn(string dll, int port, string folder, string readyText, params string[] args)
+            : this(new Dictionary<string, string>(), dll, port, folder, readyText, args)
+        {
+        }
+
+        private StandIn(Dictionary<string, string> environment, string dll, int port, string folder, string readyText, params string[] args)
         {
             Port = port;
             Folder = folder;
             var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, RedirectStandardInput = true };
+            foreach (var (name, value) in environment) start.Environment[name] = value;
             start.ArgumentList.Add(dll);
             foreach (var arg in args) start.ArgumentList.Add(arg);
             _process = Process.Start(start)!;
@@ -38,6 +44,28 @@ namespace Security.Tests
             dataFolder ??= NewFolder();
             return new(Path.Combine(AppContext.BaseDirectory, "Security.dll"), port, dataFolder, "Started listening",
                 "--ui-port", port.ToString(), "--ui-token", token, "--data", dataFolder, "--vpn-driver", $"localhost:{vpnDriverPort}", "--log-level", "debug");
+        }
+
+        /// <summary>
+        /// The client core with its browser sign-in listener on samlPort (--saml-port), trusting the controller stand-in's CA as
+        /// the system does (SSL_CERT_FILE): the client reaches an identity provider over the system trust store
+        /// </summary>
+        public static StandIn ExternalClient(StandIn controller, int samlPort, string? dataFolder = null, int vpnDriverPort = 1)
+        {
+            var port = FreePort();
+            dataFolder ??= NewFolder();
+            return new(new Dictionary<string, string> { ["SSL_CERT_FILE"] = Path.Combine(controller.Folder, "ca.pem") },
+                Path.Combine(AppContext.BaseDirectory, "Security.dll"), port, dataFolder, "Started listening", "--ui-port", port.ToString(), "--ui-token", "token",
+                "--data", dataFolder, "--vpn-driver", $"localhost:{vpnDriverPort}", "--saml-port", samlPort.ToString(), "--log-level", "debug");
+        }
+
+        /// <summary>The client core as <see cref="Client"/> does, with these environment variables (e.g. SHIMFIDO2_KEY_FILE, SHIMFIDO2_PIN)</summary>
+        public static StandIn Client(Dictionary<string, string> environment, string? dataFolder = null, int vpnDriverPort = 1)
+        {
+            var port = FreePort();
+            dataFolder ??= NewFolder();
+            return new(environment, Path.Combine(AppContext.BaseDirectory, "Security.dll"), port, dataFolder, "Started listening",
+                "--ui-port", port.ToString(), "--ui-token", "token", "--data", dataFolder, "--vpn-driver", $"localhost:{vpnDriverPort}", "--log-level", "debug");
         }
 
         /// <summary>The controller stand-in with the given config (a file under stubs/controller)</summary>
@@ -72,6 +100,13 @@ namespace Security.Tests
             var port = FreePort();
             return new(Dll("vpndriver"), port, controller.Folder, "listening", "--port", port.ToString(),
                 "--controller-key", Path.Combine(controller.Folder, "token-signing-public.pem"));
+        }
+
+        /// <summary>The VPN driver stand-in's gateway tells the client that its last claims token ends now (token-renewal-notification)</summary>
+        public void PushTokenRenewal(StandIn client)
+        {
+            var jti = System.Text.RegularExpressions.Regex.Matches(string.Join("\n", client.Output), @"Claims token updated \[TokenId: ([0-9a-f-]+)").Last().Groups[1].Value;
+            Command($"push Office {{\"method\":\"token-renewal-notification\",\"params\":{{\"id\":\"{jti}\",\"timeLeft\":0}}}}");
         }
 
         public string ProfileLink => WaitFor("profile-link:", 1).Substring("profile-link:".Length).Trim();

@@ -12,8 +12,8 @@ namespace Security.Tests
     {
         private static string Until(string text) => $"until:[{System.Text.Json.JsonSerializer.Serialize(text)}]";
 
-        private static string[] SignIn(StandIn controller) => new[] { "ready:[false,null]", "verifyUserApproval",
-            $"setMimeUrl:[\"{controller.ProfileLink}\",false]", Until("\"credentials\""), "loginCredentials:[\"alice\",\"alice-password\"]",
+        private static string[] SignIn(StandIn controller, string user = "alice") => new[] { "ready:[false,null]", "verifyUserApproval",
+            $"setMimeUrl:[\"{controller.ProfileLink}\",false]", Until("\"credentials\""), $"loginCredentials:[\"{user}\",\"{user}-password\"]",
             Until("\"view\":\"Connected\"") };
 
         private static string LastModel(string[] output) => output.Last(l => l.StartsWith("notify setModel "));
@@ -66,6 +66,46 @@ namespace Security.Tests
             controller.WaitFor("remedy claims {\"pw1\"", 10);
             controller.WaitFor("\"reason\":{\"reason1\":\"for the audit\"}", 10);
             controller.WaitFor("logs stored", 10);
+        }
+
+        [Fact]
+        public void ARefusedPasswordIsRenewedAndThenAPushedConfigurationRemovesTheProfile()
+        {
+            using var controller = StandIn.Controller("controller.useractions.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+
+            // bob's password changes on the controller after his sign-in; the re-authorization leaves the configured profile out
+            var ui = Task.Run(() => client.Ui(SignIn(controller, "bob").Concat(new[] { Until("profile-configuration-update"),
+                "respondProfileConfigurationUpdate:[\"profile-configuration-update\"]", Until("127.0.0.1 (2)"), Until("renewCredentials"),
+                "respondRenewCredentials:[\"renew-credentials\",\"bob-new\"]", "next:[\"profile-configuration-update\"]",
+                "respondProfileConfigurationUpdate:[\"profile-configuration-update\"]", Until("showSuccessfulCheck\":true"), "sleep:[3]" }).ToArray()));
+            client.WaitFor("RemoveRequest 'ProfileConfigurationUpdateAction", 60);
+            driver.PushTokenRenewal(client);
+            var output = ui.Result;
+
+            controller.WaitFor("password of 'bob' changed", 1);
+            Assert.DoesNotContain(new[] { "127.0.0.1 (2)", "renew-credentials", "profile-configuration-update" }, LastModel(output).Contains);
+            Assert.Contains("\"connected\":true", LastModel(output));
+        }
+
+        [Fact]
+        public void AnAppCancelledDuringItsRemedyIsNotOpened()
+        {
+            using var controller = StandIn.Controller("controller.useractions.json");
+            using var driver = StandIn.VpnDriver(controller);
+            using var client = StandIn.Client(vpnDriverPort: driver.Port);
+
+            var ui = Task.Run(() => client.Ui(SignIn(controller).Concat(new[] { Until("\"appShortcuts\":[{"), "appTriggered:[\"Office/Intranet/Wiki\"]",
+                Until("Why the wiki?"), "appCancelled:[\"w1\"]", "sleep:[1]" }).ToArray()));
+            driver.WaitFor("login -> true", 60);
+            driver.Command("push Office {\"method\":\"app-update\",\"params\":{\"apps\":{\"Intranet\":{\"status\":\"Available\",\"remedies\":[{\"type\":\"Reason\"," +
+                           "\"active\":true,\"message\":\"Why the wiki?\",\"actionIdentifier\":\"w1\"}],\"appDatas\":[{\"name\":\"Wiki\",\"url\":\"https://wiki.example/\"}]}}}}");
+            var output = ui.Result;
+
+            Assert.Contains("reply appCancelled true", output);
+            Assert.DoesNotContain("\"w1\"", LastModel(output));
+            Assert.DoesNotContain(output, l => l.StartsWith("notify webLink"));
         }
 
         [Fact]

@@ -10,6 +10,7 @@ using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Debug;
 using Shared.Extensions;
+using Shared.FIDO2;
 
 namespace Shared.Client.App
 {
@@ -41,7 +42,8 @@ namespace Shared.Client.App
             {
                 SystemInformationProvider = new LinuxSystemInformationProvider(dataDirectory),
                 DeviceScriptHandler = new LinuxDeviceScriptHandler(settingsManager),
-                ShortcutHandler = new WebShortcutHandler()
+                ShortcutHandler = new WebShortcutHandler(),
+                Fido2Handler = new Fido2Handler(new Fido2Communication())
             };
             if (headless)
             {

@@ -42,7 +42,8 @@ namespace Shared.Client.Logic.IdentityProviders
         {
             if (force)
             {
-                Credentials = null;
+                // the password is dropped; the username stays for the renewal (RenewTokenHandler: RenewCredentialsAction)
+                Credentials = Credentials == null ? null : new Credentials(Credentials.Username, (string)null);
             }
         }
     }

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Types;
@@ -152,6 +153,13 @@ namespace Shared.Client.Logic.Components.Controller
                 Log.Info("Authentication was refused. Asking the user to authenticate again.");
                 _identityProvider.DiscardToken(true);
                 _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
+            }
+            catch (CryptographicException e)
+            {
+                // e.g. a wrong PIN given to the certificate renewal: the user is asked again
+                Log.Warn($"Signing for the claims token failed: {e.Message}");
+                _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;
+                await _userActionLifeCycleLogic.TokenRenewalResultAsync(new ErrorMessage(e.Message)).ConfigureAwait(false);
             }
         }
 

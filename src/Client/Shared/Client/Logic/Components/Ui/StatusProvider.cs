@@ -366,7 +366,7 @@ namespace Shared.Client.Logic.Components.Ui
             _settingsManager.NoIntroMessage = settings.NoIntroMessage;
             if (!settings.PinCaching)
             {
-                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate.RemoveCertificatePin();
+                (_sessionCollection.SelectedProfile?.IdentityProvider as CertificateProvider)?.SecureCertificate?.RemoveCertificatePin();
             }
             SendCurrentState();
         }

@@ -15,7 +15,15 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
     {
         private CertificateProvider CertificateProvider => (CertificateProvider)Provider;
 
-        private bool PinRequired => CertificateProvider.GetSmartCardProperties().PinRequired;
+        // A cached PIN (PIN caching on) is used instead of asking again (CreateSignedDataWithCachedPin, RenewTokenAsync).
+        private bool PinRequired
+        {
+            get
+            {
+                using var cachedPin = CertificateProvider.SecureCertificate?.FetchCertificatePin();
+                return cachedPin == null && CertificateProvider.GetSmartCardProperties().PinRequired;
+            }
+        }
 
         public override RenewUserAction CreateRenewAction()
         {

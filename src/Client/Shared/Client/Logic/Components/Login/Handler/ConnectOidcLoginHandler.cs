@@ -23,7 +23,7 @@ public class ConnectOidcLoginHandler(
     ProviderHandlerFactory providerHandlerFactory,
     LoginData loginData,
     OidcProvider provider)
-    : ConnectLoginHandler<ExternalLoginAction>(actionCenter, appSettings, controllerLoginApi, loginData)
+    : ConnectLoginHandler<ExternalLoginAction>(actionCenter, appSettings, controllerLoginApi, loginData, new OidcAuthenticationDisplayMessages())
 {
     private readonly ISecureStorage _secureStorage = secureStorage;
     private readonly ProviderHandlerFactory _providerHandlerFactory = providerHandlerFactory;
