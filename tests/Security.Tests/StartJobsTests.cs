@@ -74,19 +74,18 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void OnlyOneUiWithTheRightTokenIsServed()
+        public void OnlyOneUiWithTheRightTokenIsServedAndItMayReconnect()
         {
-            using (var client = StandIn.Client())
-            {
-                Assert.Equal(new[] { "http 403" }, StandIn.Ui(client.Port, "wrong", "ready"));
-            }
+            using var client = StandIn.Client();
+            Assert.Equal(new[] { "http 403" }, StandIn.Ui(client.Port, "wrong", "ready"));
 
-            using var served = StandIn.Client();
-            var first = Task.Run(() => served.Ui("--wait", "2", "ready:[false,null]"));
-            served.WaitFor("UI has connected", 10);
+            var first = Task.Run(() => client.Ui("--wait", "3", "ready:[false,null]"));
+            client.WaitFor("UI has connected", 10);
+            Assert.DoesNotContain("reply ready null", client.Ui("--timeout", "2", "ready:[false,null]"));
+            client.WaitFor("Rejected incoming UI connection", 5);
 
-            Assert.Equal(new[] { "http none" }, served.Ui("--timeout", "1", "ready:[false,null]"));
             Assert.Contains("reply ready null", first.Result);
+            Assert.Contains("reply ready null", client.Ui("--wait", "0", "ready:[false,null]"));
         }
 
         [Fact]

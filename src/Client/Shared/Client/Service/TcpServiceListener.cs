@@ -20,7 +20,7 @@ public class TcpServiceListener : IServiceListener
         {
             OnShutdown?.Invoke();
         });
-        _tcpListener = new TcpSocketListener(port, "Service", quitOnConnectionLost);
+        _tcpListener = new TcpSocketListener(port, "Service", false);
         _tcpListener.OnConnectionOpen += Listener_OnConnectionOpen;
         _uiAuthToken = uiAuthToken;
     }
