@@ -110,8 +110,9 @@ namespace Security.Tests
             using var client = StandIn.Client(vpnDriverPort: driver.Port);
             Give(client, controller, "frank");
 
+            // the renewal may come before a logic tick shows "Connected" (it then closes the tunnel until renewed): no Connected before it
             var ui = Task.Run(() => SignIn(client, controller, new[] { $"setPinCaching:[{caching}]", "loginCertificate:[\"frank.p12\"]",
-                "until:[\"showPinUi\\\":true\"]", "loginCertificatePin:[\"1234\"]", Connected, $"until:[\"{renew}\"]" }
+                "until:[\"showPinUi\\\":true\"]", "loginCertificatePin:[\"1234\"]", $"until:[\"{renew}\"]" }
                 .Concat(respond).Concat(new[] { "next:[\"userActions\\\":[]\"]", Connected }).ToArray()));
             driver.WaitFor("login -> true", 30);
             driver.PushTokenRenewal(client);

@@ -23,7 +23,7 @@ namespace Shared.Client.App.Platform
             ScriptsPath = Path.Combine(dataDirectory, "scripts");
         }
 
-        public TimeoutSettings TimeoutSettings { get; } = new TimeoutSettings { ConnectionTimeout = 10, LogicTimeout = 0 };
+        public TimeoutSettings TimeoutSettings { get; } = new TimeoutSettings { ConnectionTimeout = 10, LogicTimeout = 100 };
 
         public string ScriptsPath { get; }
 
