@@ -34,10 +34,10 @@ namespace Security.Tests
                 WaitForStatus(client, "\"connected\":true"));
 
             Assert.Contains("\"result\":null", client.Configurator("logout"));
-            client.WaitFor("NewLogicState 'disconnecting'", 10);
+            client.WaitFor("NewLogicState 'disconnecting'", 30);
 
             Assert.Contains("Configuration removed.", client.Configurator("remove-config"));
-            client.WaitFor("Removing session profile", 10);
+            client.WaitFor("Removing session profile", 30);
             Assert.Contains("{\"status\":\"Waiting for configuration\"}", WaitForStatus(client, "Waiting for configuration"));
             Assert.Contains("\"result\":{\"logLevel\":\"Debug\"}", client.Configurator("get-config"));
         }

@@ -93,6 +93,7 @@ namespace Security.Tests
         public void EnrolmentByCodeRefusesAnOldCodeAndConnectsWithTheLastStepsCode()
         {
             using var client = standIns.Client();
+            while (DateTimeOffset.UtcNow.ToUnixTimeSeconds() % 30 >= 20) Thread.Sleep(200); // the codes' step must not pass before the controller checks them
 
             var output = client.Ui(SignIn("carol").Concat(new[] { $"loginMfaCode:[\"{Code(2)}\"]", Next("errorMessage"),
                 $"loginMfaCode:[\"{Code(1)}\"]", Connected }).ToArray());
@@ -209,6 +210,7 @@ namespace Security.Tests
                 // the remedy's push once the UI activated it again
                 var log = Path.Combine(client.Folder, "client.log");
                 for (var i = 0; i < 300 && File.ReadLines(log).Count(l => l.Contains(": activateUserAction with id: p2")) < 2; i++) Thread.Sleep(100);
+                for (var i = 0; i < 300 && standIns.Controller.Output.Count(l => l.Contains("push for 'paula' waits")) < before + 2; i++) Thread.Sleep(100);
                 Thread.Sleep(500);
                 standIns.Controller.Command("approve paula");
             });

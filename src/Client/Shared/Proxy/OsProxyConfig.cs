@@ -5,9 +5,4 @@ namespace Shared.Proxy;
 /// </summary>
 public class OsProxyConfig
 {
-    public string AutoConfigUrl { get; set; }
-    public bool IsAutoConfigUrlEnabled { get; set; }
-    public ProxySetting HttpProxy { get; set; }
-    public string ProxyOverride { get; set; }
-    public int TotalProxies { get; set; }
 }

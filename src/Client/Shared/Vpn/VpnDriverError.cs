@@ -21,10 +21,6 @@ namespace Shared.Vpn
             set => _code = (int)value;
         }
 
-        public int SslError => _sslError;
-
-        public string Message => _message;
-
         public string ToLogString()
         {
             return $"Error code '{VpnErrorCode}' ({_code}), SSL error {_sslError}, message '{_message}'.";

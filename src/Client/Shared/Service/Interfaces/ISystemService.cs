@@ -1,5 +1,4 @@
 using System;
-using System.Threading.Tasks;
 
 namespace Shared.Service.Interfaces
 {
@@ -8,6 +7,5 @@ namespace Shared.Service.Interfaces
     /// </summary>
     public interface ISystemService : IAsyncDisposable
     {
-        Task StartService(bool blocking = false);
     }
 }

@@ -50,16 +50,6 @@ namespace Shared.Client.DeviceClaims.Implementations
 
         public ComparableDictionary GetCustomClaims() => new ComparableDictionary(new Dictionary<string, object>());
 
-        public ComparableList GetMacAddresses()
-        {
-            var macAddresses = new ComparableList();
-            macAddresses.AddRange(NetworkInterface.GetAllNetworkInterfaces()
-                .Select(i => i.GetPhysicalAddress().GetAddressBytes())
-                .Where(a => a.Length == 6 && a.Any(b => b != 0))
-                .Select(a => string.Join(":", a.Select(b => b.ToString("x2")))));
-            return macAddresses;
-        }
-
         public ComparableList GetFilteredMacAddresses()
         {
             var macAddresses = new ComparableList();

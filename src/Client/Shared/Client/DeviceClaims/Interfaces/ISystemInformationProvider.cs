@@ -23,8 +23,6 @@ namespace Shared.Client.DeviceClaims.Interfaces
 
         ComparableDictionary GetCustomClaims();
 
-        ComparableList GetMacAddresses();
-
         ComparableList GetFilteredMacAddresses();
 
         IEnumerable<NetworkInterface> GetFilteredNetworkInterfaces();

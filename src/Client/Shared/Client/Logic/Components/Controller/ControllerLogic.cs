@@ -16,7 +16,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Base64 = Shared.Base.Types.Base64;
 using HttpException = Shared.Http.Exceptions.HttpException;
 
 namespace Shared.Client.Logic.Components.Controller

@@ -5,10 +5,5 @@ namespace Shared.Client.Logic.Components.ControlChannel.Interfaces
     /// </summary>
     public interface IRemedyControlChannelAction : IControlChannelAction
     {
-        string Message { get; }
-
-        string ActionIdentifier { get; }
-
-        string GroupId { get; }
     }
 }
