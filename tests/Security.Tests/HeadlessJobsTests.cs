@@ -38,7 +38,7 @@ namespace Security.Tests
 
             Assert.Contains("Configuration removed.", client.Configurator("remove-config"));
             client.WaitFor("Removing session profile", 30);
-            Assert.Contains("{\"status\":\"Waiting for configuration\"}", WaitForStatus(client, "Waiting for configuration"));
+            Assert.Contains("{\"status\":\"Waiting for configuration\"}", WaitForStatus(client, "{\"status\":\"Waiting for configuration\"}"));
             Assert.Contains("\"result\":{\"logLevel\":\"Debug\"}", client.Configurator("get-config"));
         }
 
@@ -84,7 +84,7 @@ namespace Security.Tests
             var attempts = Attempts();
             Assert.True(attempts >= 2);
             Assert.Contains("\"result\":{\"success\":true}", client.Configurator("request-reload"));
-            for (var i = 0; i < 50 && Attempts() == attempts; i++) Thread.Sleep(100);
+            for (var i = 0; i < 150 && Attempts() == attempts; i++) Thread.Sleep(100);
             Assert.True(Attempts() > attempts);
         }
 

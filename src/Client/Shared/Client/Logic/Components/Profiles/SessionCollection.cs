@@ -206,7 +206,7 @@ namespace Shared.Client.Logic.Components.Profiles
         }
 
         /// <summary>
-        /// Forgets the profile at once and queues the removal of its session, if it has one.
+        /// Forgets the profile at once, drops its pending selections and queues the removal of its session, if it has one.
         /// </summary>
         public void QueueSessionRemoval(Profile profile)
         {
@@ -229,6 +229,9 @@ namespace Shared.Client.Logic.Components.Profiles
                 }
 
                 _queuedRemovals.Enqueue(profile);
+                var selections = _queuedSelections.Where(p => !profile.Equals(p)).ToList();
+                _queuedSelections.Clear();
+                selections.ForEach(_queuedSelections.Enqueue);
             }
         }
 
