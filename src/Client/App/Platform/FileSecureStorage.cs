@@ -159,9 +159,13 @@ namespace Shared.Client.App.Platform
             lock (_lock)
             {
                 change();
-                File.WriteAllText(_path, string.Empty);
-                File.SetUnixFileMode(_path, UnixFileMode.UserRead | UnixFileMode.UserWrite);
-                File.WriteAllText(_path, _values.ToJson());
+                using var file = new StreamWriter(_path, new FileStreamOptions
+                {
+                    Mode = FileMode.Create,
+                    Access = FileAccess.Write,
+                    UnixCreateMode = UnixFileMode.UserRead | UnixFileMode.UserWrite
+                });
+                file.Write(_values.ToJson());
             }
         }
 
