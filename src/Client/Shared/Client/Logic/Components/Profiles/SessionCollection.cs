@@ -71,12 +71,9 @@ namespace Shared.Client.Logic.Components.Profiles
                     _currentSessionLogic = value;
                 }
 
-                if (value != null)
+                lock (_lock)
                 {
-                    lock (_lock)
-                    {
-                        _selectedProfile = value.Profile;
-                    }
+                    _selectedProfile = value?.Profile;
                 }
             }
         }
@@ -206,7 +203,8 @@ namespace Shared.Client.Logic.Components.Profiles
         }
 
         /// <summary>
-        /// Forgets the profile at once, drops its pending selections and queues the removal of its session, if it has one.
+        /// Forgets the profile at once, drops its pending selections and queues the removal of its session, if it has one
+        /// (it stays the selected profile until its session is removed on the logic thread).
         /// </summary>
         public void QueueSessionRemoval(Profile profile)
         {
@@ -218,11 +216,6 @@ namespace Shared.Client.Logic.Components.Profiles
             lock (_lock)
             {
                 _profiles.Remove(profile);
-                if (profile.Equals(_selectedProfile))
-                {
-                    _selectedProfile = null;
-                }
-
                 if (profile.Equals(StartupProfile))
                 {
                     StartupProfile = null;
