@@ -6,5 +6,5 @@ cd "$(dirname "$0")"
 dotnet build src/Security.csproj -v q -nologo
 for p in stubs/*/*.csproj; do [ -f "$p" ] && dotnet build "$p" -v q -nologo; done
 if [ "${1:-}" = test ]; then
-    dotnet test tests/Security.Tests -v q -nologo --logger "console;verbosity=minimal"
+    dotnet test tests/Security.Tests -v q -nologo -clp:ErrorsOnly --logger "console;verbosity=minimal"
 fi
