@@ -229,8 +229,8 @@ namespace Shared.Client.Logic.Components.Profiles
         }
 
         /// <summary>
-        /// Queues the switch to <paramref name="profile"/>; an unknown profile is added to the collection. It becomes the
-        /// selected profile when its session (or one of its group) becomes the current one.
+        /// Queues the switch to <paramref name="profile"/>, unless its removal is queued; an unknown profile is added to the
+        /// collection. It becomes the selected profile when its session (or one of its group) becomes the current one.
         /// </summary>
         public void QueueSessionSelection(Profile profile)
         {
@@ -241,6 +241,11 @@ namespace Shared.Client.Logic.Components.Profiles
 
             lock (_lock)
             {
+                if (_queuedRemovals.Contains(profile))
+                {
+                    return;
+                }
+
                 var known = _profiles.FirstOrDefault(p => p.Equals(profile));
                 if (known == null)
                 {

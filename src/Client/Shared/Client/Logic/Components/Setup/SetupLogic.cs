@@ -230,7 +230,7 @@ namespace Shared.Client.Logic.Components.Setup
         public void RefreshSelectedProfile()
         {
             var profile = _setup.SelectedProfile;
-            if (profile == null || !_setup.Profiles.Contains(profile))
+            if (profile == null)
             {
                 return;
             }
