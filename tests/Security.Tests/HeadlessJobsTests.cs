@@ -36,7 +36,7 @@ namespace Security.Tests
             Assert.Contains("\"result\":null", client.Configurator("logout"));
             client.WaitFor("NewLogicState 'disconnecting'", 30);
             // The service signs in again by itself; a sign-in under way when the configuration goes keeps its error
-            for (var i = 0; i < 300 && client.Output.Count(l => l.Contains("Logged in to the gateway")) < 2; i++) Thread.Sleep(100);
+            client.WaitForCount("Logged in to the gateway", 2, 30);
 
             Assert.Contains("Configuration removed.", client.Configurator("remove-config"));
             client.WaitFor("Removing session profile", 30);

@@ -70,7 +70,7 @@ namespace Security.Tests
             {
                 for (var push = 1; push <= pushes; push++)
                 {
-                    for (var i = 0; i < 300 && standIns.Controller.Output.Count(l => l.Contains(text)) < seen + push; i++) Thread.Sleep(100);
+                    standIns.Controller.WaitForCount(text, seen + push, 30);
                     standIns.Controller.Command("approve " + user);
                 }
             });
@@ -83,7 +83,7 @@ namespace Security.Tests
             var provider = new Guid(MD5.HashData(System.Text.Encoding.UTF8.GetBytes("provider:local")));
             Task.Run(() =>
             {
-                for (var i = 0; i < 300 && standIns.VpnDriver.Output.Count(l => l.Contains("login -> true")) <= logins; i++) Thread.Sleep(100);
+                standIns.VpnDriver.WaitForCount("login -> true", logins + 1, 30);
                 standIns.VpnDriver.Command($"push Office {{\"id\":9,\"method\":\"otp-authentication\",\"params\":{{\"message\":\"MFA {id}\"," +
                                           $"\"actionIdentifier\":\"{id}\",\"claimSuffix\":\"mfa-{id}\",\"providerId\":\"{provider}\"}}}}");
             });
@@ -210,7 +210,7 @@ namespace Security.Tests
                 // the remedy's push once the UI activated it again
                 var log = Path.Combine(client.Folder, "client.log");
                 for (var i = 0; i < 300 && File.ReadLines(log).Count(l => l.Contains(": activateUserAction with id: p2")) < 2; i++) Thread.Sleep(100);
-                for (var i = 0; i < 300 && standIns.Controller.Output.Count(l => l.Contains("push for 'paula' waits")) < before + 2; i++) Thread.Sleep(100);
+                standIns.Controller.WaitForCount("push for 'paula' waits", before + 2, 30);
                 Thread.Sleep(500);
                 standIns.Controller.Command("approve paula");
             });

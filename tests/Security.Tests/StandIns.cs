@@ -132,6 +132,12 @@ namespace Security.Tests
             throw new TimeoutException($"'{text}' not seen in:\n" + string.Join("\n", Output.TakeLast(40)));
         }
 
+        /// <summary>Waits until as many output lines as given contain the text, at most the given seconds</summary>
+        public void WaitForCount(string text, int count, int seconds)
+        {
+            for (var i = 0; i < seconds * 10 && Output.Count(l => l.Contains(text)) < count; i++) Thread.Sleep(100);
+        }
+
         /// <summary>Runs stubs/ui with the calls, and returns its output lines</summary>
         public static string[] Ui(int port, string? token, params string[] callsAndOptions)
         {
