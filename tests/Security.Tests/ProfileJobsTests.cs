@@ -257,9 +257,16 @@ namespace Security.Tests
         [Fact]
         public void TheFallbackProfileReconnectsToItsPrimaryControllerOrStays()
         {
-            using var client = _group.Client();
+            // the group is added in the run that uses it, by a first UI connection; the UI then connects again
+            using var client = StandIn.Client();
+            var added = client.Ui("ready:[false,null]", "verifyUserApproval:[]", $"setMimeUrl:[\"{_group.Primary.ProfileLink}&name=Primary&group=g&weight=100\",false]",
+                $"setMimeUrl:[\"{ProfileJobsTests.Local(_group.Second)}&name=Fallback&group=g&weight=0\",false]");
+            var primaryId = Regex.Match(added.First(l => l.StartsWith("reply setMimeUrl ")), "\"id\":\"(\\w+)\"").Groups[1].Value;
+            WaitLog(client, "Switched to profile 'Primary'", 2);
+            const string check = "Checking whether the controller of profile 'Primary'";
+            var checks = Regex.Matches(File.ReadAllText(Path.Combine(client.Folder, "client.log")), check).Count; // one per selection in the group so far
             _group.Primary.Dispose();
-            var ui = Task.Run(() => client.Ui("--timeout", "40", "ready:[false,null]", Login, $"setProfile:[\"{_group.PrimaryId}\"]",
+            var ui = Task.Run(() => client.Ui("--timeout", "40", "ready:[false,null]", Login, $"setProfile:[\"{primaryId}\"]",
                 "until:[\"\\\"isSessionFallback\\\":true\"]", Signal(client, "up"),
                 "respondReconnectFallbackProfile:[\"r\"]", Signal(client, "probing"), "respondCancelReconnectFallbackProfile:[\"r\"]", Signal(client, "kept"),
                 "respondReconnectFallbackProfile:[\"r\"]", "next:[\"\\\"isSessionFallback\\\":false\"]"));
@@ -270,7 +277,7 @@ namespace Security.Tests
             try
             {
                 Give(client, "up");
-                WaitLog(client, "Checking whether the controller of profile 'Primary'", 2);
+                WaitLog(client, check, checks + 2);
                 Give(client, "probing");
                 WaitLog(client, "respondCancelReconnectFallbackProfile");
             }
@@ -284,7 +291,7 @@ namespace Security.Tests
             Assert.DoesNotContain(ui.Result, l => l.StartsWith("timeout"));
             Assert.Contains("Profile selection was aborted by user", File.ReadAllText(Path.Combine(client.Folder, "client.log")));
             Assert.Contains($"\"isSessionFallback\":false,", ui.Result.Last(l => l.StartsWith("notify setModel ")));
-            Assert.Contains($"\"selectedProfile\":\"{_group.PrimaryId}\"", ui.Result.Last(l => l.StartsWith("notify setModel ")));
+            Assert.Contains($"\"selectedProfile\":\"{primaryId}\"", ui.Result.Last(l => l.StartsWith("notify setModel ")));
         }
     }
 }

@@ -230,7 +230,7 @@ namespace Shared.Client.Logic.Components.Profiles
 
         /// <summary>
         /// Queues the switch to <paramref name="profile"/>, unless its removal is queued; an unknown profile is added to the
-        /// collection. It becomes the selected profile when its session (or one of its group) becomes the current one.
+        /// collection (with its session queued ahead when it is grouped, as in <see cref="SynchronizeSessions"/>). It becomes the selected profile when its session (or one of its group) becomes the current one.
         /// </summary>
         public void QueueSessionSelection(Profile profile)
         {
@@ -251,6 +251,10 @@ namespace Shared.Client.Logic.Components.Profiles
                 {
                     _profiles.Add(profile);
                     known = profile;
+                    if (profile.Grouping?.GroupId != null)
+                    {
+                        _queuedAdditions.Enqueue(profile);
+                    }
                 }
 
                 _queuedSelections.Enqueue(known);
