@@ -2,6 +2,9 @@ using System.Text;
 using Shared.Base.Stream;
 using Shared.Base.Stream.Interfaces;
 using Shared.Base.Types;
+using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Contracts;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Websocket;
 
 namespace Security.Tests
@@ -40,6 +43,21 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void ControlChannelSendsEachCompleteLineAsItsOwnMessage()
+        {
+            var driver = new DriverCommunication();
+            var channel = new VpnDriverControlChannel(driver, "Office");
+
+            channel.SendMessage("{\"id\":1,\"result\":null}\n{\"id\":3,\"result\":");
+            Assert.Single(driver.Sent);
+            channel.SendMessage("true}\n");
+
+            Assert.Equal(new[] { "{\"id\":1,\"result\":null}", "{\"id\":3,\"result\":true}" },
+                driver.Sent.Select(contract => contract.Message.RootElement.GetRawText()));
+            Assert.All(driver.Sent, contract => Assert.Equal("Office", contract.SiteId));
+        }
+
+        [Fact]
         public void RetryTimerTimesOutAfterItsLimitAndFollowsItsBehavior()
         {
             var timer = new RetryTimer(10);
@@ -56,6 +74,16 @@ namespace Security.Tests
             Assert.False(timer.HasTimedOut(1000));
             timer.RestartTimer(200, RetryTimer.Behavior.Inactive);
             Assert.True(timer.HasTimedOut(200));
+        }
+
+        private class DriverCommunication : IVpnDriverControlChannelCommunication
+        {
+            public readonly List<VpnDriverControlChannelMessageContract> Sent = new();
+            public bool Connected => true;
+            public event ConnectionChangedDelegate OnConnectionChanged { add { } remove { } }
+            public event ControlChannelMessageReceivedDelegate OnControlChannelMessageReceived { add { } remove { } }
+            public event ControlChannelErrorReceivedDelegate OnControlChannelErrorReceived { add { } remove { } }
+            public void SendControlChannelMessage(VpnDriverControlChannelMessageContract contract) => Sent.Add(contract);
         }
 
         private class ChunkCommunication(params string[] chunks) : ICommunication

@@ -113,15 +113,20 @@ namespace Security.Tests
         {
             using var client = StandIn.Client();
 
-            var reply = client.Ui("ready:[false,null]", "saveLogs:[]").Single(l => l.StartsWith("reply saveLogs "));
+            // two packages in the same second: each has a name of its own (an upload deletes its own package)
+            var paths = client.Ui("ready:[false,null]", "saveLogs:[]", "saveLogs:[]").Where(l => l.StartsWith("reply saveLogs "))
+                .Select(reply => reply.Substring("reply saveLogs ".Length).Trim('"')).ToArray();
 
-            var path = reply.Substring("reply saveLogs ".Length).Trim('"');
-            using (var zip = ZipFile.OpenRead(path))
+            Assert.Equal(2, paths.Distinct().Count());
+            foreach (var path in paths)
             {
-                // the log file and what the package adds, but nothing else of the data folder (device-id, secure storage)
-                Assert.Equal(new[] { "application/client.log", "shortcuts.json", "system.json" }, zip.Entries.Select(e => e.FullName).Order());
+                using (var zip = ZipFile.OpenRead(path))
+                {
+                    // the log file and what the package adds, but nothing else of the data folder (device-id, secure storage)
+                    Assert.Equal(new[] { "application/client.log", "shortcuts.json", "system.json" }, zip.Entries.Select(e => e.FullName).Order());
+                }
+                File.Delete(path);
             }
-            File.Delete(path);
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace Shared.Client
         {
             var timestamp = DateTime.Now.ToString("yyyyMMdd-HHmmss");
             var packageDir = Path.Combine(Path.GetTempPath(), $"logs-{timestamp}-{Guid.NewGuid():N}");
-            var zipPath = Path.Combine(Path.GetTempPath(), $"logs-{timestamp}.zip");
+            var zipPath = packageDir + ".zip";
             Directory.CreateDirectory(packageDir);
             try
             {
@@ -66,11 +66,6 @@ namespace Shared.Client
                 {
                     File.WriteAllText(Path.Combine(packageDir, "shortcuts.json"),
                         Serializer.ToJson(shortcuts.GetShortcuts().ToList(), Serializer.IndentedJson));
-                }
-
-                if (File.Exists(zipPath))
-                {
-                    File.Delete(zipPath);
                 }
 
                 ZipFile.CreateFromDirectory(packageDir, zipPath);

@@ -90,8 +90,8 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
 
             // We have a full message. We know evsatix-sdp only allow JSON messages so we can safely parse them to
             // properly nested JSON objects.
-            var message_ = _sendBuffer;
-            _sendBuffer = "";
+            var message_ = _sendBuffer[..messageTerminationPosition];
+            _sendBuffer = _sendBuffer[(messageTerminationPosition + 1)..];
             var document = JsonDocument.Parse(message_);
             var contract = new VpnDriverControlChannelMessageContract
             {
@@ -100,7 +100,8 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
             };
 
             _vpnDriverCommunication.SendControlChannelMessage(contract);
-            return;
+            // The rest may hold more complete messages.
+            SendMessage("");
         }
     }
 
