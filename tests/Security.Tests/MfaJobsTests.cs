@@ -43,6 +43,7 @@ namespace Security.Tests
     {
         private const string Connected = "next:[\"\\\"view\\\":\\\"Connected\\\"\"]";
         private const string Cleared = "next:[\"\\\"userActions\\\":[]\"]";
+        private const string InvalidPin = "The PIN of the security key is not valid.";
 
         private static string Next(string text) => $"next:[{JsonSerializer.Serialize(text)}]";
 
@@ -193,10 +194,15 @@ namespace Security.Tests
             using var client = standIns.Client(pin: "4321");
             PushRemedy("f1");
 
-            var output = client.Ui(SignIn("flora").Concat(new[] { "loginMfaFido2", Next("\"fido2PinRequired\":true"), "loginMfaFido2Pin:[\"4321\"]",
-                Connected, Next("\"mfaFido2\""), "activateUserAction:[\"f1\"]", Next("\"mfaFido2Pin\""), "respondMfaFido2Pin:[\"f1\",\"4321\"]", Cleared }).ToArray());
+            // a wrong PIN at enrolment and in the remedy; the remedy's answer without a PIN runs the assertion, as its activation does
+            var output = client.Ui(SignIn("flora").Concat(new[] { "loginMfaFido2", Next("\"fido2PinRequired\":true"), "loginMfaFido2Pin:[\"0000\"]", Next(InvalidPin),
+                "loginMfaFido2Pin:[\"4321\"]", Connected, Next("\"mfaFido2\""), "respondMfaFido2:[\"f1\"]", Next("\"mfaFido2Pin\""),
+                "respondMfaFido2Pin:[\"f1\",\"1111\"]", Next(InvalidPin), "respondMfaFido2Pin:[\"f1\",\"4321\"]", Cleared }).ToArray());
 
             Assert.Contains("\"view\":\"Connected\"", LastModel(output));
+            // the refusal comes with the prompt that asks for the PIN again, and not once the next PIN is given
+            Assert.All(output.Where(l => l.Contains(InvalidPin)), l => Assert.Matches(
+                "not valid\\.\",(\"loginInProgress\":false,\"showPinUi\":false,)?\"otp\":\\{\"push\":false,\"fido2\":true,\"fido2PinRequired\":true", l));
             standIns.Controller.WaitFor("FIDO2 assertion of 'flora' verified", 1);
         }
 
@@ -285,7 +291,11 @@ namespace Security.Tests
 
             Assert.Equal(Fido2Status.PinRequired, (await Run(new Authenticator(Fido2ErrorCode.FidoErrPinRequired))).Status);
             var wrongPin = await Run(new Authenticator(Fido2ErrorCode.FidoErrPinInvalid), "0000");
-            Assert.Equal((Fido2Status.PinRequired, "The PIN of the security key is not valid.", null), (wrongPin.Status, wrongPin.Error.message, wrongPin.Pin));
+            Assert.Equal((Fido2Status.PinRequired, InvalidPin, null), (wrongPin.Status, wrongPin.Error.message, wrongPin.Pin));
+            (Fido2Status, string?)? retried = null;
+            wrongPin.OnStateChangeAsync += () => { retried ??= (wrongPin.Status, wrongPin.Error.message); return Task.CompletedTask; };
+            wrongPin.Pin = "1234"; // runs again, without the last run's error
+            Assert.Equal((Fido2Status.WaitingForAuthenticator, null), retried);
             Assert.Equal("This security key is not registered.", (await Run(new Authenticator(Fido2ErrorCode.FidoErrNoCredentials))).Error.message);
             Assert.Equal("The security key operation was cancelled.", (await Run(new Authenticator(Fido2ErrorCode.FidoErrActionTimeout))).Error.message);
             var unsupported = await Run(new Fido2NullCommunication());

@@ -63,7 +63,6 @@ public class Fido2Handler
         _request = request;
         _canceled = false;
         Result = null;
-        Error = (null, false);
         await RunAsync(request).ConfigureAwait(false);
     }
 
@@ -114,6 +113,7 @@ public class Fido2Handler
             token = _cancellation.Token;
         }
 
+        Error = (null, false);
         await SetStatusAsync(Fido2Status.WaitingForAuthenticator).ConfigureAwait(false);
 
         var requestJson = CreateRequest(request.Challenge, _pin);

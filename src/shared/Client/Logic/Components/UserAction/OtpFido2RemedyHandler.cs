@@ -17,12 +17,19 @@ public partial class OtpRemedyHandler : UserActionLifeCycleHandler
     {
         action.Processing = false;
         action.ResetEvents();
-        action.OnUserInputAsync += () =>
+        action.OnUserInputAsync += async () =>
         {
             Log.Info("Got FIDO2 remedy user input.");
             action.Processing = false;
-            Fido2Handler.Pin = action.Fido2Pin;
-            return Task.CompletedTask;
+            if (Fido2Handler.Status == Fido2Status.PinRequired)
+            {
+                Fido2Handler.Pin = action.Fido2Pin;
+                return;
+            }
+
+            // Any other answer runs the request (again), as a new activation does.
+            await action.DeactivateAsync().ConfigureAwait(false);
+            await action.ActivateAsync().ConfigureAwait(false);
         };
 
         Task HandleStateChangeAsync() => HandleFido2StateChangeAsync(action);
@@ -58,7 +65,7 @@ public partial class OtpRemedyHandler : UserActionLifeCycleHandler
         {
             case Fido2Status.PinRequired:
                 action.Fido2PinRequired = true;
-                action.ErrorMessage = null;
+                action.ErrorMessage = Fido2Handler.Error.message;
                 break;
             case Fido2Status.Success:
                 await LoginWithOtpAsync(action);

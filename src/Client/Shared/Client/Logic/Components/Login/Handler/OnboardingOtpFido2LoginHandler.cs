@@ -104,7 +104,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 case Fido2Status.PinRequired:
                 {
                     _action.FIDO2PinRequired = true;
-                    _action.ErrorMessage = null;
+                    _action.ErrorMessage = _fido2Handler.Error.Item1;
                     break;
                 }
                 case Fido2Status.Error:
