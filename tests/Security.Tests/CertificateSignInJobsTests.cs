@@ -75,8 +75,10 @@ namespace Security.Tests
 
         [Theory]
         [InlineData("erin", "enterPasswordCertificate", "respondEnterPasswordCertificate:[\"remedy-1\"]", "renewCertificate", "respondRenewCertificate:[\"renew-certificate\"]")]
-        [InlineData("frank", "enterPasswordCertificatePin", "respondEnterPasswordCertificate:[\"remedy-1\",\"1234\"]", "renewCertificatePin", "respondRenewCertificatePin:[\"renew-certificate-pin\",\"1234\"]")]
-        public void RemediesAreClearedAndTheSessionStaysConnected(string user, string enterPassword, string respondEnterPassword, string renew, string respondRenew)
+        // the renewal after the remedy signs with the PIN it is given: a wrong one is refused
+        [InlineData("frank", "enterPasswordCertificatePin", "respondEnterPasswordCertificate:[\"remedy-1\",\"1234\"]", "renewCertificatePin", "respondRenewCertificatePin:[\"renew-certificate-pin\",\"0000\"]",
+            "next:[\"The PIN of the certificate is not valid.\"]", "respondRenewCertificatePin:[\"renew-certificate-pin\",\"1234\"]")]
+        public void RemediesAreClearedAndTheSessionStaysConnected(string user, string enterPassword, string respondEnterPassword, string renew, params string[] respondRenew)
         {
             using var controller = StandIn.Controller("controller.certificate.json");
             using var driver = StandIn.VpnDriver(controller);
@@ -87,7 +89,7 @@ namespace Security.Tests
             var pin = user == "frank" ? new[] { "until:[\"showPinUi\\\":true\"]", "loginCertificatePin:[\"1234\"]" } : [];
 
             var ui = Task.Run(() => SignIn(client, controller, new[] { $"loginCertificate:[\"{user}.p12\"]" }.Concat(pin).Concat(new[] { Connected,
-                $"until:[\"{enterPassword}\"]", respondEnterPassword, noActions, $"until:[\"{renew}\\\"\"]", respondRenew, noActions, Connected }).ToArray()));
+                $"until:[\"{enterPassword}\"]", respondEnterPassword, noActions, $"until:[\"{renew}\\\"\"]" }).Concat(respondRenew).Concat(new[] { noActions, Connected }).ToArray()));
             driver.WaitFor("login -> true", 30);
             driver.Command("push Office {\"method\":\"password-authentication\",\"params\":{\"message\":\"Confirm\",\"actionIdentifier\":\"remedy-1\"," +
                            "\"claimSuffix\":\"step-up\",\"providerId\":\"6443cde0-43d6-6ed1-b6d2-bcefff0da2d9\"}}");

@@ -123,23 +123,30 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void CancelAutoLoginStopsTheRetriesOfAnUnreachableController()
+        public void CancelAutoLoginDropsTheAttemptUnderWayAndStopsTheRetries()
         {
             var data = Remembered();
             using var restarted = standIns.Client(data);
             standIns.Controller.Freeze(true);
+            Task<string[]> ui;
             try
             {
-                restarted.Ui("--wait", "12", "ready:[true,null]", "next:[\"\\\"autoLoginOngoing\\\":true\"]", "cancelAutoLogin");
+                // the model without the auto-login comes at once, while the attempt still waits for the controller
+                ui = Task.Run(() => restarted.Ui("--wait", "6", "--timeout", "3", "ready:[true,null]", "next:[\"\\\"autoLoginOngoing\\\":true\"]", "cancelAutoLogin",
+                    "next:[\"\\\"autoLoginOngoing\\\":false\"]"));
+                restarted.WaitFor("Auto-login cancelled by the user.", 20);
+                Thread.Sleep(3000);
             }
             finally
             {
                 standIns.Controller.Freeze(false);
             }
 
-            var log = File.ReadAllText(Path.Combine(data, "client.log"));
-            Assert.Contains("LoginLogic: Auto-login cancelled.", log);
-            Assert.DoesNotContain("Retrying auto-login", log);
+            var output = ui.Result;
+            Assert.DoesNotContain(output, l => l.StartsWith("timeout"));
+            Assert.Contains("\"view\":\"Login\"", LastModel(output));
+            Assert.DoesNotContain(restarted.Output, l => l.Contains("Logged in.") || l.Contains("Retrying auto-login"));
+            Assert.Contains("[\"alice\",\"alice-password\"]", File.ReadAllText(Path.Combine(data, "secure.json")));
         }
 
         [Fact]

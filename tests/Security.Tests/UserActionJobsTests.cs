@@ -75,9 +75,11 @@ namespace Security.Tests
             using var driver = StandIn.VpnDriver(controller);
             using var client = StandIn.Client(vpnDriverPort: driver.Port);
 
-            // bob's password changes on the controller after his sign-in; the re-authorization leaves the configured profile out
+            // bob's password changes on the controller after his sign-in (a wrong one is refused, and asked again); the
+            // re-authorization leaves the configured profile out
             var ui = Task.Run(() => client.Ui(SignIn(controller, "bob").Concat(new[] { Until("profile-configuration-update"),
                 "respondProfileConfigurationUpdate:[\"profile-configuration-update\"]", Until("127.0.0.1 (2)"), Until("renewCredentials"),
+                "respondRenewCredentials:[\"renew-credentials\",\"bob-password\"]", "next:[\"\\\"errorMessage\\\":\\\"The password is not valid.\\\"\"]",
                 "respondRenewCredentials:[\"renew-credentials\",\"bob-new\"]", "next:[\"profile-configuration-update\"]",
                 "respondProfileConfigurationUpdate:[\"profile-configuration-update\"]", Until("showSuccessfulCheck\":true"), "sleep:[3]" }).ToArray()));
             client.WaitFor("RemoveRequest 'ProfileConfigurationUpdateAction", 60);

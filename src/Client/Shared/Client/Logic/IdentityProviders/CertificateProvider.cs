@@ -42,14 +42,14 @@ namespace Shared.Client.Logic.IdentityProviders
         public List<CertificatePrioritiesContract> CertificatePriorities { get; set; }
 
         /// <summary>
-        /// The proof for the next authentication. When a renewal PIN was given, it is created from it on first use.
+        /// The proof for the next authentication. When a renewal PIN was given, it is created anew from it on first use.
         /// </summary>
         [JsonIgnore]
         public SignedData SignedData
         {
             get
             {
-                if (_signedData == null && RenewalPin != null)
+                if (RenewalPin != null)
                 {
                     var pin = RenewalPin;
                     RenewalPin = null;

@@ -153,6 +153,8 @@ namespace Shared.Client.Logic.Components.Controller
                 Log.Info("Authentication was refused. Asking the user to authenticate again.");
                 _identityProvider.DiscardToken(true);
                 _tokenUpdateStatus = TokenUpdateStatus.StartTokenRenewal;
+                // A renewal request that is open keeps asking, with the refusal.
+                await _userActionLifeCycleLogic.TokenRenewalResultAsync(new ErrorMessage(DisplayMessages.InvalidPassword)).ConfigureAwait(false);
             }
             catch (CryptographicException e)
             {

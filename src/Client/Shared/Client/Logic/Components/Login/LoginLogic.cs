@@ -145,13 +145,14 @@ namespace Shared.Client.Logic.Components.Login
             _pendingResult = Task.Run(() => AutoLoginOrStartAsync(retryHandler, true, logoutErrorMessage));
         }
 
-        private static async Task<LoginHandlerResult> AutoLoginOrStartAsync(ILoginHandler handler, bool allowAutoLogin,
+        private async Task<LoginHandlerResult> AutoLoginOrStartAsync(ILoginHandler handler, bool allowAutoLogin,
             ErrorMessage logoutErrorMessage)
         {
             var (autoLoggedIn, result) = await handler.AutoLoginAsync(allowAutoLogin).ConfigureAwait(false);
             if (autoLoggedIn)
             {
-                return result;
+                // A result that arrives after the user cancelled the auto-login is not taken: back to the login request.
+                return _autoLoginCancelled ? new LoginHandlerResult(LoginState.Login) : result;
             }
 
             // Shows the login request (with the auto-login error, if any) and waits for the user.

@@ -267,6 +267,7 @@ public class ActionCenter : IActionCenter, IActionCenterSession, IActionCenterCo
         }
 
         await AsyncEvent.InvokeAsync(OnAutoLoginCancelledAsync).ConfigureAwait(false);
+        SendCurrentState();
     }
 
     public async Task ConfirmMessageOfTheDayAsync(string id, bool hideMessage)
