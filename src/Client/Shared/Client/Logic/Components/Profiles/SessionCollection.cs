@@ -230,7 +230,8 @@ namespace Shared.Client.Logic.Components.Profiles
 
         /// <summary>
         /// Queues the switch to <paramref name="profile"/>, unless its removal is queued; an unknown profile is added to the
-        /// collection (with its session queued ahead when it is grouped, as in <see cref="SynchronizeSessions"/>). It becomes the selected profile when its session (or one of its group) becomes the current one.
+        /// collection as in <see cref="SynchronizeSessions"/>. It becomes the selected profile when its session (or one of
+        /// its group) becomes the current one.
         /// </summary>
         public void QueueSessionSelection(Profile profile)
         {
@@ -249,12 +250,8 @@ namespace Shared.Client.Logic.Components.Profiles
                 var known = _profiles.FirstOrDefault(p => p.Equals(profile));
                 if (known == null)
                 {
-                    _profiles.Add(profile);
+                    AddProfile(profile);
                     known = profile;
-                    if (profile.Grouping?.GroupId != null)
-                    {
-                        _queuedAdditions.Enqueue(profile);
-                    }
                 }
 
                 _queuedSelections.Enqueue(known);
@@ -308,12 +305,21 @@ namespace Shared.Client.Logic.Components.Profiles
                         continue;
                     }
 
-                    _profiles.Add(profile);
-                    if (profile.Grouping?.GroupId != null)
-                    {
-                        _queuedAdditions.Enqueue(profile);
-                    }
+                    AddProfile(profile);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Adds a new profile (under the lock); the session of a grouped one is created ahead, as the selection of a
+        /// group chooses among the sessions of the group.
+        /// </summary>
+        private void AddProfile(Profile profile)
+        {
+            _profiles.Add(profile);
+            if (profile.Grouping?.GroupId != null)
+            {
+                _queuedAdditions.Enqueue(profile);
             }
         }
 
