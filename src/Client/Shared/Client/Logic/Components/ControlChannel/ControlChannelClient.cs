@@ -113,10 +113,11 @@ namespace Shared.Client.Logic.Components.ControlChannel
             data.Version = _apiVersion;
             var handler = new ControlChannelRequestHandler(_debugName);
 
-            using var requestCancellationSource = CommunicationHelper.GetTimeoutTokenSource();
+            var requestCancellationSource = CommunicationHelper.GetTimeoutTokenSource();
             _ = _rpc.InvokeWithParameterObjectAsync<T>(method, data, requestCancellationSource.Token)
                 .ContinueWith(task =>
                 {
+                    requestCancellationSource.Dispose();
                     Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
 
                     if (task.IsFaulted)
@@ -144,7 +145,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
                 RpcException error => ConvertFromErrorCode((ControlChannelErrorCodes)error.RpcError.Code, error),
                 RemoteInvocationException error => ConvertFromErrorCode((ControlChannelErrorCodes)error.ErrorCode, error),
                 ConnectionLostException => new IOException(),
-                _ => null,
+                _ => e,
             };
         }
 
