@@ -226,10 +226,10 @@ namespace Shared.Client.Logic.Components.Sites
             {
                 await Task.WhenAll(tasks.ToArray()).ConfigureAwait(false);
             }
-            catch (AggregateException e)
+            catch (Exception e)
             {
-                Log.Error($"AggregateException of type '{e.InnerException?.GetType()}' " +
-                          $"with message '{e.InnerException?.Message}' and stacktrace '{e.InnerException?.StackTrace}']");
+                Log.Error($"Exception of type '{e.GetType()}' " +
+                          $"with message '{e.Message}' and stacktrace '{e.StackTrace}']");
             }
         }
 
