@@ -143,7 +143,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
             }
             catch (OperationCanceledException e)
             {
+                _synchronizedSiteConfig = null;
                 Log.Warn(LogExtensions.CreateCallerLog(_debugName, $"Synchronizing VPN failed. Reason '{e.Message}'."));
+                return;
             }
 
             OutOfSync = false;
