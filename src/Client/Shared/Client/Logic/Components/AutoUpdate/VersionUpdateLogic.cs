@@ -53,6 +53,8 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                     System.IO.File.Delete(downloadFilePath);
                 }
                 catch (System.IO.DirectoryNotFoundException) { }
+                await AsyncEvent.InvokeAsync(UpdateStateChangedAsync, new UpdateClientResult(UpdateClientState.Error))
+                .ConfigureAwait(false);
                 return;
             }
 
@@ -62,8 +64,11 @@ namespace Shared.Client.Logic.Components.AutoUpdate
             {
                 OnDownloadComplete(downloadFilePath);
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Log.Error($"Could not complete the downloaded package '{downloadFilePath}': {e.Message}");
+                await AsyncEvent.InvokeAsync(UpdateStateChangedAsync, new UpdateClientResult(UpdateClientState.Error))
+                .ConfigureAwait(false);
                 return;
             }
 
