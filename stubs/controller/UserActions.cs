@@ -10,8 +10,9 @@
 //                                                           later ones leave it out (the controller pushes its removal)
 //   "clientUpdate": {"file": "install.sh", "content": "#!/bin/sh\n...", "force": false}
 //                                                           Authorize answers clientUpdateUrl and forceClientUpdate; the
-//     installer is served at GET /client-update/<file> on a second, plain-HTTP loopback port of its own (the client
-//     downloads it with .NET's HttpClient and the system's trust, not the controller's CA); "url" overrides the address.
+//     installer is served at GET (and HEAD) /client-update/<file>, with an ETag, on a second, plain-HTTP loopback port
+//     of its own (the client downloads it with .NET's HttpClient and the system's trust, not the controller's CA); "url"
+//     overrides the address.
 // Log uploads from the client (a gateway's send-logs request) are taken by Api.UploadLogs (state dir, logs/).
 
 using System.Net;
@@ -57,8 +58,9 @@ public static class UserActions
         {
             return;
         }
-        app.MapGet(Route + "{file}", (string file) => file == update.File
-            ? Results.Bytes(System.Text.Encoding.UTF8.GetBytes(update.Content), "application/octet-stream")
+        app.MapMethods(Route + "{file}", new[] { "GET", "HEAD" }, (string file) => file == update.File
+            ? Results.Bytes(System.Text.Encoding.UTF8.GetBytes(update.Content), "application/octet-stream",
+                entityTag: new Microsoft.Net.Http.Headers.EntityTagHeaderValue("\"installer\""))
             : Api.Error(404, "No such file."));
     }
 

@@ -137,7 +137,7 @@ namespace Security.Tests
             using var controller = StandIn.Controller("controller.useractions.json");
             var url = controller.WaitFor("client update at", 1).Split(' ').Last();
             var data = StandIn.NewFolder();
-            var logic = new LinuxVersionUpdateLogic(new FileSettingsManager(data), data);
+            var logic = new CheckedUpdateLogic(data) { Rejects = true };
             var done = new TaskCompletionSource<UpdateClientResult>();
             logic.UpdateStateChangedAsync += result =>
             {
@@ -147,6 +147,10 @@ namespace Security.Tests
 
             Assert.False((await logic.StartUpdatingAsync()).Item1); // nothing downloaded yet
             Assert.True(await logic.TriggerVersionUpdateAsync(url, false));
+            Assert.Equal(UpdateClientState.Error, (await done.Task.WaitAsync(TimeSpan.FromSeconds(20))).State); // rejected and deleted
+            (logic.Rejects, done) = (false, new TaskCompletionSource<UpdateClientResult>());
+            await Task.Delay(500); // the downloader ends its run
+            Assert.True(await logic.TriggerVersionUpdateAsync(url, false)); // same ETag, but the file is gone: downloaded again
             var downloaded = await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
 
             Assert.Equal(UpdateClientState.Complete, downloaded.State);
@@ -156,6 +160,12 @@ namespace Security.Tests
             var mark = Path.Combine(data, "update", "install.sh.done");
             for (var i = 0; i < 50 && !File.Exists(mark); i++) await Task.Delay(100);
             Assert.Equal("installed\n", File.ReadAllText(mark));
+        }
+
+        private class CheckedUpdateLogic(string data) : LinuxVersionUpdateLogic(new FileSettingsManager(data), data)
+        {
+            public bool Rejects;
+            protected override bool VerifyInstaller(string filePath) => !Rejects;
         }
 
         [Fact]

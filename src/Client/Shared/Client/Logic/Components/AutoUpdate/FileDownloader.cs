@@ -57,7 +57,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate
                 if (this._lastETag != null) {
                     Log.Info($"We already have a file with ETag: {this._lastETag}. Downloading file headers only to compare tags.");
                     using (var response = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url))) {
-                        if (this._lastETag.Equals(response.Headers.ETag)) {
+                        if (this._lastETag.Equals(response.Headers.ETag) && File.Exists(filePath)) {
                             Log.Info("File with same ETag already exists. Skip download but re-trigger update logic.");
                             this._downloading = false;
                             await AsyncEvent.InvokeAsync(this.OnDownloadCompletedAsync, filePath, forceUpdate, true);
