@@ -63,6 +63,7 @@ public class VpnDriverLogic
         _vpnDriver.OnConnectionChanged -= VpnDriverOnConnectionChanged;
         _vpnDriver.OnNetworkIdleStatus -= HandleNetworkIdleStatus;
         _siteStatusProvider.OnSiteConfigUpdated -= HandleOnSiteConfigUpdated;
+        Log.OnLogLevelChanged -= HandleLogLevelChanged;
         Log.Info(_debugName.CreateCallerLog("Closing connection."));
         _vpnDriver.Close();
     }
