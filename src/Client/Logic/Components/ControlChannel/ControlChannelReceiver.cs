@@ -118,8 +118,15 @@ namespace Shared.Client.Logic.Components.ControlChannel
             // to ensure it does not block the execution.
             Task.Run(async() =>
             {
-                var zipPath = await LogPackageHandler.SaveLogsAsync().ConfigureAwait(false);
-                TokenProvider.SendLogs = (DebugName, id, hostname, zipPath);
+                try
+                {
+                    var zipPath = await LogPackageHandler.SaveLogsAsync().ConfigureAwait(false);
+                    TokenProvider.SendLogs = (DebugName, id, hostname, zipPath);
+                }
+                catch (Exception e)
+                {
+                    Log.Error(DebugName.CreateCallerLog($"Could not save the logs to send: {e.Message}"));
+                }
             });
         }
          
