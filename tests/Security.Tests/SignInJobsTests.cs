@@ -1,11 +1,18 @@
 using System.Reflection;
 using System.Text;
+using Shared.Client;
+using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.ControlChannel.Factory.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Gateway;
+using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -160,6 +167,18 @@ namespace Security.Tests
 
             Assert.Contains("reply resume null", output);
             Assert.DoesNotContain(output, l => l.StartsWith("timeout"));
+
+            // a listener of the web status that comes after the session gets its updates; a new claims token keeps the suspension
+            var sessions = new SessionCollection();
+            var settings = Fake<ISettingsManager>.Create((_, _) => null);
+            var status = new StatusProvider(new SetupLogic(null, settings, null), new LogPackageHandler(settings, null), settings, Fake<ISecureStorage>.Create((_, _) => null), null, null, null, sessions);
+            var details = new SessionDetailsHandler();
+            sessions.CurrentSessionLogic = Fake<ISessionLogic>.Create((m, _) => m.Name == "get_SessionDetailsHandler" ? details : m.Name == "get_ActionCenter" ? Fake<IActionCenter>.Create((_, _) => null) : null);
+            var updates = 0;
+            status.OnWebStatusUpdated += () => updates++;
+            details.Suspend(true);
+            details.OnNewClaimsToken(null);
+            Assert.Equal((1, SessionState.Suspended, true), (updates, details.SessionDetails.State, details.SessionDetails.SuspendedByPolicy));
         }
 
         [Fact]

@@ -54,7 +54,11 @@ namespace Shared.Client.Logic.Components.Profiles
         public void OnNewClaimsToken(AuthenticationData authenticationData)
         {
             Log.Debug("New claims token for the session details.");
-            SessionDetails.State = SessionState.Active;
+            if (SessionDetails.State != SessionState.Suspended)
+            {
+                SessionDetails.State = SessionState.Active;
+            }
+
             OnSessionDetailsUpdated?.Invoke();
         }
 

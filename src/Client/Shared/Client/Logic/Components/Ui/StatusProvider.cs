@@ -156,7 +156,7 @@ namespace Shared.Client.Logic.Components.Ui
 
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
 
             if (sessionLogic == null)
@@ -164,7 +164,7 @@ namespace Shared.Client.Logic.Components.Ui
                 Log.Info("No session currently in use");
                 return;
             }
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             OnWebStatusUpdated?.Invoke();
             Log.Debug("Session has been updated");
 
@@ -454,6 +454,11 @@ namespace Shared.Client.Logic.Components.Ui
         {
             Log.Trace("[NotifyOnSendWeblink]");
             OnSendWeblink?.Invoke(url);
+        }
+
+        private void NotifyOnWebStatusUpdated()
+        {
+            OnWebStatusUpdated?.Invoke();
         }
 
         private AppShortcutStore HandleSaveLogs(string systemTempDir)
