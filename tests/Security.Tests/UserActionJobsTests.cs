@@ -4,7 +4,12 @@ using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ClientApps.Remedies;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.ControlChannel.Types;
+using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.UserAction.Types;
+using Shared.Client.Logic.Provider.Interfaces;
 
 namespace Security.Tests
 {
@@ -35,6 +40,18 @@ namespace Security.Tests
             var mark = Path.Combine(client.Folder, "update", "install.sh.done");
             for (var i = 0; i < 50 && !File.Exists(mark); i++) Thread.Sleep(100);
             Assert.True(File.Exists(mark));
+
+            // a configuration update that comes in while the previous one is applied is applied after it
+            var handler = new ProfileConfigurationUpdateHandler(new UserActionLifeCycleLogic(null, SignInJobsTests.Fake<IActionCenter>.Create((m, _) =>
+                m.ReturnType == typeof(Task) ? Task.CompletedTask : null), null, null, null, null, SignInJobsTests.Fake<ITokenProvider>.Create((_, _) => null), null, null));
+            var (started, release, newer, action) = (new TaskCompletionSource(), new TaskCompletionSource(), false, new ProfileConfigurationUpdateAction());
+            handler.ConsumeAsync(new ProfileConfigurationUpdateConsumable(() => { started.SetResult(); return release.Task; }), null).Wait();
+            handler.ProcessAsync(action).Wait();
+            Assert.True(started.Task.Wait(5000));
+            handler.ConsumeAsync(new ProfileConfigurationUpdateConsumable(() => { newer = true; return Task.CompletedTask; }), null).Wait();
+            release.SetResult();
+            for (var i = 0; i < 50 && !newer; i++) { Thread.Sleep(20); handler.ProcessAsync(action).Wait(); }
+            Assert.True(newer);
         }
 
         [Fact]

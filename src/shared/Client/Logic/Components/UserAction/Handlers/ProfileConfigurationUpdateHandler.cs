@@ -12,6 +12,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 public class ProfileConfigurationUpdateHandler(UserActionLifeCycleLogic logic) : UserActionLifeCycleHandler(logic)
 {
     private ProfileConfigurationUpdateConsumable? _profileConfigurationUpdate;
+    private ProfileConfigurationUpdateConsumable? _appliedConfigurationUpdate;
     private Task? _applyConfigurationTask;
 
     public override async Task ConsumeAsync(IConsumable consumable, ConsumableProperties props)
@@ -46,11 +47,18 @@ public class ProfileConfigurationUpdateHandler(UserActionLifeCycleLogic logic) :
         _applyConfigurationTask ??= Task.Run(async () =>
         {
             Log.Info($"Trigger profile configuration update");
-            await _profileConfigurationUpdate.ApplyProfileConfigurationAsync();
+            _appliedConfigurationUpdate = _profileConfigurationUpdate;
+            await _appliedConfigurationUpdate.ApplyProfileConfigurationAsync();
             profileConfigurationUpdateAction.ErrorMessage = null;
         });
 
-        if (_applyConfigurationTask.IsCompletedSuccessfully)
+        if (_applyConfigurationTask.IsCompletedSuccessfully && _profileConfigurationUpdate != _appliedConfigurationUpdate)
+        {
+            // a newer update came in while the previous one was applied: apply that one too
+            _applyConfigurationTask = null;
+            Logic.EnqueueAction(profileConfigurationUpdateAction);
+        }
+        else if (_applyConfigurationTask.IsCompletedSuccessfully)
         {
             Log.Info($"Profile configuration update successfully applied");
             _profileConfigurationUpdate = null;
