@@ -54,7 +54,7 @@ public class PasswordRemedyHandler(UserActionLifeCycleLogic logic) : UserActionL
                 {
                     var providerHandler = _providerHandler?.Provider as SamlProvider;
                     var provider = _providerHandler?.Provider as OidcProvider;
-                    if (providerHandler?.Token == null && provider?.HasTokens == false)
+                    if (providerHandler?.Token == null && provider?.HasTokens != true)
                     {
                         await CleanUpProviderHandlerAsync().ConfigureAwait(false);
                         action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
