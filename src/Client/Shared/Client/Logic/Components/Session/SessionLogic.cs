@@ -243,6 +243,13 @@ public class SessionLogic : IStateLogic, ISessionLogic
             await _sitesLogic.DisposeAsync().ConfigureAwait(false);
         }
 
+        if (_userActionLifeCycleLogic != null)
+        {
+            await _userActionLifeCycleLogic.DisposeAsync().ConfigureAwait(false);
+        }
+
+        _clientAppLogic?.Dispose();
+        _deviceNetworkLogic?.Dispose();
         _siteStatusProvider?.Dispose();
         _vpnDriverLogic?.Dispose();
         _controllerLoginApi.Dispose();
@@ -386,6 +393,11 @@ public class SessionLogic : IStateLogic, ISessionLogic
         }
         catch (Exception)
         {
+            if (cancellationToken.IsCancellationRequested)
+            {
+                return false;
+            }
+
             var isDnsResponsive = await _controllerLoginApi.IsDnsResponsive();
             if (!isDnsResponsive)
             {
@@ -506,9 +518,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
         // log noise, however it could be a useful option to be able to enable if need be.
         if (succeeded == false)
         {
-            await _userActionLifeCycleLogic
-                .ConsumeAsync(new UnsupportedShortcutConsumable(source))
-                .ConfigureAwait(false);
+            await AddConsumableAsync(new UnsupportedShortcutConsumable(source)).ConfigureAwait(false);
         }
     }
 
@@ -788,7 +798,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         await ActionCenter.CleanUpAsync().ConfigureAwait(false);
         SessionDetailsHandler.CleanUp();
-        _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync();
+        await _statusProvider.SetupLogic.ApplyProfileConfigurationsFromDiskAsync().ConfigureAwait(false);
         await UpdateInternalStateAsync(new LoggingInState(this));
         _statusProvider.ShouldAutoLogin = false;
         _statusProvider.SetupLogic.ResetAllUnavailableAtForCurrentProfileGroup();
