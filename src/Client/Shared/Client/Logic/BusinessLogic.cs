@@ -63,6 +63,7 @@ public class BusinessLogic : IStateLogic
         Log.Debug("Begin dispose");
         await _sessionCollectionLogic.DisposeAsync().ConfigureAwait(false);
         Shutdown();
+        _setupLogic.OnSetupWillBeUpdated -= HandleOnSetupWillBeUpdated;
         _statusProvider.OnReady -= HandleOnReady;
         _statusProvider.OnCleanUpState -= HandleOnCleanUpState;
         _statusProvider.OnShutdown -= HandleOnShutdown;

@@ -112,7 +112,8 @@ namespace Shared.Client.Logic.Components.ClientApps
             {
                 foreach (var source in _sources.Where(source => source.SourceChanged))
                 {
-                    _sourceApps[source.Id] = (source.IsOnline, source.ConsumeClientApps());
+                    var clientApps = source.ConsumeClientApps();
+                    _sourceApps[source.Id] = (source.IsOnline, clientApps);
                     _changed = true;
                 }
 
