@@ -161,11 +161,11 @@ namespace Security.Tests
         {
             using var client = ClientWithProfile(out _);
 
-            var output = client.Ui("--wait", "0", "ready:[false,null]", Credentials, Login("alice"), Connected, "suspend",
+            var output = client.Ui("--wait", "0", "ready:[false,null]", Credentials, "resume", Login("alice"), Connected, "suspend",
                 "next:[\"\\\"view\\\":\\\"Connected\\\",\\\"suspended\\\":true\"]", "resume",
                 "next:[\"\\\"view\\\":\\\"Connected\\\",\\\"suspended\\\":false\"]");
 
-            Assert.Contains("reply resume null", output);
+            Assert.Equal(2, output.Count(l => l == "reply resume null")); // also before the sign-in
             Assert.DoesNotContain(output, l => l.StartsWith("timeout"));
 
             // a listener of the web status that comes after the session gets its updates; a new claims token keeps the suspension

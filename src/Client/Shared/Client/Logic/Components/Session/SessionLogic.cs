@@ -285,6 +285,11 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
     public void Resume()
     {
+        if (ConnectionStatus.IsDisconnected())
+        {
+            return;
+        }
+
         _internalState.ConnectionStatus = ConnectionStatus.Connecting;
         _controllerLogic.ResetDeviceClaimUpdateTimer();
         SessionDetailsHandler.Resume();
