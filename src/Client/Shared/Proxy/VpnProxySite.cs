@@ -439,7 +439,7 @@ public class VpnProxySite
                 UpdateDynamicRoutes(newRoutes, packet[1] == VpnSubTypeExcludedRoutes);
                 break;
             case VpnSubTypeFragment:
-                if (messageLen <= CTRL_FRAGMENT_HDR_SIZE + CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)
+                if (messageLen <= CTRL_FRAGMENT_HDR_SIZE)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                     fragmentPacketPos = 0u;
@@ -448,7 +448,7 @@ public class VpnProxySite
                 }
 
                 uint fragmentOffset = this.GetUInt32(packet, 6);
-                uint dataLen = (uint)messageLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE;
+                uint dataLen = (uint)messageLen - CTRL_FRAGMENT_HDR_SIZE;
                 if (this.fragmentPacketPos == 0u)
                 {
                     this.fragmentSubtype = packet[CTRL_MSG_HDR_SIZE];
