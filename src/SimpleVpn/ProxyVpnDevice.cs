@@ -47,6 +47,7 @@ namespace Shared.Proxy
         private static bool _proxyPacUpdateDisabled = false;
         private bool _proxyRunning = false;
         private bool _keepConnecting = true;
+        private int _connectingSites;
 
         private const string _debugName = "VPN Proxy Device";
         private const string _dnsPolicyFallbackServer = "169.254.254.169";
@@ -501,12 +502,18 @@ namespace Shared.Proxy
             {
                 lock (_vpnProxySites)
                 {
-                    emptySites = _vpnProxySites.Count == 0;
+                    emptySites = _vpnProxySites.Count == 0 && _connectingSites > 0;
                 }
 
-                // Lets take it easy, as long as no connection is okay, we wait
+                // Lets take it easy, as long as no site is connected and some are still connecting, we wait
                 Thread.Sleep(500);
             } while (emptySites);
+
+            if (_vpnDeployment == null)
+            {
+                Log.Info("Deployment had been aborted while connecting to sites");
+                return;
+            }
 
             bool dnsServerSet = false;
             bool dnsPolicyMatched = false;
@@ -657,7 +664,12 @@ namespace Shared.Proxy
                 Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
 
-            Thread thread = new(() => ConnectSite(site))
+            Interlocked.Increment(ref _connectingSites);
+            Thread thread = new(() =>
+            {
+                ConnectSite(site);
+                Interlocked.Decrement(ref _connectingSites);
+            })
             {
                 IsBackground = true
             };
