@@ -667,7 +667,7 @@ public class VpnProxySite
                 fragmentData[2] = (byte)((data + CTRL_FRAGMENT_HDR_SIZE) / 256);
                 fragmentData[3] = (byte)((data + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 fragmentData[CTRL_MSG_HDR_SIZE] = VpnSubTypeJsonRpc;
-                fragmentData[CTRL_MSG_HDR_SIZE + 1] = ZlibCompression;
+                fragmentData[CTRL_MSG_HDR_SIZE + 1] = packet[CTRL_MSG_HDR_SIZE];
                 int u32Remaining = length - sentBytes - data;
                 fragmentData[6] = (byte)((u32Remaining >> 24) & 0xff);
                 fragmentData[7] = (byte)((u32Remaining >> 16) & 0xff);
