@@ -578,11 +578,12 @@ public class VpnProxySite
     private void UpdateDynamicRoutes(List<string> routes, bool excluded)
     {
         List<string> oldRoutes = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
+        List<string> staticRoutes = excluded ? ExcludedRoutes : Routes;
 
         // Remove:
         foreach (var nr in oldRoutes)
         {
-            if (!routes.Exists(x => x.Equals(nr)))
+            if (!routes.Exists(x => x.Equals(nr)) && !staticRoutes.Exists(x => x.Equals(nr)))
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + nr + "' was removed, removing from SdpProxy"));
                 if (excluded)
@@ -598,7 +599,7 @@ public class VpnProxySite
         // Add:
         foreach (var nr in routes)
         {
-            if (!oldRoutes.Exists(x => x.Equals(nr)) && !Routes.Exists(x => x.Equals(nr)))
+            if (!oldRoutes.Exists(x => x.Equals(nr)) && !staticRoutes.Exists(x => x.Equals(nr)))
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + nr + "' was added, updating in SdpProxy"));
                 if (excluded)
