@@ -470,7 +470,10 @@ namespace Shared.Proxy
 
             if (_vpnProxySites.Count > 0) {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (var site in _vpnDeployment.Sites)
