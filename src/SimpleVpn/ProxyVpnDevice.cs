@@ -379,18 +379,19 @@ namespace Shared.Proxy
                     Log.Debug("Sites Logout");
                     foreach (var site in deployment?.Sites ?? new List<VpnSite>())
                     {
-                        if (_vpnProxySites.ContainsKey(site.Name))
+                        VpnProxySite proxySite;
+                        lock (_vpnProxySites)
                         {
-                            VpnProxySite proxySite = _vpnProxySites[site.Name];
-                            if (proxySite != null)
-                            {
-                                Log.Info("Unregistering site '" + site.Name + "' from SdpProxy");
-                                SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, proxySite.ProxySiteId);
-                                Thread.Sleep(500);
+                            _vpnProxySites.TryGetValue(site.Name, out proxySite);
+                        }
+                        if (proxySite != null)
+                        {
+                            Log.Info("Unregistering site '" + site.Name + "' from SdpProxy");
+                            SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, proxySite.ProxySiteId);
+                            Thread.Sleep(500);
 
-                                proxySite.Logout();
-                                proxySite.CloseTunnel(true);
-                            }
+                            proxySite.Logout();
+                            proxySite.CloseTunnel(true);
                         }
                     }
                 }
@@ -400,7 +401,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
 
                 if (deployment.ProxyAutoConfigUrlPersist &&
