@@ -754,6 +754,17 @@ namespace Shared.Proxy
                             Log.Debug("Site '" + site.Name + "' Dynamic route: " + route);
                         }
                     }
+
+                    foreach (var route in site.DynamicExcludedRoutes)
+                    {
+                        var parts = route.Split('/');
+                        if (parts[0].IndexOf(':') == -1 && site.Ip4 != null ||
+                            parts[0].IndexOf(':') != -1 && site.Ip6 != null)
+                        {
+                            AddSiteExcludedRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Dynamic excluded route: " + route);
+                        }
+                    }
                     return;
                 }
                 
