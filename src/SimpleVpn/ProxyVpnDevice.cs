@@ -47,6 +47,7 @@ namespace Shared.Proxy
         private static bool _proxyPacUpdateDisabled = false;
         private bool _proxyRunning = false;
         private bool _keepConnecting = true;
+        private int _connectingSites;
 
         private const string _debugName = "VPN Proxy Device";
         private const string _dnsPolicyFallbackServer = "169.254.254.169";
@@ -378,18 +379,19 @@ namespace Shared.Proxy
                     Log.Debug("Sites Logout");
                     foreach (var site in deployment?.Sites ?? new List<VpnSite>())
                     {
-                        if (_vpnProxySites.ContainsKey(site.Name))
+                        VpnProxySite proxySite;
+                        lock (_vpnProxySites)
                         {
-                            VpnProxySite proxySite = _vpnProxySites[site.Name];
-                            if (proxySite != null)
-                            {
-                                Log.Info("Unregistering site '" + site.Name + "' from SdpProxy");
-                                SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, proxySite.ProxySiteId);
-                                Thread.Sleep(500);
+                            _vpnProxySites.TryGetValue(site.Name, out proxySite);
+                        }
+                        if (proxySite != null)
+                        {
+                            Log.Info("Unregistering site '" + site.Name + "' from SdpProxy");
+                            SdpProxyWrapper.sdp_proxy_del_gateway(_proxyPtr, proxySite.ProxySiteId);
+                            Thread.Sleep(500);
 
-                                proxySite.Logout();
-                                proxySite.CloseTunnel(true);
-                            }
+                            proxySite.Logout();
+                            proxySite.CloseTunnel(true);
                         }
                     }
                 }
@@ -399,7 +401,10 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-                    _vpnProxySites.Clear();
+                    lock (_vpnProxySites)
+                    {
+                        _vpnProxySites.Clear();
+                    }
                 }
 
                 if (deployment.ProxyAutoConfigUrlPersist &&
@@ -469,7 +474,10 @@ namespace Shared.Proxy
 
             if (_vpnProxySites.Count > 0) {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
-                _vpnProxySites.Clear();
+                lock (_vpnProxySites)
+                {
+                    _vpnProxySites.Clear();
+                }
             }
 
             foreach (var site in _vpnDeployment.Sites)
@@ -501,12 +509,18 @@ namespace Shared.Proxy
             {
                 lock (_vpnProxySites)
                 {
-                    emptySites = _vpnProxySites.Count == 0;
+                    emptySites = _vpnProxySites.Count == 0 && _connectingSites > 0;
                 }
 
-                // Lets take it easy, as long as no connection is okay, we wait
+                // Lets take it easy, as long as no site is connected and some are still connecting, we wait
                 Thread.Sleep(500);
             } while (emptySites);
+
+            if (_vpnDeployment == null)
+            {
+                Log.Info("Deployment had been aborted while connecting to sites");
+                return;
+            }
 
             bool dnsServerSet = false;
             bool dnsPolicyMatched = false;
@@ -657,7 +671,12 @@ namespace Shared.Proxy
                 Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
 
-            Thread thread = new(() => ConnectSite(site))
+            Interlocked.Increment(ref _connectingSites);
+            Thread thread = new(() =>
+            {
+                ConnectSite(site);
+                Interlocked.Decrement(ref _connectingSites);
+            })
             {
                 IsBackground = true
             };
@@ -733,6 +752,17 @@ namespace Shared.Proxy
                         {
                             AddSiteRoute(site.ProxySiteId, route);
                             Log.Debug("Site '" + site.Name + "' Dynamic route: " + route);
+                        }
+                    }
+
+                    foreach (var route in site.DynamicExcludedRoutes)
+                    {
+                        var parts = route.Split('/');
+                        if (parts[0].IndexOf(':') == -1 && site.Ip4 != null ||
+                            parts[0].IndexOf(':') != -1 && site.Ip6 != null)
+                        {
+                            AddSiteExcludedRoute(site.ProxySiteId, route);
+                            Log.Debug("Site '" + site.Name + "' Dynamic excluded route: " + route);
                         }
                     }
                     return;

@@ -439,7 +439,7 @@ public class VpnProxySite
                 UpdateDynamicRoutes(newRoutes, packet[1] == VpnSubTypeExcludedRoutes);
                 break;
             case VpnSubTypeFragment:
-                if (messageLen <= CTRL_FRAGMENT_HDR_SIZE + CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE)
+                if (messageLen <= CTRL_FRAGMENT_HDR_SIZE)
                 {
                     Log.Debug(_debugName.CreateCallerLog("Too short fragment"));
                     fragmentPacketPos = 0u;
@@ -448,7 +448,7 @@ public class VpnProxySite
                 }
 
                 uint fragmentOffset = this.GetUInt32(packet, 6);
-                uint dataLen = (uint)messageLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE;
+                uint dataLen = (uint)messageLen - CTRL_FRAGMENT_HDR_SIZE;
                 if (this.fragmentPacketPos == 0u)
                 {
                     this.fragmentSubtype = packet[CTRL_MSG_HDR_SIZE];
@@ -578,11 +578,12 @@ public class VpnProxySite
     private void UpdateDynamicRoutes(List<string> routes, bool excluded)
     {
         List<string> oldRoutes = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
+        List<string> staticRoutes = excluded ? ExcludedRoutes : Routes;
 
         // Remove:
         foreach (var nr in oldRoutes)
         {
-            if (!routes.Exists(x => x.Equals(nr)))
+            if (!routes.Exists(x => x.Equals(nr)) && !staticRoutes.Exists(x => x.Equals(nr)))
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + nr + "' was removed, removing from SdpProxy"));
                 if (excluded)
@@ -598,7 +599,7 @@ public class VpnProxySite
         // Add:
         foreach (var nr in routes)
         {
-            if (!oldRoutes.Exists(x => x.Equals(nr)) && !Routes.Exists(x => x.Equals(nr)))
+            if (!oldRoutes.Exists(x => x.Equals(nr)) && !staticRoutes.Exists(x => x.Equals(nr)))
             {
                 Log.Debug(_debugName.CreateCallerLog("Route '" + nr + "' was added, updating in SdpProxy"));
                 if (excluded)
@@ -667,7 +668,7 @@ public class VpnProxySite
                 fragmentData[2] = (byte)((data + CTRL_FRAGMENT_HDR_SIZE) / 256);
                 fragmentData[3] = (byte)((data + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 fragmentData[CTRL_MSG_HDR_SIZE] = VpnSubTypeJsonRpc;
-                fragmentData[CTRL_MSG_HDR_SIZE + 1] = ZlibCompression;
+                fragmentData[CTRL_MSG_HDR_SIZE + 1] = packet[CTRL_MSG_HDR_SIZE];
                 int u32Remaining = length - sentBytes - data;
                 fragmentData[6] = (byte)((u32Remaining >> 24) & 0xff);
                 fragmentData[7] = (byte)((u32Remaining >> 16) & 0xff);
