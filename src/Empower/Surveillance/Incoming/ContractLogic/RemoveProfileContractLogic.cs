@@ -22,7 +22,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
         #endregion
 
         /// <inheritdoc />
-        protected override Task<EmpowerJsonRpcResult> ProcessAsync(SetProfileContract contract, ILoginAction? loginAction, StatusProvider? statusProvider, IActionCenterSession? actionCenter)
+        protected override async Task<EmpowerJsonRpcResult> ProcessAsync(SetProfileContract contract, ILoginAction? loginAction, StatusProvider? statusProvider, IActionCenterSession? actionCenter)
         {
             var profiles = statusProvider.SetupLogic.ListProfiles();
             var profile = profiles.FirstOrDefault(x => x.ExtractedId == contract.Profile);
@@ -30,10 +30,10 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
             foreach (var currentProfile in profiles.Where(x => x.Equals(profile) || profile?.Grouping?.GroupId != null && profile.Grouping.GroupId.Equals(x.Grouping?.GroupId)))
             {
                 statusProvider.ShouldAutoLogin = false;
-                statusProvider.SetupLogic.RemoveProfileAsync(currentProfile);
+                await statusProvider.SetupLogic.RemoveProfileAsync(currentProfile).ConfigureAwait(false);
             }
 
-            return Task.FromResult(EmpowerJsonRpcReturnCodes.GeneralSuccess);
+            return EmpowerJsonRpcReturnCodes.GeneralSuccess;
         }
     }
 }
