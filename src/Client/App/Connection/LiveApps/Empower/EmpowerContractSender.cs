@@ -38,7 +38,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower
             try
             {
                 using var source = CommunicationHelper.GetTimeoutTokenSource();
-                _jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(source.Token);
+                _jsonRpc.NotifyWithParameterObjectAsync(method, contract).WithCancellation(source.Token).Wait();
             }
             catch (Exception e) when (e is IOException or TaskCanceledException or AggregateException)
             {
