@@ -66,7 +66,7 @@ public static class WebsocketConnectionTransmit
         const int maxLenPerSegment = 65536;
         var offset = 0;
 
-        while (length > 0)
+        do
         {
             var size = Math.Min(length, maxLenPerSegment);
             length -= size;
@@ -80,7 +80,7 @@ public static class WebsocketConnectionTransmit
 
             var serialized = WebsocketFrameSerializer.SerializeFrame(frame);
             await stream.SendAsync(serialized);
-        }
+        } while (length > 0);
     }
 
     public static void SendWebsocketData(BaseConnection stream, bool isBinary, byte[] octets, bool masked)
@@ -90,7 +90,7 @@ public static class WebsocketConnectionTransmit
         const int maxLenPerSegment = 65536;
         var offset = 0;
 
-        while (length > 0)
+        do
         {
             var size = Math.Min(length, maxLenPerSegment);
             length -= size;
@@ -103,7 +103,7 @@ public static class WebsocketConnectionTransmit
             opcode = WebsocketOpcode.Continuation;
 
             SendWebsocketFrame(stream, frame);
-        }
+        } while (length > 0);
     }
 
     private static void SendWebsocketFrame(BaseConnection stream, WebsocketFrame frame)
