@@ -78,6 +78,7 @@ public abstract class SocketListener : ICommunicationServer
         try
         {
             Log.Debug(LogExtensions.CreateCallerLog(_name, "Prepare listening."));
+            _listenerSocket?.Dispose();
             _listenerSocket = CreateListenerSocket();
             _listenerSocket.Listen(int.MaxValue);
 
