@@ -58,11 +58,11 @@ namespace Shared.Client.App.Connection
                 }
                 _delayTimer?.Dispose();
                 _delayTimer = null;
-            }
 
-            var liveApp = _empowerLiveAppFactory.Create(communication);
-            StartLiveAppConnection(liveApp);
-            return liveApp;
+                var liveApp = _empowerLiveAppFactory.Create(communication);
+                StartLiveAppConnection(liveApp);
+                return liveApp;
+            }
         }
 
         private void StartLiveAppConnection(EmpowerLiveApp liveApp)
@@ -79,12 +79,12 @@ namespace Shared.Client.App.Connection
 
         private void StartConnectionWorker(EmpowerLiveApp liveApp)
         {
-            liveApp.Start();
             liveApp.OnDisconnect += () =>
             {
                 Log.Info("UI connection has disconnected.");
                 TearDownLiveApp(liveApp);
             };
+            liveApp.Start();
         }
 
         private void TearDownLiveApp(EmpowerLiveApp liveApp)
