@@ -45,6 +45,7 @@ public class WebsocketClientConnection(ICommunication stream, string name) : Web
             throw new IOException("Websocket handshake error");
 
         Log.Debug("Handshake successful!");
-        StartLogic();
+        // frames the server sent right after its response came in the same read
+        StartLogic(handshakeResponse[HttpHeaderParser.FindSectionEnd(handshakeResponse, 0)..]);
     }
 }

@@ -241,10 +241,12 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
         Stream.Dispose();
     }
 
-    protected void StartLogic()
+    protected void StartLogic(byte[]? received = null)
     {
         _timeSinceLastPacketReceive = DateTime.UtcNow;
         Status = WebsocketStatus.Open;
+        if (received != null)
+            _memoryStream.Write(received, 0, received.Length);
 
         var websocketConnectionLogic = new WebsocketConnectionLogic(Stream, UseMasking);
         _updater = new WebsocketConnectionLogicUpdater(websocketConnectionLogic);
