@@ -151,6 +151,11 @@ public class Fido2Handler
 
     private async Task HandleResultAsync(Fido2Result result, CancellationToken token)
     {
+        if (token.IsCancellationRequested)
+        {
+            return;
+        }
+
         var code = result?.Error.Code ?? Fido2ErrorCode.FidoErrInternal;
         Log.Info($"FIDO2 operation finished with '{code}'.");
         switch (code)
