@@ -47,11 +47,12 @@ public class HttpServer : IDisposable
             {
                 while (true)
                 {
-                    HttpRequest request;
-                    do
+                    // a request that came in the same read as the previous one is already buffered
+                    var request = reader.FeedData(Array.Empty<byte>());
+                    while (request == null)
                     {
                         request = reader.FeedData(await client.ReadAsync().ConfigureAwait(false));
-                    } while (request == null);
+                    }
 
                     var response = await _executor.Execute(request).ConfigureAwait(false);
                     if (response == null)
