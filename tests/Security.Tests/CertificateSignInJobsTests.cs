@@ -137,6 +137,9 @@ namespace Security.Tests
 
             Assert.IsType<RenewCertificateAction>(handler.CreateRenewAction());
             Assert.IsType<EnterPasswordCertificateAction>(handler.CreateEnterPasswordAction("id", "message", null, null));
+            // a cached PIN that does not sign is dropped by the renewal: the next one asks for the PIN
+            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => handler.RenewTokenAsync(() => Task.CompletedTask).GetAwaiter().GetResult());
+            Assert.IsType<RenewCertificatePinAction>(handler.CreateRenewAction());
             provider.SecureCertificate.RemoveCertificatePin();
         }
 

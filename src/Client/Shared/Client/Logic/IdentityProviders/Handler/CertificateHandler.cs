@@ -66,7 +66,7 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
         public override async Task<bool> RenewTokenAsync(Func<Task> onUserInputRequired, Guid? liveAppInstance = null,
             bool switchUser = false, bool autoLogin = false)
         {
-            CertificateProvider.CreateSignedData(CertificateProvider.SecureCertificate?.FetchCertificatePin());
+            CreateSignedDataWithCachedPin();
             await onUserInputRequired().ConfigureAwait(false);
             return true;
         }
