@@ -190,6 +190,7 @@ namespace Shared.Client.Logic.Components.Controller
 
         public void Logout(ClaimsToken claimsToken)
         {
+            CheckInitialized();
             _implementation.Logout(claimsToken);
         }
     }
