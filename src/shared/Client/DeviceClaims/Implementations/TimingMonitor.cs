@@ -88,7 +88,10 @@ public class TimingMonitor : IDisposable
     {
         var localThread = _monitoringThread;
         if (localThread == null || !localThread.IsAlive)
+        {
+            _monitoringThread = null;
             return;
+        }
 
         _stopRequested = true;
 
