@@ -13,7 +13,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
         {
             try
             {
-                var process = Process.Start(new ProcessStartInfo
+                using var process = Process.Start(new ProcessStartInfo
                 {
                     FileName = url,
                     UseShellExecute = true,
@@ -53,7 +53,7 @@ namespace Shared.Client.Logic.Components.Ui.Interfaces
                     FileName = url,
                     UseShellExecute = true,
                     WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
-                });
+                })?.Dispose();
                 return true;
             }
             catch (Exception e)
