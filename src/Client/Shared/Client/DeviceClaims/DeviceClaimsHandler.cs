@@ -97,12 +97,12 @@ namespace Shared.Client.DeviceClaims
 
         private void UpdateToken()
         {
-            var claims = CollectClaims();
-            var claimsJson = JsonSerializer.Serialize(claims);
             DeviceClaimsToken token;
             bool hadToken;
             lock (_lock)
             {
+                var claims = CollectClaims();
+                var claimsJson = JsonSerializer.Serialize(claims);
                 if (claimsJson == _lastClaimsJson)
                 {
                     return;
