@@ -32,14 +32,31 @@ namespace Security.Tests
         [Fact]
         public void CertificateWithoutPinConnectsAndAnUntrustedOneIsRefused()
         {
-            using var controller = StandIn.Controller("controller.certificate.json");
+            // with a next CA, to which the controller moves (ca* and next-ca* swapped) after a refused sign-in: the next one is refused alike
+            var config = Path.Combine(StandIn.NewFolder(), "controller.json");
+            File.WriteAllText(config, "{ \"nextCa\": true," + File.ReadAllText(Path.Combine(StandIn.Repo, "stubs", "controller", "controller.certificate.json")).TrimStart()[1..]);
+            var controller = StandIn.Controller(config);
             using var driver = StandIn.VpnDriver(controller);
             using var client = StandIn.Client(vpnDriverPort: driver.Port);
             Give(client, controller, "erin", "untrusted");
+            string Signal(string name) => $"file:[\"{Path.Combine(client.Folder, name)}\"]";
 
-            var output = SignIn(client, controller, "loginCertificate:[\"untrusted.p12\"]", "until:[\"errorMessage\"]", "loginCertificate:[\"erin.p12\"]", Connected);
+            var ui = Task.Run(() => SignIn(client, controller, "loginCertificate:[\"untrusted.p12\"]", "until:[\"errorMessage\"]", "loginCertificate:[\"erin.p12\"]", Connected,
+                Signal("stored"), "logout", "next:[\"certificates\"]", "loginCertificate:[\"untrusted.p12\"]", "next:[\"errorMessage\"]", Signal("rotated"),
+                "removeLoginError", "loginCertificate:[\"untrusted.p12\"]", "next:[\"errorMessage\"]"));
+            client.WaitFor("Received a next CA certificate", 30);
+            File.WriteAllText(Path.Combine(client.Folder, "stored"), "");
+            client.WaitForCount("Sign-in with the certificate failed", 2, 30);
+            controller.Dispose();
+            foreach (var (from, to) in new[] { ("ca", "old-ca"), ("next-ca", "ca"), ("old-ca", "next-ca") })
+                foreach (var end in new[] { ".pem", ".key.pem" })
+                    File.Move(Path.Combine(controller.Folder, from + end), Path.Combine(controller.Folder, to + end));
+            using var rotated = StandIn.ControllerAgain(controller, config);
+            File.WriteAllText(Path.Combine(client.Folder, "rotated"), "");
 
+            var output = ui.Result;
             Assert.Contains(output, l => l.Contains("\"errorMessage\":\"Sign-in with the certificate failed."));
+            Assert.Contains("\"errorMessage\":\"Sign-in with the certificate failed.", output.Last(l => l.Contains("errorMessage")));
             driver.WaitFor("session for 'erin'", 5);
         }
 

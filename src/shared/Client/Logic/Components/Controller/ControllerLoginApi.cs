@@ -352,13 +352,16 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         try
         {
             Log.Info($"Fetching provider details for '{providerName}'.");
-            return ControllerApi.FetchIdentityProviderByName(providerName);
-        }
-        catch (CertificateInvalidException e)
-        {
-            if (!e.InvalidCa || !ControllerApi.MigrateNextCaCertificate())
-                throw new IOErrorMessageException(e.Message);
-            return ControllerApi.FetchIdentityProviderByName(providerName);
+            try
+            {
+                return ControllerApi.FetchIdentityProviderByName(providerName);
+            }
+            catch (CertificateInvalidException e)
+            {
+                if (!e.InvalidCa || !ControllerApi.MigrateNextCaCertificate())
+                    throw new IOErrorMessageException(e.Message);
+                return ControllerApi.FetchIdentityProviderByName(providerName);
+            }
         }
         catch (IOException e)
         {
@@ -382,19 +385,26 @@ public class ControllerLoginApi : IControllerLoginApi, IDisposable
         CertificateProvider.CleanLoginTokens();
         try
         {
-            PostAuthenticationResponse response = await ControllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider)
-                .ConfigureAwait(false);
+            PostAuthenticationResponse response;
+            try
+            {
+                response = await ControllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider)
+                    .ConfigureAwait(false);
+            }
+            catch (CertificateInvalidException e)
+            {
+                if (!e.InvalidCa || !ControllerApi.MigrateNextCaCertificate())
+                    throw;
+                response = await ControllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider)
+                    .ConfigureAwait(false);
+            }
             if (response == null)
                 throw new ArgumentNullException(nameof(response));
             AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
         }
-        catch (CertificateInvalidException e)
+        catch (CertificateInvalidException)
         {
-            if (!e.InvalidCa || !ControllerApi.MigrateNextCaCertificate())
-                throw;
-            PostAuthenticationResponse response = await ControllerApi.UpdateClaimsTokenAsync(loginData.IdentityProvider)
-                .ConfigureAwait(false);
-            AddPasswordWarningUserActionIfNeeded(loginData, response.PasswordWarning);
+            throw; //handled in LoginAsync
         }
         catch (HttpSeeOtherException)
         {
