@@ -338,16 +338,23 @@ namespace Shared.Client.Logic.Components.Controller
             Log.Info("Initializing on-boarding OTP seed.");
             try
             {
-                return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
-            }
-            catch (CertificateInvalidException ex)
-            {
-                if (!ex.InvalidCa || !MigrateNextCaCertificate())
+                try
                 {
-                    throw;
+                    return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
                 }
+                catch (CertificateInvalidException ex)
+                {
+                    if (!ex.InvalidCa || !MigrateNextCaCertificate())
+                    {
+                        throw;
+                    }
 
-                return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
+                    return _coreApi.InitializeOnBoardingOtpSeed(provider, _systemInformationProvider.DeviceInfo);
+                }
+            }
+            catch (CertificateInvalidException)
+            {
+                throw;
             }
             catch (IOException e)
             {
