@@ -79,36 +79,33 @@ namespace Shared.Base.Stream
         public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
         {
             var encoding = new UTF8Encoding();
-            var message = string.Empty;
+            var messageInBytes = _readBuffer;
 
             if (_readBuffer.Length == 0)
             {
-                message = await _textCommunication.ReadMessageAsync();
+                var message = await _textCommunication.ReadMessageAsync();
                 message += "\n"; // add back the separator
-            }
-            else
-            {
-                message = encoding.GetString(_readBuffer);
+                messageInBytes = encoding.GetBytes(message);
             }
 
-            return TransformMessage(buffer, count, message, encoding);
+            return TransformMessage(buffer, offset, count, messageInBytes, encoding);
         }
 
-        private int TransformMessage(byte[] buffer, int count, string message, UTF8Encoding encoding)
+        private int TransformMessage(byte[] buffer, int offset, int count, byte[] messageInBytes, UTF8Encoding encoding)
         {
-            Log.Trace($"{_debugName} received '{message}'");
+            Log.Trace($"{_debugName} received '{encoding.GetString(messageInBytes)}'");
 
-            var desiredBufferSize = buffer.Length;
+            var desiredBufferSize = count;
 
-            if (encoding.GetMaxByteCount(message.Length) <= desiredBufferSize || encoding.GetByteCount(message) <= desiredBufferSize)
+            if (messageInBytes.Length <= desiredBufferSize)
             {
                 _readBuffer = Array.Empty<byte>();
-                return encoding.GetBytes(message, 0, message.Length, buffer, 0);
+                Array.Copy(messageInBytes, 0, buffer, offset, messageInBytes.Length);
+                return messageInBytes.Length;
             }
             else
             {
-                var messageInBytes = encoding.GetBytes(message);
-                Array.Copy(messageInBytes, buffer, count);
+                Array.Copy(messageInBytes, 0, buffer, offset, count);
 
                 var remainingCount = messageInBytes.Length - count;
                 var unfitBuffer = new byte[remainingCount];
@@ -117,7 +114,7 @@ namespace Shared.Base.Stream
 
                 _readBuffer = unfitBuffer;
 
-                Array.Copy(messageInBytes, buffer, count);
+                Array.Copy(messageInBytes, 0, buffer, offset, count);
 
                 return count;
             }
