@@ -10,6 +10,7 @@ namespace Shared.Base.Stream
     {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         private readonly ICommunication _communication;
+        private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
         private string _textBuffer;
 
         public TextLineStreamToMessageCommunication(ICommunication communication)
@@ -35,7 +36,9 @@ namespace Shared.Base.Stream
             while (_textBuffer.IndexOf('\n') == -1)
             {
                 var data = await _communication.ReadAsync();
-                _textBuffer += Encoding.UTF8.GetString(data, 0, data.Length);
+                var chars = new char[_decoder.GetCharCount(data, 0, data.Length)];
+                _decoder.GetChars(data, 0, data.Length, chars, 0);
+                _textBuffer += new string(chars);
             }
 
             return CommandFromBuffer();
