@@ -31,14 +31,6 @@ namespace Shared.Communication.Rpc.Factory
     {
         public void IncomingRequestStarted(RequestId requestId, CancellationTokenSource cancellationTokenSource)
         {
-            try
-            {
-                cancellationTokenSource?.Cancel();
-            }
-            catch (ObjectDisposedException)
-            {
-                // It's ok
-            }
         }
 
         public void CancelOutboundRequest(RequestId requestId)
@@ -96,7 +88,7 @@ namespace Shared.Communication.Rpc.Factory
 	            var singleSegmentSequence = new ReadOnlySequence<byte>(bufferForLine.ToArray());
 
 	            SequencePosition? firstCarriageReturn = singleSegmentSequence.PositionOf((byte)'\r');
-	            if (firstCarriageReturn.HasValue && singleSegmentSequence.GetPosition(1, firstCarriageReturn.Value).Equals(endOfLine))
+	            if (firstCarriageReturn.HasValue && singleSegmentSequence.GetPosition(1, firstCarriageReturn.Value).Equals(singleSegmentSequence.End))
 	            {
 	                // In the degenerate case that we find \r immediately before the \n we found, strip the CR
 	                singleSegmentSequence = singleSegmentSequence.Slice(0, singleSegmentSequence.Length - 1);
