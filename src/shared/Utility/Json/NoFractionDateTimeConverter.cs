@@ -17,7 +17,7 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
         {
             throw new FormatException();
         }
-        if (!Utf8Parser.TryParse(reader.ValueSpan, out DateTime value, out _, 'O'))
+        if (!reader.TryGetDateTime(out DateTime value))
         {
             throw new FormatException();
         }
@@ -30,7 +30,7 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
         DateTime value,
         JsonSerializerOptions options)
     {
-        var octetChars = new byte[28];
+        var octetChars = new byte[33];
         bool result = Utf8Formatter.TryFormat(
             value,
             octetChars,
@@ -42,9 +42,9 @@ public class NoFractionDateTimeConverter : JsonConverter<DateTime>
             throw new FormatException();
         }
 
-        var trimmedChars = new byte[24];
+        var trimmedChars = new byte[bytesWritten - 4];
         Buffer.BlockCopy(octetChars, 0, trimmedChars, 0, 23);
-        Buffer.BlockCopy(octetChars, octetChars.Length - 1, trimmedChars, trimmedChars.Length - 1, 1);
+        Buffer.BlockCopy(octetChars, 27, trimmedChars, 23, bytesWritten - 27);
         writer.WriteStringValue(trimmedChars);
     }
 }
