@@ -79,11 +79,18 @@ public class SocketCommunication : ICommunication
 
         try
         {
+            if (!timeoutCheck)
+            {
+                // ends the pending connect, so EndConnect returns at once
+                _socket.Close();
+            }
+
             _socket.EndConnect(connectResult);
         }
-        catch (SocketException e)
+        catch (Exception e) when (e is SocketException or ObjectDisposedException)
         {
             Log.Debug($"Connect [{_debugName}] Exception: {e.Message}");
+            timeoutCheck = false;
         }
 
         if (!timeoutCheck)
@@ -100,12 +107,12 @@ public class SocketCommunication : ICommunication
             try
             {
                 _socket.Shutdown(SocketShutdown.Both);
-                _socket.Close();
             }
             catch
             {
                 // ignored
             }
+            _socket.Close();
             _socket = null;
         }
     }
@@ -196,7 +203,8 @@ public class SocketCommunication : ICommunication
 
         try
         {
-            var octetsRead = _socket!.Receive(buffer);
+            _socket!.ReceiveTimeout = _timeout + extraTimeout;
+            var octetsRead = _socket.Receive(buffer);
 
             if (octetsRead == 0)
             {
