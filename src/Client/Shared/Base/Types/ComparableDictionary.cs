@@ -18,6 +18,6 @@ public class ComparableDictionary : Dictionary<string, object> {
     }
 
     public override int GetHashCode() {
-        return base.GetHashCode();
+        return this.Aggregate(0, (hash, pair) => hash ^ HashCode.Combine(pair.Key, pair.Value));
     }
 }

@@ -19,6 +19,6 @@ public class ComparableList : List<string> {
     }
 
     public override int GetHashCode() {
-        return base.GetHashCode();
+        return this.Aggregate(0, (hash, item) => hash + (item?.GetHashCode() ?? 0));
     }
 }
