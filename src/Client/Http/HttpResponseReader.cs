@@ -32,6 +32,12 @@ public class HttpResponseReader
             }
 
             ParseStatusLine(statusLine);
+            if (_code.Code is >= 100 and < 200 and not 101)
+            {
+                // an interim response; the final one follows on the same connection
+                return FeedData(Array.Empty<byte>());
+            }
+
             if (_code.Code is < 200 or 204 or 304)
             {
                 return Complete();
