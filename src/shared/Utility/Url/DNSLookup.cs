@@ -11,10 +11,11 @@ public static class DNSLookup
     /// </summary>
     public static bool Resolve(string hostname, int timeoutSeconds, out IPHostEntry hostEntry)
     {
-        using var cancellation = new CancellationTokenSource(TimeSpan.FromSeconds(timeoutSeconds));
+        using var cancellation = new CancellationTokenSource();
         var lookup = Dns.GetHostEntryAsync(hostname, cancellation.Token);
         if (!lookup.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
         {
+            cancellation.Cancel();
             hostEntry = null;
             return false;
         }
