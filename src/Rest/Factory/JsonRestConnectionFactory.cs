@@ -56,7 +56,7 @@ namespace Shared.Communication.Rest.Factory
         {
             if (previousIP != null)
             {
-                var preferredIpIndex = Array.FindIndex(lookUpIPs, ip => ReferenceEquals(ip, previousIP));
+                var preferredIpIndex = Array.FindIndex(lookUpIPs, ip => ip.Equals(previousIP));
                 if (preferredIpIndex == -1 || ReferenceEquals(lookUpIPs[0], previousIP))
                 {
                     return;

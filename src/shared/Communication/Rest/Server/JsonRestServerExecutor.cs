@@ -20,8 +20,9 @@ namespace Shared.Communication.Rest.Server
             {
                 charSet = types[1].Trim();
             }
-            var mimeType = types[0];
-            return mimeType != "application/json" || charSet != "charset=utf-8";
+            var mimeType = types[0].Trim();
+            return !string.Equals(mimeType, "application/json", StringComparison.OrdinalIgnoreCase)
+                || !string.Equals(charSet, "charset=utf-8", StringComparison.OrdinalIgnoreCase);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Shared.Communication.Rest.Server
 
         protected override bool IsInvalidContentType(string contentType)
         {
-            return contentType != ContentType;
+            return contentType.Split(';')[0].Trim() != ContentType;
         }
     }
 }
