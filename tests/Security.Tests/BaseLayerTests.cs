@@ -126,7 +126,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void SocketConnectToAClosedPortFailsAndASilentPeerTimesOut()
+        public void SocketConnectFailsWhenRefusedOrUnansweredAndASilentPeerTimesOut()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -139,6 +139,15 @@ namespace Security.Tests
             using var refused = new SocketCommunication(new Uri($"http://127.0.0.1:{port}"), 1, "refused");
             Assert.Throws<IOException>(() => refused.Connect());
             Assert.True(Task.Run(() => Assert.Throws<IOException>(() => silent.Read())).Wait(5000));
+
+            var full = new TcpListener(IPAddress.Loopback, 0);
+            full.Start(0);
+            var fullUri = new Uri($"http://127.0.0.1:{((IPEndPoint)full.LocalEndpoint).Port}");
+            using var queued = new SocketCommunication(fullUri, 1, "queued");
+            queued.Connect();
+            using var unanswered = new SocketCommunication(fullUri, 1, "unanswered");
+            Assert.True(Task.Run(() => Assert.Throws<IOException>(() => unanswered.Connect())).Wait(5000));
+            full.Stop();
         }
 
         [Fact]
