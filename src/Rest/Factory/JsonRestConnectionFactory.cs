@@ -80,10 +80,10 @@ namespace Shared.Communication.Rest.Factory
             _ipPos++;
         }
 
-        public RestBase CreateRest(string p12, SpaConfig spa, string overrideSrcIp)
+        public RestBase CreateRest(string validationCertificate, SpaConfig spa, string overrideSrcIp)
         {
             var ip = _lookUpIPs?[_ipPos].ToString();
-            return JsonRestFactory.CreateJsonRest(_uri, p12, spa, overrideSrcIp, _connectionTimeout, ip);
+            return JsonRestFactory.CreateJsonRest(_uri, validationCertificate, spa, overrideSrcIp, _connectionTimeout, ip);
         }
     }
 }

@@ -13,14 +13,14 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
         {
             _connectionTimeout = connectionTimeout;
         }
-        public RestFetcher GetFetcher(ControllerUrl controllerUrl, string overrideSrcIp, string p12, HttpAcceptHeader acceptHeader = null)
+        public RestFetcher GetFetcher(ControllerUrl controllerUrl, string overrideSrcIp, string validationCertificate, HttpAcceptHeader acceptHeader = null)
         {
             switch (controllerUrl.Url.Scheme)
             {
                 case "https":
                 case "http":
                     var rest = new JsonRestConnectionFactory(controllerUrl.Url, _connectionTimeout);
-                    return new RestFetcher(rest, p12, controllerUrl.Spa ?? Client.Spa.SpaConfig.BuiltIn(), overrideSrcIp, acceptHeader);
+                    return new RestFetcher(rest, validationCertificate, controllerUrl.Spa ?? Client.Spa.SpaConfig.BuiltIn(), overrideSrcIp, acceptHeader);
             }
             throw new FormatException("Illegal scheme: '" + controllerUrl.Url.Scheme + "'");
         }

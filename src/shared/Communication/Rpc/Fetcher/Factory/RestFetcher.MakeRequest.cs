@@ -35,7 +35,7 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
                         if (firstAttempt)
                             Connect();
                         else
-                            _restConnection = _rest.CreateRest(_p12, _spa, _overrideSrcIp);
+                            _restConnection = _rest.CreateRest(_validationCertificate, _spa, _overrideSrcIp);
                     }
 
                     return await request(_restConnection).ConfigureAwait(false);

@@ -21,7 +21,7 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
     public partial class RestFetcher : IRestFetcher, IDisposable
     {
         private readonly JsonRestConnectionFactory _rest;
-        private readonly string _p12;
+        private readonly string _validationCertificate;
         private readonly SpaConfig _spa;
         private readonly string _overrideSrcIp;
         private readonly HttpAcceptHeader _acceptHeader;
@@ -29,10 +29,10 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
         private RestBase _restConnection;
         private bool _resetting;
 
-        public RestFetcher(JsonRestConnectionFactory rest, string p12, SpaConfig spa, string overrideSrcIp, HttpAcceptHeader acceptHeader = null)
+        public RestFetcher(JsonRestConnectionFactory rest, string validationCertificate, SpaConfig spa, string overrideSrcIp, HttpAcceptHeader acceptHeader = null)
         {
             _rest = rest;
-            _p12 = p12;
+            _validationCertificate = validationCertificate;
             _spa = spa;
             _overrideSrcIp = overrideSrcIp;
             _acceptHeader = acceptHeader;
@@ -46,7 +46,7 @@ namespace Shared.Communication.Rpc.Fetcher.Factory
             {
                 try
                 {
-                    _restConnection = _rest.CreateRest(_p12, _spa, _overrideSrcIp);
+                    _restConnection = _rest.CreateRest(_validationCertificate, _spa, _overrideSrcIp);
                 }
                 catch (System.IO.IOException)
                 {
