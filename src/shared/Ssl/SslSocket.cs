@@ -90,7 +90,7 @@ public class SslSocket : ICommunication
 
         Log.Info($"Trying to connect '{realm}/{host}' with SPA key name '{_spa?.Name}'.");
 
-        var connectTunnel = _spa == null ? "none" : "udp-tcp";
+        var spaMode = _spa == null ? "none" : "udp-tcp";
 
         _czHandle = SslWrapper.shim_connect(
             _url.Host,
@@ -103,18 +103,18 @@ public class SslSocket : ICommunication
             quic: false,
             clientP12: null,
             _validationCertificate,
-            spaMode: connectTunnel,
+            spaMode: spaMode,
             spaName: _spa?.Name,
             spaKey: _spa?.Key,
             overrideSrcIp: _overrideSrcIp,
             clientVersion: null,
             connectionBrokers: null,
-            out var pvpnErrorResult);
+            out var vpnDriverError);
 
         if (_czHandle == 0)
         {
-            Log.Info($"{DebugInformation()} : Connection failed. {pvpnErrorResult.ToLogString()}");
-            throw pvpnErrorResult.VpnErrorCode.ToException();
+            Log.Info($"{DebugInformation()} : Connection failed. {vpnDriverError.ToLogString()}");
+            throw vpnDriverError.VpnErrorCode.ToException();
         }
 
         Log.Debug($"{DebugInformation()} : Connect: Connected {_debugName}");
@@ -132,15 +132,15 @@ public class SslSocket : ICommunication
 
         if (Log.IsDumpEnabled)
         {
-            var buf = BufferAsString(data);
-            Log.Dump($"{DebugInformation()} : Send: octetCount {data.Length}, data: '{buf}'");
+            var dataText = BufferAsString(data);
+            Log.Dump($"{DebugInformation()} : Send: octetCount {data.Length}, data: '{dataText}'");
         }
-        var n = SslWrapper.shim_write(_czHandle, data, data.Length, _timeout);
+        var octetsWritten = SslWrapper.shim_write(_czHandle, data, data.Length, _timeout);
         Array.Clear(data, 0, data.Length);
-        if (n != data.Length)
+        if (octetsWritten != data.Length)
         {
             SslWrapper.shim_get_last_error(_czHandle, out var vpnDriverError);
-            LogErrorMaybe($"{DebugInformation()}: Send failed. Bytes written '{n}' is not equal to '{data.Length}'. {vpnDriverError.ToLogString()}");
+            LogErrorMaybe($"{DebugInformation()}: Send failed. Bytes written '{octetsWritten}' is not equal to '{data.Length}'. {vpnDriverError.ToLogString()}");
             Dispose();
 
             throw new SslConnectException(I18NHelper.Localize("Exception.ConnectionFail"));
@@ -172,8 +172,7 @@ public class SslSocket : ICommunication
         {
             return str;
         }
-        var b64 = Convert.ToBase64String(receivedBuffer);
-        return $"{b64}";
+        return Convert.ToBase64String(receivedBuffer);
     }
 
     public byte[] Read(int extraTimeout = 0)
@@ -194,8 +193,8 @@ public class SslSocket : ICommunication
             Array.Clear(buf, 0, buf.Length);
             if (Log.IsDumpEnabled)
             {
-                var buffer = BufferAsString(receivedBuffer);
-                Log.Dump($"{DebugInformation()} : Read: octetCount {octetCount}, data: '{buffer}'");
+                var dataText = BufferAsString(receivedBuffer);
+                Log.Dump($"{DebugInformation()} : Read: octetCount {octetCount}, data: '{dataText}'");
             }
             return receivedBuffer;
         }
