@@ -110,23 +110,23 @@ public static class SslWrapper
 	public static extern uint shim_connect_native(ref ConnectArgs args, ref SpaArgs spa, out VpnDriverError vpnDriverError);
 
 	[DllImport(DLLNAME)]
-	public static extern void shim_disconnect(uint b);
+	public static extern void shim_disconnect(uint sslHandle);
 
 	/// <summary>
 	/// Get the last error generated on the connection handle
 	/// </summary>
 	[DllImport(DLLNAME)]
-    public static extern void shim_get_last_error(uint b, out VpnDriverError error);
+    public static extern void shim_get_last_error(uint sslHandle, out VpnDriverError error);
 
 	/// <summary>
 	/// Return the nat mode result of the connect
 	/// </summary>
 	[DllImport(DLLNAME, EntryPoint = "shim_get_nat_mode")]
-    private static extern IntPtr shim_get_nat_mode_native(uint b);
+    private static extern IntPtr shim_get_nat_mode_native(uint sslHandle);
 
-	public static string? shim_get_nat_mode(uint b)
+	public static string? shim_get_nat_mode(uint sslHandle)
 	{
-		var ptr = shim_get_nat_mode_native(b);
+		var ptr = shim_get_nat_mode_native(sslHandle);
 		return ptr == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(ptr);
 	}
 
@@ -138,7 +138,7 @@ public static class SslWrapper
 	/// <param name="timeout">The time out for the read operation</param>
 	/// <returns>How many bytes were read, 0 or less if an error</returns>
 	[DllImport(DLLNAME)]
-	public static extern int shim_read(uint b, byte[] buf, int len, int timeout);
+	public static extern int shim_read(uint sslHandle, byte[] buf, int len, int timeout);
 
 	/// <summary>
 	/// Send a packet of data on the connection
@@ -149,7 +149,7 @@ public static class SslWrapper
 	/// <param name="timeout">Timeout for the write operation</param>
 	/// <returns>Number of byte written of < 0 if an error</returns>
 	[DllImport(DLLNAME)]
-    public static extern int shim_write(uint b, byte[] buf, int len, int timeout);
+    public static extern int shim_write(uint sslHandle, byte[] buf, int len, int timeout);
 
 	/// <summary>
 	/// Create a certificate keystore for mutual TLS from a Certificate and Certificate private key
@@ -204,7 +204,7 @@ public static class SslWrapper
     /// <param name="timeout">The time out for the read operation</param>
     /// <returns>How many bytes were read or < 0 if error</returns>
     [DllImport(DLLNAME)]
-    public static extern int shim_read_packet(uint b, byte[] buf, int len,  int timeout);
+    public static extern int shim_read_packet(uint sslHandle, byte[] buf, int len,  int timeout);
 
 	/// <summary>
 	/// Decompress byte content with deflate
