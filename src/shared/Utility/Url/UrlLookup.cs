@@ -19,7 +19,7 @@ public static class UrlLookup
         try
         {
             var hostname = url.Host;
-            Log.Info($"Resolving hostname '{hostname}'", @"/home/evsatix/fedora/BUILD/src/client/Shared/Utility/Url/UrlLookup.cs");
+            Log.Info($"Resolving hostname '{hostname}'");
             if (IPAddress.TryParse(hostname, out var ip))
             {
                 ips = new[] { ip };
@@ -29,7 +29,7 @@ public static class UrlLookup
                 DNSLookup.Resolve(hostname, 10, out var hostEntry);
                 hostname = hostEntry.AddressList[0].ToString();
                 ips = hostEntry.AddressList;
-                Log.Info($"Resolved IPs: {ips.ToArrayString()}", @"/home/evsatix/fedora/BUILD/src/client/Shared/Utility/Url/UrlLookup.cs");
+                Log.Info($"Resolved IPs: {ips.ToArrayString()}");
             }
 
             var ipBuilder = new System.UriBuilder(url) { Host = hostname };
@@ -37,11 +37,11 @@ public static class UrlLookup
         }
         catch (AggregateException e)
         {
-            Log.Warn($"Lookup of '{url?.Host}' failed: {e.InnerException?.Message}", @"/home/evsatix/fedora/BUILD/src/client/Shared/Utility/Url/UrlLookup.cs");
+            Log.Warn($"Lookup of '{url?.Host}' failed: {e.InnerException?.Message}");
         }
         catch (Exception e)
         {
-            Log.Warn($"Lookup of '{url?.Host}' failed: {e.Message}", @"/home/evsatix/fedora/BUILD/src/client/Shared/Utility/Url/UrlLookup.cs");
+            Log.Warn($"Lookup of '{url?.Host}' failed: {e.Message}");
         }
 
         return null;
