@@ -38,9 +38,9 @@ public static class WebsocketFrameParser
         if (frame.PayloadLengthHeaderExtraOctetCount > 0)
         {
             var payloadLengthHeaderExtra = new byte[frame.PayloadLengthHeaderExtraOctetCount];
-            var currentOffset2 = frame.PayloadOffset;
+            var currentOffset = frame.PayloadOffset;
 
-            Buffer.BlockCopy(data, currentOffset2, payloadLengthHeaderExtra, 0, frame.PayloadLengthHeaderExtraOctetCount);
+            Buffer.BlockCopy(data, currentOffset, payloadLengthHeaderExtra, 0, frame.PayloadLengthHeaderExtraOctetCount);
             frame.PayloadOffset += frame.PayloadLengthHeaderExtraOctetCount;
 
             frame.PayloadLength = frame.PayloadLengthHeaderExtraOctetCount == 2

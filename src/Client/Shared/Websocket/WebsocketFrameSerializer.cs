@@ -29,15 +29,15 @@ public static class WebsocketFrameSerializer
             exLenBytes = ((long)payload.Data.Length).ToByteArray(ByteOrder.BigEndian);
         }
 
-        var b = (ushort)frame.IsFin.ToBit();
-        b = (ushort)((b << 1) + frame.IsRsv1.ToBit());
-        b = (ushort)((b << 1) + frame.IsRsv2.ToBit());
-        b = (ushort)((b << 1) + frame.IsRsv3.ToBit());
-        b = (ushort)((b << 4) + (byte)frame.Opcode);
-        b = (ushort)((b << 1) + frame.IsMasked.ToBit());
-        b = (ushort)((b << 7) + payloadLenCode);
+        var header = (ushort)frame.IsFin.ToBit();
+        header = (ushort)((header << 1) + frame.IsRsv1.ToBit());
+        header = (ushort)((header << 1) + frame.IsRsv2.ToBit());
+        header = (ushort)((header << 1) + frame.IsRsv3.ToBit());
+        header = (ushort)((header << 4) + (byte)frame.Opcode);
+        header = (ushort)((header << 1) + frame.IsMasked.ToBit());
+        header = (ushort)((header << 7) + payloadLenCode);
 
-        ret.AddRange(b.ToByteArray(ByteOrder.BigEndian));
+        ret.AddRange(header.ToByteArray(ByteOrder.BigEndian));
 
         if (exLenBytes != null)
         {

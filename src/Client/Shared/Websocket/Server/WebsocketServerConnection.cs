@@ -22,8 +22,8 @@ public class WebsocketServerConnection(ICommunication stream, string name) : Web
         HttpRequest request;
         do
         {
-            var d = Stream.Read();
-            request = httpReader.FeedData(d);
+            var data = Stream.Read();
+            request = httpReader.FeedData(data);
         } while (request == null);
 
         // Check the X-Forwarded-For header to see if we have a real IP address
