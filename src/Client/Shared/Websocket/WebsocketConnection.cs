@@ -19,8 +19,8 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
 
     protected readonly ICommunication Stream;
 
-    private DateTime _timeSinceLastPacketReceive;
-    private double TimeSinceLastPacketReceive => (DateTime.UtcNow - _timeSinceLastPacketReceive).TotalSeconds;
+    private DateTime _lastPacketReceiveTime;
+    private double TimeSinceLastPacketReceive => (DateTime.UtcNow - _lastPacketReceiveTime).TotalSeconds;
     private const float WebsocketReceiveTimeout = 15f; // Timeout = 3 * ping
 
     protected WebsocketStatus Status { get; set; }
@@ -34,7 +34,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
 
         Stream = stream;
 
-        _timeSinceLastPacketReceive = DateTime.UtcNow;
+        _lastPacketReceiveTime = DateTime.UtcNow;
         Status = WebsocketStatus.Closed;
     }
 
@@ -126,7 +126,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
     {
         while (IsCompleteFrameAndPayloadReceived(out var frame))
         {
-            _timeSinceLastPacketReceive = DateTime.UtcNow;
+            _lastPacketReceiveTime = DateTime.UtcNow;
             // dispose-check:no-dispose
             // Ugly hack to reset MemoryStream. Might not properly dispose.
             var payloadData = ReadPayload(frame!);
@@ -243,7 +243,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
 
     protected void StartLogic(byte[]? received = null)
     {
-        _timeSinceLastPacketReceive = DateTime.UtcNow;
+        _lastPacketReceiveTime = DateTime.UtcNow;
         Status = WebsocketStatus.Open;
         if (received != null)
             _memoryStream.Write(received, 0, received.Length);
