@@ -118,8 +118,7 @@ public class WebsocketConnection : ITextMessageCommunication, IDisposable
     private static string OctetsToText(WebsocketFrame frame)
     {
         var octets = UnmaskTextIfNeeded(frame);
-        var text = Encoding.UTF8.GetString(octets, 0, octets.Length);
-        return text;
+        return Encoding.UTF8.GetString(octets, 0, octets.Length);
     }
 
     private string? ReturnTextIfComplete()

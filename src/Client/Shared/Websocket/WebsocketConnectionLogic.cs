@@ -8,7 +8,7 @@ using static WebsocketConnectionTransmit;
 
 public class WebsocketConnectionLogic(BaseConnection websocketConnection, bool masking)
 {
-    public TimePassed TimeSincePing = (TimePassed)0d;
+    public TimePassed TimeSincePing = 0d;
     public const float TimeBetweenPings = 5f;
 
     private void SendPing()
@@ -20,9 +20,9 @@ public class WebsocketConnectionLogic(BaseConnection websocketConnection, bool m
     {
         TimeSincePing += passed;
 
-        if (TimeSincePing >= (TimePassed)TimeBetweenPings)
+        if (TimeSincePing >= TimeBetweenPings)
         {
-            TimeSincePing = (TimePassed)0d;
+            TimeSincePing = 0d;
             SendPing();
         }
     }

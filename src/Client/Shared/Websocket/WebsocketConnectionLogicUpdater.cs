@@ -30,7 +30,7 @@ public class WebsocketConnectionLogicUpdater : IDisposable
             {
                 while (!_cancellationTokenSource.IsCancellationRequested)
                 {
-                    _logic.Update((TimePassed)5d);
+                    _logic.Update(5d);
 
                     try
                     {

@@ -4,7 +4,7 @@ public static class WebsocketFrameConstructor
 {
     public static WebsocketFrame ConstructFrame(WebsocketOpcode opcode, byte[] octets, bool isFinalSegment, bool masked)
     {
-        WebsocketFrame frame = new()
+        return new WebsocketFrame
         {
             Opcode = opcode,
             IsFin = isFinalSegment,
@@ -12,7 +12,5 @@ public static class WebsocketFrameConstructor
             IsMasked = masked,
             MaskingKey = WebsocketHelper.CreateMaskingKey()
         };
-
-        return frame;
     }
 }

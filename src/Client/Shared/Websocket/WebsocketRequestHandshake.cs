@@ -21,8 +21,6 @@ public static class WebsocketRequestHandshake
             headers.Add(new HttpHeaderName("Accept"), new HttpHeaderValue(acceptHeader));
 
         var uri = new HttpUri(url.PathAndQuery);
-        var ret = HttpRequestHeader.Write(HttpMethod.Get, uri, headers);
-
-        return ret;
+        return HttpRequestHeader.Write(HttpMethod.Get, uri, headers);
     }
 }
