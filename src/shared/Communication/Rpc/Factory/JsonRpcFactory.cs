@@ -18,12 +18,11 @@ namespace Shared.Communication.Rpc.Factory
             var textStream = communication.AsStream(name);
             Log.Debug(name.CreateCallerLog("Flushing the pipe"));
             textStream.Flush();
-            var nldmHandler = new NewLineDelimitedMessageHandlerWrapper(textStream, textStream,
+            var messageHandler = new NewLineDelimitedMessageHandlerWrapper(textStream, textStream,
                 new SystemTextJsonFormatter());
 
-            var rpc = new JsonRpc(nldmHandler, service)
+            return new JsonRpc(messageHandler, service)
                 { TraceSource = LogTraceSourceCreator.CreateDefaultTraceSource(name), CancellationStrategy = new CancellationStrategy() };
-            return rpc;
         }
     }
 
