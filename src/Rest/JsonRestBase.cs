@@ -62,8 +62,7 @@ namespace Shared.Communication.Rest
 
             TContractType reply = response.Body.Length > 0 ? Serializer.ToObject<TContractType>(response.Body) : default(TContractType);
 
-            var peerInfo = new JsonRestResult<TContractType> { JsonObject = reply };
-            return peerInfo;
+            return new JsonRestResult<TContractType> { JsonObject = reply };
         }
 
         public async Task UploadAsync(string location, string filePath, HttpHeaderDictionary dictionary)

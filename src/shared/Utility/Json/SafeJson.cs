@@ -24,9 +24,7 @@ public static class SafeJson
         {
             using var document = JsonDocument.Parse(json);
             // Serialize to get rid of backslash escaping
-            var normalizedString = JsonSerializer.Serialize(document.RootElement);
-            
-            return normalizedString;
+            return JsonSerializer.Serialize(document.RootElement);
         }
         catch (JsonException)
         {

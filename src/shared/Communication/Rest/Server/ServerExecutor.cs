@@ -33,8 +33,7 @@ namespace Shared.Communication.Rest.Server
             if (IsInvalidContentType(contentType))
             {
                 Log.Warn("Illegal content-type: " + contentType);
-                var resp = CreateJsonResponse(new HttpResponseCode(500), "Internal Server Error", string.Empty);
-                return resp;
+                return CreateJsonResponse(new HttpResponseCode(500), "Internal Server Error", string.Empty);
             }
             var methodName = Method.MethodToString(request.Method).ToLower() + "_" + request.Path.Uri.Substring(1);
             if (!Service.PathIsAllowed(request.Path))
