@@ -55,31 +55,31 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
         {
             HashSet<(string NetworkDetails, string Ip)> set = new HashSet<(string NetworkDetails, string Ip)>();
             IEnumerable<NetworkInterface> filteredNetworkInterfaces = _systemInformationProvider.GetFilteredNetworkInterfaces();
-            foreach (NetworkInterface item in filteredNetworkInterfaces)
+            foreach (NetworkInterface networkInterface in filteredNetworkInterfaces)
             {
-                Log.Debug("Checking adapter " + item.Name + ".");
-                string item2 = item.Description.ToLower();
-                if (item.OperationalStatus != OperationalStatus.Up)
+                Log.Debug("Checking adapter " + networkInterface.Name + ".");
+                string networkDetails = networkInterface.Description.ToLower();
+                if (networkInterface.OperationalStatus != OperationalStatus.Up)
                 {
-                    Log.Debug("Adapter " + item.Name + " is ignored.");
+                    Log.Debug("Adapter " + networkInterface.Name + " is ignored.");
                     continue;
                 }
-                UnicastIPAddressInformationCollection unicastAddresses = item.GetIPProperties().UnicastAddresses;
-                foreach (UnicastIPAddressInformation item3 in unicastAddresses)
+                UnicastIPAddressInformationCollection unicastAddresses = networkInterface.GetIPProperties().UnicastAddresses;
+                foreach (UnicastIPAddressInformation unicastAddress in unicastAddresses)
                 {
-                    Log.Debug($"Processing address {item3.Address} for adapter {item.Name}.");
-                    byte[] addressBytes = item3.Address.GetAddressBytes();
-                    string text = item3.Address.ToString();
-                    if (item3.Address.AddressFamily == AddressFamily.InterNetwork)
+                    Log.Debug($"Processing address {unicastAddress.Address} for adapter {networkInterface.Name}.");
+                    byte[] addressBytes = unicastAddress.Address.GetAddressBytes();
+                    string ip = unicastAddress.Address.ToString();
+                    if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
                     {
-                        if (text.StartsWith("0.") || text.StartsWith("127.") || text.StartsWith("169.254.") || text == "255.255.255.255" || (addressBytes[0] & 0xF0) == 224)
+                        if (ip.StartsWith("0.") || ip.StartsWith("127.") || ip.StartsWith("169.254.") || ip == "255.255.255.255" || (addressBytes[0] & 0xF0) == 224)
                         {
                             continue;
                         }
                     }
-                    else if (item3.Address.AddressFamily == AddressFamily.InterNetworkV6)
+                    else if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetworkV6)
                     {
-                        if (addressBytes.All((byte x) => x == 0) || text == "::1" || (addressBytes[0] == 254 && (addressBytes[1] & 0xC0) == 128) || text.StartsWith("2001::"))
+                        if (addressBytes.All((byte x) => x == 0) || ip == "::1" || (addressBytes[0] == 254 && (addressBytes[1] & 0xC0) == 128) || ip.StartsWith("2001::"))
                         {
                             continue;
                         }
@@ -88,7 +88,7 @@ public class DeviceNetworkLogic : IDeviceNetworkLogic
                     {
                         continue;
                     }
-                    set.Add((item2, text));
+                    set.Add((networkDetails, ip));
                 }
             }
             return set;
