@@ -90,9 +90,9 @@ public class VpnDriverControlChannel : ITextMessageCommunication, IDisposable
 
             // We have a full message. We know evsatix-sdp only allow JSON messages so we can safely parse them to
             // properly nested JSON objects.
-            var message_ = _sendBuffer[..messageTerminationPosition];
+            var fullMessage = _sendBuffer[..messageTerminationPosition];
             _sendBuffer = _sendBuffer[(messageTerminationPosition + 1)..];
-            var document = JsonDocument.Parse(message_);
+            var document = JsonDocument.Parse(fullMessage);
             var contract = new VpnDriverControlChannelMessageContract
             {
                 SiteId = _siteId,
