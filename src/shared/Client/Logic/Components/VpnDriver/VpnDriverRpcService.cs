@@ -24,7 +24,7 @@ public class VpnDriverRpcService(VpnDriverCommunication vpnDriverCommunication)
     [JsonRpcMethod("send-to", UseSingleObjectParameterDeserialization = true)]
     public void SendToMessage(VpnSendToContract contract)
     {
-        vpnDriverCommunication.HandleOnSendToMessage(contract.id, contract.siteId, contract.message);
+        vpnDriverCommunication.HandleOnSendToMessage(contract.Id, contract.SiteId, contract.Message);
     }
 
     [JsonRpcMethod("send-to-error")]

@@ -6,12 +6,12 @@ namespace Shared.Client.Logic.Components.VpnDriver.Contracts;
 public class VpnSendToContract {
 
     [JsonPropertyName("id")]
-    public string id { get; set; }
+    public string Id { get; set; }
 
     [JsonPropertyName("message")]
-    public object message { get; set; }
+    public object Message { get; set; }
 
     [JsonPropertyName("site-id")]
-    public string siteId { get; set; }
+    public string SiteId { get; set; }
 
 }
