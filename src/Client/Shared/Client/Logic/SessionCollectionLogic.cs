@@ -110,7 +110,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         Log.Info("Switching to " + profile.ToLogString());
         _profileSelectionCts = new CancellationTokenSource();
         OnSendCurrentState?.Invoke();
-        var lastProfileId = CurrentSessionLogic?.Profile?.ExtractedId;
+        var lastProfileId = CurrentSessionLogic?.Profile?.Id;
         if (CurrentSessionLogic?.ConnectionStatus.IsLoggedIn() ?? false)
         {
             Log.Info("Suspending the previous " + CurrentSessionLogic.Profile.ToLogString());
@@ -137,12 +137,12 @@ public class SessionCollectionLogic : IAsyncDisposable
         {
             _profileSelectionCts.Dispose();
             _profileSelectionCts = null;
-            if (CurrentSessionLogic?.Profile?.ExtractedId != null)
+            if (CurrentSessionLogic?.Profile?.Id != null)
             {
-                OnProfileSelected?.Invoke(CurrentSessionLogic.Profile.ExtractedId);
+                OnProfileSelected?.Invoke(CurrentSessionLogic.Profile.Id);
             }
 
-            if (CurrentSessionLogic?.Profile?.ExtractedId != lastProfileId &&
+            if (CurrentSessionLogic?.Profile?.Id != lastProfileId &&
                 CurrentSessionLogic?.IsLicenseExpiredErrorMessage() == false)
             {
                 CurrentSessionLogic?.ClearLoginErrorMessage();

@@ -25,7 +25,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic
         protected override async Task<EmpowerJsonRpcResult> ProcessAsync(SetProfileContract contract, ILoginAction? loginAction, StatusProvider? statusProvider, IActionCenterSession? actionCenter)
         {
             var profiles = statusProvider.SetupLogic.ListProfiles();
-            var profile = profiles.FirstOrDefault(x => x.ExtractedId == contract.Profile);
+            var profile = profiles.FirstOrDefault(x => x.Id == contract.Profile);
 
             foreach (var currentProfile in profiles.Where(x => x.Equals(profile) || profile?.Grouping?.GroupId != null && profile.Grouping.GroupId.Equals(x.Grouping?.GroupId)))
             {

@@ -16,7 +16,7 @@ namespace Shared.Client.Logic.Components.Profiles
     public class Profile
     {
         [JsonPropertyName("id")]
-        public string ExtractedId { get; init; } = Guid.NewGuid().ToString("N");
+        public string Id { get; init; } = Guid.NewGuid().ToString("N");
 
         [JsonPropertyName("name")]
         public string Name { get; set; }
@@ -66,14 +66,14 @@ namespace Shared.Client.Logic.Components.Profiles
 
         public string ToLogString()
         {
-            return $"profile '{Name}' (id: {ExtractedId}, controller: {ControllerUrl?.Url?.Host}, identity provider: {IdentityProvider?.Name})";
+            return $"profile '{Name}' (id: {Id}, controller: {ControllerUrl?.Url?.Host}, identity provider: {IdentityProvider?.Name})";
         }
 
         public ProfileMetaDataContract CreateOutgoingContract()
         {
             return new ProfileMetaDataContract
             {
-                Id = ExtractedId,
+                Id = Id,
                 Name = Name,
                 GroupId = Grouping?.GroupId
             };
@@ -81,12 +81,12 @@ namespace Shared.Client.Logic.Components.Profiles
 
         public override bool Equals(object obj)
         {
-            return obj is Profile other && string.Equals(ExtractedId, other.ExtractedId, StringComparison.Ordinal);
+            return obj is Profile other && string.Equals(Id, other.Id, StringComparison.Ordinal);
         }
 
         public override int GetHashCode()
         {
-            return ExtractedId?.GetHashCode(StringComparison.Ordinal) ?? 0;
+            return Id?.GetHashCode(StringComparison.Ordinal) ?? 0;
         }
     }
 }

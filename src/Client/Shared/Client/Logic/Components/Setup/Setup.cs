@@ -56,7 +56,7 @@ namespace Shared.Client.Logic.Components.Setup
                 return;
 
             _sessionCollection.UpdateIdentityProvider(identityProvider);
-            _secureStorage.StoreProfile(SelectedProfile.ExtractedId, SelectedProfile.ToJsonString());
+            _secureStorage.StoreProfile(SelectedProfile.Id, SelectedProfile.ToJsonString());
         }
 
         public void Preload()
@@ -95,7 +95,7 @@ namespace Shared.Client.Logic.Components.Setup
 
         public void SetProfile(Profile profile)
         {
-            _settingsManager.Profile = profile.ExtractedId;
+            _settingsManager.Profile = profile.Id;
             _sessionCollection.QueueSessionSelection(profile);
         }
 
@@ -107,7 +107,7 @@ namespace Shared.Client.Logic.Components.Setup
                     (s.Profile.Grouping != null
                      && profile.Grouping != null
                      && s.Profile.Grouping.GroupId == profile.Grouping.GroupId)
-                    || s.Profile.ExtractedId == profile.ExtractedId)
+                    || s.Profile.Id == profile.Id)
                 .ToList();
 
             return profileGroup;
@@ -134,11 +134,11 @@ namespace Shared.Client.Logic.Components.Setup
             }
 
             Debug.Log.Info($"Removing {profile.ToLogString()}.");
-            _secureStorage.RemoveProfile(profile.ExtractedId);
+            _secureStorage.RemoveProfile(profile.Id);
 
             if (!_settingsManager.IsService)
             {
-                _secureStorage.RemoveCredentials(profile.ExtractedId);
+                _secureStorage.RemoveCredentials(profile.Id);
             }
 
             _secureStorage.RemoveOidcRefreshToken(profile.IdentityProvider.Name);
@@ -158,7 +158,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 var profiles = FetchAllProfiles();
                 newProfile.RenameIfExists(profiles);
-                var profileId = newProfile.ExtractedId;
+                var profileId = newProfile.Id;
                 _secureStorage.StoreProfile(profileId, newProfile.ToJsonString());
             }
             catch (Exception e) when (e is ArgumentNullException or FormatException or UrlException)
@@ -210,7 +210,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 Debug.Log.Info($"Removing ConfiguringCollective from {profile.ToLogString()}.");
                 profile.ConfiguringCollective = null;
-                _secureStorage.StoreProfile(profile.ExtractedId, profile.ToJsonString());
+                _secureStorage.StoreProfile(profile.Id, profile.ToJsonString());
             }
         }
 
@@ -238,7 +238,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 identityProviderWithRememberMe.RememberMe = false;
                 _sessionCollection.UpdateIdentityProvider(identityProvider);
-                _secureStorage.StoreProfile(SelectedProfile.ExtractedId, SelectedProfile.ToJsonString());
+                _secureStorage.StoreProfile(SelectedProfile.Id, SelectedProfile.ToJsonString());
             }
         }
 
@@ -263,7 +263,7 @@ namespace Shared.Client.Logic.Components.Setup
                 if (updated)
                 {
                     migrated = true;
-                    _secureStorage.StoreProfile(profile.ExtractedId, profile.ToJsonString());
+                    _secureStorage.StoreProfile(profile.Id, profile.ToJsonString());
                 }
             }
             if (migrated)

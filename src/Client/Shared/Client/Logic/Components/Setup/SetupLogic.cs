@@ -382,7 +382,7 @@ namespace Shared.Client.Logic.Components.Setup
                 return;
             }
 
-            var stored = profiles.FirstOrDefault(profile => profile.ExtractedId == _settingsManager.Profile);
+            var stored = profiles.FirstOrDefault(profile => profile.Id == _settingsManager.Profile);
             var startupProfile = stored ?? migrated;
             if (startupProfile == null)
             {
@@ -390,7 +390,7 @@ namespace Shared.Client.Logic.Components.Setup
             }
 
             Log.Info($"Selecting {startupProfile.ToLogString()}.");
-            _setup.SetProfile(startupProfile.ExtractedId);
+            _setup.SetProfile(startupProfile.Id);
         }
 
         private IEnumerable<string> GetProfileLinksFromSettings()

@@ -116,7 +116,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Outgoing
                 SetupIsLoading = setup.SetupIsLoading,
                 SetupErrorMessage = setup.ErrorMessage,
                 Profiles = setup.ProfileContracts?.ToList() ?? new List<ProfileMetaDataContract>(),
-                SelectedProfile = setup.SelectedProfile?.ExtractedId
+                SelectedProfile = setup.SelectedProfile?.Id
             };
         }
 
