@@ -56,7 +56,7 @@ public class SessionCollectionLogic : IAsyncDisposable
         return CurrentSessionLogic?.Profile?.Grouping?.Weight is 0;
     }
 
-    public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+    public DateTimeOffset GetFirstUnavailableAtInGroup()
     {
         var profile = CurrentSessionLogic!.Profile;
         if (!_sessionCollection.TryGetSessionLogics(profile, out var sessionLogicsInGroup))

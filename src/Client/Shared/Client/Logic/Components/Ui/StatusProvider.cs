@@ -101,7 +101,7 @@ namespace Shared.Client.Logic.Components.Ui
 
 		public DateTimeOffset GetFirstUnavailableAtAtInGroup()
 		{
-			return _sessionCollectionLogic.GetFirstUnavailableAtAtInGroup();
+			return _sessionCollectionLogic.GetFirstUnavailableAtInGroup();
 		}
 
 		private ISessionLogic CurrentSessionLogic => _sessionCollection.CurrentSessionLogic;
