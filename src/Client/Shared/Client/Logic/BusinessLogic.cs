@@ -25,7 +25,7 @@ public class BusinessLogic : IStateLogic
     private BusinessLogicState _internalState;
     private BusinessLogicState? _queuedState;
 
-    public static BusinessLogic CreateAsync(SetupLogic setupLogic, StatusProvider statusProvider,
+    public static BusinessLogic Create(SetupLogic setupLogic, StatusProvider statusProvider,
         SessionCollectionLogic sessionCollectionLogic, int processLoopWait, bool waitForReady = true)
     {
         return new BusinessLogic(setupLogic, statusProvider, sessionCollectionLogic, processLoopWait, waitForReady);

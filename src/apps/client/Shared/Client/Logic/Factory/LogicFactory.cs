@@ -134,7 +134,7 @@ public class LogicFactory
     /// </summary>
     public BusinessLogic CreateBusinessLogic(bool waitForReady = true)
     {
-        return BusinessLogic.CreateAsync(_setupLogic,
+        return BusinessLogic.Create(_setupLogic,
             StatusProvider,
             _sessionCollectionLogic,
             _appConfig.SettingsManager.TimeoutSettings.LogicTimeout,
