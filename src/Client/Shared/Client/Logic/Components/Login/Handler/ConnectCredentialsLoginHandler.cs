@@ -87,7 +87,7 @@ public class ConnectCredentialsLoginHandler(
             try
             {
                 LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                await FinishAsync(on: LoginState.OnBoardingOtp).ConfigureAwait(false);
+                await FinishAsync(loginState: LoginState.OnBoardingOtp).ConfigureAwait(false);
             }
             catch (ErrorMessageException ex)
             {

@@ -252,7 +252,7 @@ public class ConnectOidcLoginHandler(
                     return await ValidateLoginAsync(action);
                 }
                 LoginData.OnBoardingOtpSeed = InitializeOnBoardingOtpSeed();
-                await FinishAsync(on: LoginState.OnBoardingOtp).ConfigureAwait(false);
+                await FinishAsync(loginState: LoginState.OnBoardingOtp).ConfigureAwait(false);
                 return true;
             }
             catch (ErrorMessageException ex)

@@ -71,8 +71,8 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
     public async Task<LoginHandlerResult> StartAsync()
     {
         await DefaultActionDataAsync(_consumerLoginAction).ConfigureAwait(false);
-        _consumerLoginAction.OnUserInputAsync += HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync += HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync += HandleLoginActionInputAsync;
+        _consumerLoginAction.OnCancelAsync += HandleLoginActionCancelAsync;
         await RequestNewInputAsync(_consumerLoginAction).ConfigureAwait(false);
         _consumerLoginAction.LogoutErrorMessage = null;
         return await _taskSource.Task.ConfigureAwait(false);
@@ -97,7 +97,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         return await _taskSource.Task;
     }
 
-    private async Task HandleInputAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionInputAsync()
     {
         if (_consumerLoginAction.GoToLogin)
         {
@@ -116,7 +116,7 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         _taskSource.TrySetResult(new LoginHandlerResult(LoginState.NeedsProcessing));
     }
 
-    private async Task HandleCancelAsyncLoginLoginActionAsync()
+    private async Task HandleLoginActionCancelAsync()
     {
         Log.Debug("Process cancel for action");
         await RequestNewInputAsync(_consumerLoginAction, true).ConfigureAwait(false);
@@ -128,16 +128,16 @@ public abstract class LoginHandler<T> : ILoginHandler, IAsyncDisposable where T 
         await FinishAsync(LoginState.Setup).ConfigureAwait(false);
     }
 
-    protected Task FinishAsync(LoginState on = LoginState.LoggingIn)
+    protected Task FinishAsync(LoginState loginState = LoginState.LoggingIn)
     {
-        return FinishAsync(new LoginHandlerResult(on));
+        return FinishAsync(new LoginHandlerResult(loginState));
     }
 
     protected async Task FinishAsync(LoginHandlerResult result)
     {
         Log.Debug($"Finish handler with new state '{result.LoginState}'");
-        _consumerLoginAction.OnUserInputAsync -= HandleInputAsyncLoginLoginActionAsync;
-        _consumerLoginAction.OnCancelAsync -= HandleCancelAsyncLoginLoginActionAsync;
+        _consumerLoginAction.OnUserInputAsync -= HandleLoginActionInputAsync;
+        _consumerLoginAction.OnCancelAsync -= HandleLoginActionCancelAsync;
         await CleanUpAsync(_consumerLoginAction).ConfigureAwait(false);
         await ActionCenter.RemoveRequestAsync(_consumerLoginAction, true).ConfigureAwait(false);
         _taskSource.TrySetResult(result);
