@@ -63,11 +63,11 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             }
         }
 
-        public override async Task<bool> RenewTokenAsync(Func<Task> onUserInputRequired, Guid? liveAppInstance = null,
+        public override async Task<bool> RenewTokenAsync(Func<Task> onTokenReceivedAsync, Guid? liveAppInstance = null,
             bool switchUser = false, bool autoLogin = false)
         {
             CreateSignedDataWithCachedPin();
-            await onUserInputRequired().ConfigureAwait(false);
+            await onTokenReceivedAsync().ConfigureAwait(false);
             return true;
         }
     }

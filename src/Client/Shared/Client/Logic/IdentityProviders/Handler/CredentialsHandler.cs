@@ -18,10 +18,10 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             return new EnterPasswordCredentialsAction(actionIdentifier, message, remedyProperties, groupId);
         }
 
-        public override async Task<bool> RenewTokenAsync(Func<Task> onUserInputRequired, Guid? liveAppInstance = null,
+        public override async Task<bool> RenewTokenAsync(Func<Task> onTokenReceivedAsync, Guid? liveAppInstance = null,
             bool switchUser = false, bool autoLogin = false)
         {
-            await onUserInputRequired().ConfigureAwait(false);
+            await onTokenReceivedAsync().ConfigureAwait(false);
             return true;
         }
     }

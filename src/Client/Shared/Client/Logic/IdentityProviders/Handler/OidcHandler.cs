@@ -52,10 +52,10 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             return new EnterPasswordExternalAction(actionIdentifier, message, remedyProperties, Provider.Name, groupId);
         }
 
-        public override async Task<bool> RenewTokenAsync(Func<Task> onUserInputRequired, Guid? liveAppInstance = null,
+        public override async Task<bool> RenewTokenAsync(Func<Task> onTokenReceivedAsync, Guid? liveAppInstance = null,
             bool switchUser = false, bool autoLogin = false)
         {
-            _onTokenReceivedAsync = onUserInputRequired;
+            _onTokenReceivedAsync = onTokenReceivedAsync;
             OidcProvider.IdToken = null;
             await DiscoverAsync().ConfigureAwait(false);
 

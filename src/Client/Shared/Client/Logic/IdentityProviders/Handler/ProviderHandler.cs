@@ -31,11 +31,11 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             RemedyProperties remedyProperties, string groupId);
 
         /// <summary>
-        /// Starts obtaining a new token. <paramref name="onUserInputRequired"/> runs once the provider holds the new
+        /// Starts obtaining a new token. <paramref name="onTokenReceivedAsync"/> runs once the provider holds the new
         /// token (e.g. the browser delivered it).
         /// </summary>
         /// <returns>true if the provider already holds the new token when the call returns</returns>
-        public abstract Task<bool> RenewTokenAsync(Func<Task> onUserInputRequired, Guid? liveAppInstance = null,
+        public abstract Task<bool> RenewTokenAsync(Func<Task> onTokenReceivedAsync, Guid? liveAppInstance = null,
             bool switchUser = false, bool autoLogin = false);
     }
 }

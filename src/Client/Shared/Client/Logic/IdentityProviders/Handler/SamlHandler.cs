@@ -33,10 +33,10 @@ namespace Shared.Client.Logic.IdentityProviders.Handler
             return new EnterPasswordExternalAction(actionIdentifier, message, remedyProperties, Provider.Name, groupId);
         }
 
-        public override Task<bool> RenewTokenAsync(Func<Task> onUserInputRequired, Guid? liveAppInstance = null,
+        public override Task<bool> RenewTokenAsync(Func<Task> onTokenReceivedAsync, Guid? liveAppInstance = null,
             bool switchUser = false, bool autoLogin = false)
         {
-            _onTokenReceivedAsync = onUserInputRequired;
+            _onTokenReceivedAsync = onTokenReceivedAsync;
             SamlProvider.Token = null;
             _externalAuthenticationHandler.WaitForSamlToken(HandleSamlTokenAsync);
             Retry(SamlProvider, liveAppInstance);
