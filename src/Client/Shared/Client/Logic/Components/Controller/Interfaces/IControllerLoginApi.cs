@@ -22,6 +22,6 @@ namespace Shared.Client.Logic.Components.Controller.Interfaces
         Task LoginWithOnBoardingOtpAsync(LoginData loginData, string otp, Func<bool> isCanceled);
         IOtpSeed InitializeOnBoardingOtpSeed();
         void CleanUp();
-        Task<ProviderNameObject> GetProviderDetailsAsync(string certificateProviderName);
+        Task<ProviderNameObject> GetProviderDetailsAsync(string providerName);
     }
 }
