@@ -150,7 +150,7 @@ public class CertificateProvider : ICertificateProvider
 
         Log.Info("A new key pair for VPN certificate was generated. Asking controller to create a certificate out of it.");
 
-        if (!SignVpnCertificate(rsaKeyPair.PublicKey, out var csr, fetcher))
+        if (!SignVpnCertificate(rsaKeyPair.PublicKey, out var signedCertificate, fetcher))
         {
             Log.Error($"VPN certificate signing for '{vpnKeyCn}' has failed.");
             VpnCertificate = vpnCertificate;
@@ -158,11 +158,11 @@ public class CertificateProvider : ICertificateProvider
         }
 
         Log.Info($"New VPN certificate for '{vpnKeyCn}' is retrieved from controller.");
-        Log.Debug(csr);
+        Log.Debug(signedCertificate);
         CertificationForceUpdate = CertificationForceUpdate.NoUpdate;
 
         Log.Info("VPN certificate retrieved for " + vpnKeyCn + ".");
-        VpnCertificate = _sslProvider.CreateCertificate(rsaKeyPair, csr);
+        VpnCertificate = _sslProvider.CreateCertificate(rsaKeyPair, signedCertificate);
         _secureStorage.StoreClientCertificate(storageName, VpnCertificate);
         return true;
     }
