@@ -211,10 +211,10 @@ public class UserActionLifeCycleLogic : IRemedyConsumer, IUserActionInteractionP
         IdentityProvider? provider = null;
         if (providerId != Guid.Empty)
         {
-            var ip = _remedyActionHandler.FetchIdentityProviderById(providerId);
-            if (ip != null)
+            var providerContract = _remedyActionHandler.FetchIdentityProviderById(providerId);
+            if (providerContract != null)
             {
-                provider = IdentityProvider.CreateDefaultProviderFromContract(ip);
+                provider = IdentityProvider.CreateDefaultProviderFromContract(providerContract);
                 if (provider.Name == _identityProvider.Name && provider.Type == _identityProvider.Type)
                     provider = _identityProvider;
             }
