@@ -102,15 +102,12 @@ namespace Shared.Client.Logic.Components.Setup
         public List<ISessionLogic> GetSessionsForCurrentProfile()
         {
             var profile = _sessionCollection.SelectedProfile;
-            var profileGroup =
-                _sessionCollection.SessionLogics.Where(s =>
+            return _sessionCollection.SessionLogics.Where(s =>
                     (s.Profile.Grouping != null
                      && profile.Grouping != null
                      && s.Profile.Grouping.GroupId == profile.Grouping.GroupId)
                     || s.Profile.Id == profile.Id)
                 .ToList();
-
-            return profileGroup;
         }
 
         public void ResetAllUnavailableAtForCurrentProfileGroup()
@@ -158,8 +155,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 var profiles = FetchAllProfiles();
                 newProfile.RenameIfExists(profiles);
-                var profileId = newProfile.Id;
-                _secureStorage.StoreProfile(profileId, newProfile.ToJsonString());
+                _secureStorage.StoreProfile(newProfile.Id, newProfile.ToJsonString());
             }
             catch (Exception e) when (e is ArgumentNullException or FormatException or UrlException)
             {
@@ -197,9 +193,9 @@ namespace Shared.Client.Logic.Components.Setup
 
         public void StoreProfileConfiguration(ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, List<ProfileContract> profiles)
         {
-            var profileId = configuringCollectiveIdentifier.ToString();
+            var configuringCollectiveId = configuringCollectiveIdentifier.ToString();
             var profilesJson = Utility.Json.Serializer.ToJson(profiles);
-            _secureStorage.StoreProfileConfiguration(profileId, profilesJson);
+            _secureStorage.StoreProfileConfiguration(configuringCollectiveId, profilesJson);
         }
 
         public void DeleteProfileConfigurations() => _secureStorage.GetAndDeleteProfileConfigurations()?.ToList();
