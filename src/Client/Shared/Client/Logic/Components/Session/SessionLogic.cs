@@ -505,15 +505,15 @@ public class SessionLogic : IStateLogic, ISessionLogic
         return Task.CompletedTask;
     }
 
-    private async Task AddConsumableAsync(IConsumable updateConsumable)
+    private async Task AddConsumableAsync(IConsumable consumable)
     {
         if (_userActionLifeCycleLogic == null)
         {
-            _loginData.Consumables.Add(updateConsumable);
+            _loginData.Consumables.Add(consumable);
         }
         else
         {
-            await _userActionLifeCycleLogic.ConsumeAsync(updateConsumable);
+            await _userActionLifeCycleLogic.ConsumeAsync(consumable);
         }
     }
 
