@@ -5,6 +5,7 @@ using Shared.Client.Logic.Components.Login.Tasks;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.App;
 using Shared.Client.Resources;
@@ -65,7 +66,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
 
         protected override Task DefaultActionDataAsync(OnBoardingOtpAction action)
         {
-            action.Message = LoginData.OnBoardingOtpMessage?.Replace("%RADIUS_MESSAGE%", string.Empty) ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
+            action.Message = LoginData.OnBoardingOtpMessage?.Replace(RadiusChallenge.RadiusMessagePlaceholder, string.Empty) ?? DisplayMessages.DefaultOnBoardingOtpPushMessage;
             action.Push = true;
             action.WaitingPush = true; // Will be set to false when user tries to continue.
 
