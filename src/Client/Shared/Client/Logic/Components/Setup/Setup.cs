@@ -56,7 +56,7 @@ namespace Shared.Client.Logic.Components.Setup
                 return;
 
             _sessionCollection.UpdateIdentityProvider(identityProvider);
-            _secureStorage.StoreProfile(SelectedProfile.ExtractedId, SelectedProfile.ToJsonString());
+            _secureStorage.StoreProfile(SelectedProfile.Id, SelectedProfile.ToJsonString());
         }
 
         public void Preload()
@@ -95,22 +95,19 @@ namespace Shared.Client.Logic.Components.Setup
 
         public void SetProfile(Profile profile)
         {
-            _settingsManager.Profile = profile.ExtractedId;
+            _settingsManager.Profile = profile.Id;
             _sessionCollection.QueueSessionSelection(profile);
         }
 
         public List<ISessionLogic> GetSessionsForCurrentProfile()
         {
             var profile = _sessionCollection.SelectedProfile;
-            var profileGroup =
-                _sessionCollection.SessionLogics.Where(s =>
+            return _sessionCollection.SessionLogics.Where(s =>
                     (s.Profile.Grouping != null
                      && profile.Grouping != null
                      && s.Profile.Grouping.GroupId == profile.Grouping.GroupId)
-                    || s.Profile.ExtractedId == profile.ExtractedId)
+                    || s.Profile.Id == profile.Id)
                 .ToList();
-
-            return profileGroup;
         }
 
         public void ResetAllUnavailableAtForCurrentProfileGroup()
@@ -134,11 +131,11 @@ namespace Shared.Client.Logic.Components.Setup
             }
 
             Debug.Log.Info($"Removing {profile.ToLogString()}.");
-            _secureStorage.RemoveProfile(profile.ExtractedId);
+            _secureStorage.RemoveProfile(profile.Id);
 
             if (!_settingsManager.IsService)
             {
-                _secureStorage.RemoveCredentials(profile.ExtractedId);
+                _secureStorage.RemoveCredentials(profile.Id);
             }
 
             _secureStorage.RemoveOidcRefreshToken(profile.IdentityProvider.Name);
@@ -158,8 +155,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 var profiles = FetchAllProfiles();
                 newProfile.RenameIfExists(profiles);
-                var profileId = newProfile.ExtractedId;
-                _secureStorage.StoreProfile(profileId, newProfile.ToJsonString());
+                _secureStorage.StoreProfile(newProfile.Id, newProfile.ToJsonString());
             }
             catch (Exception e) when (e is ArgumentNullException or FormatException or UrlException)
             {
@@ -197,9 +193,9 @@ namespace Shared.Client.Logic.Components.Setup
 
         public void StoreProfileConfiguration(ConfiguringCollectiveIdentifier configuringCollectiveIdentifier, List<ProfileContract> profiles)
         {
-            var profileId = configuringCollectiveIdentifier.ToString();
+            var configuringCollectiveId = configuringCollectiveIdentifier.ToString();
             var profilesJson = Utility.Json.Serializer.ToJson(profiles);
-            _secureStorage.StoreProfileConfiguration(profileId, profilesJson);
+            _secureStorage.StoreProfileConfiguration(configuringCollectiveId, profilesJson);
         }
 
         public void DeleteProfileConfigurations() => _secureStorage.GetAndDeleteProfileConfigurations()?.ToList();
@@ -210,7 +206,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 Debug.Log.Info($"Removing ConfiguringCollective from {profile.ToLogString()}.");
                 profile.ConfiguringCollective = null;
-                _secureStorage.StoreProfile(profile.ExtractedId, profile.ToJsonString());
+                _secureStorage.StoreProfile(profile.Id, profile.ToJsonString());
             }
         }
 
@@ -238,7 +234,7 @@ namespace Shared.Client.Logic.Components.Setup
             {
                 identityProviderWithRememberMe.RememberMe = false;
                 _sessionCollection.UpdateIdentityProvider(identityProvider);
-                _secureStorage.StoreProfile(SelectedProfile.ExtractedId, SelectedProfile.ToJsonString());
+                _secureStorage.StoreProfile(SelectedProfile.Id, SelectedProfile.ToJsonString());
             }
         }
 
@@ -263,7 +259,7 @@ namespace Shared.Client.Logic.Components.Setup
                 if (updated)
                 {
                     migrated = true;
-                    _secureStorage.StoreProfile(profile.ExtractedId, profile.ToJsonString());
+                    _secureStorage.StoreProfile(profile.Id, profile.ToJsonString());
                 }
             }
             if (migrated)
