@@ -147,8 +147,8 @@ namespace Shared.Client.Logic.Components.UserAction
                 {
                     return Task.CompletedTask;
                 }
-                var pushTask1 = new PushOtpTask();
-                pushTask1.Task = Task.Run(async () =>
+                var newPushTask = new PushOtpTask();
+                newPushTask.Task = Task.Run(async () =>
                 {
                     try
                     {
@@ -160,18 +160,18 @@ namespace Shared.Client.Logic.Components.UserAction
                             isPush: true,
                             isFido2: false,
                             action.SendPassword);
-                        await ValidateOtpAsync(otpInfo, action, () => pushTask1.Canceled);
+                        await ValidateOtpAsync(otpInfo, action, () => newPushTask.Canceled);
                     }
                     finally
                     {
-                        if (!pushTask1.Canceled)
+                        if (!newPushTask.Canceled)
                         {
-                            pushTask1.HasResult = true;
+                            newPushTask.HasResult = true;
                             Logic.EnqueueAction(action);
                         }
                     }
                 });
-                action.PushTask = pushTask1;
+                action.PushTask = newPushTask;
                 return Task.CompletedTask;
             };
 
