@@ -52,9 +52,9 @@ public class PasswordRemedyHandler(UserActionLifeCycleLogic logic) : UserActionL
             {
                 await _providerHandler.RenewTokenAsync(async () =>
                 {
-                    var providerHandler = _providerHandler?.Provider as SamlProvider;
-                    var provider = _providerHandler?.Provider as OidcProvider;
-                    if (providerHandler?.Token == null && provider?.HasTokens != true)
+                    var samlProvider = _providerHandler?.Provider as SamlProvider;
+                    var oidcProvider = _providerHandler?.Provider as OidcProvider;
+                    if (samlProvider?.Token == null && oidcProvider?.HasTokens != true)
                     {
                         await CleanUpProviderHandlerAsync().ConfigureAwait(false);
                         action.ErrorMessage = new ErrorMessage(DisplayMessages.InternalError);
@@ -63,13 +63,13 @@ public class PasswordRemedyHandler(UserActionLifeCycleLogic logic) : UserActionL
                     }
 
                     EnterPasswordInfo? info = null;
-                    if (providerHandler is not null)
+                    if (samlProvider is not null)
                     {
-                        info = EnterPasswordInfo.Saml(action.RemedyProperties, providerHandler.Token!);
+                        info = EnterPasswordInfo.Saml(action.RemedyProperties, samlProvider.Token!);
                     }
-                    else if (provider is not null)
+                    else if (oidcProvider is not null)
                     {
-                        info = EnterPasswordInfo.Oidc(action.RemedyProperties, provider.IdToken!);
+                        info = EnterPasswordInfo.Oidc(action.RemedyProperties, oidcProvider.IdToken!);
                     }
 
                     await CleanUpProviderHandlerAsync().ConfigureAwait(false);
