@@ -10,9 +10,9 @@ namespace Shared.Client.Logic.Components.UserAction;
 
 public class PasswordWarningRemedyHandler(UserActionLifeCycleLogic logic) : UserActionLifeCycleHandler(logic)
 {
-    public override async Task ConsumeAsync(IConsumable blueprint, ConsumableProperties props)
+    public override async Task ConsumeAsync(IConsumable consumable, ConsumableProperties props)
     {
-        if (blueprint is not PasswordWarningConsumable passwordWarning)
+        if (consumable is not PasswordWarningConsumable passwordWarning)
         {
             return;
         }
