@@ -17,9 +17,9 @@ namespace Shared.Client.DeviceClaims.Implementations
                 var flavor = osName;
                 var family = osName;
                 var type = "desktop";
-                var av = "x64";
+                var architecture = "x64";
 
-                return new Os(flavor, family, "x", type, av, DeviceInfo.MachineName);
+                return new Os(flavor, family, "x", type, architecture, DeviceInfo.MachineName);
             }
         }
 
