@@ -148,10 +148,10 @@ namespace Shared.Client.Logic.Components.Controller
             {
                 Log.Info($"{authorizationData.Tokens.Count} new entitlement token(s) retrieved.");
                 SortedSet<string> policies = [];
-                foreach (SiteEntitlements siteInfo in authorizationData.SiteEntitlements)
+                foreach (SiteEntitlements siteEntitlements in authorizationData.SiteEntitlements)
                 {
-                    Log.Info(siteInfo.ToEntitlementLogString());
-                    policies.UnionWith(siteInfo.Entitlements.SelectMany(entitlement => entitlement.PolicyNames).ToHashSet());
+                    Log.Info(siteEntitlements.ToEntitlementLogString());
+                    policies.UnionWith(siteEntitlements.Entitlements.SelectMany(entitlement => entitlement.PolicyNames).ToHashSet());
                 }
 
                 Log.Info($"Policies: {string.Join(", ", policies)}");
