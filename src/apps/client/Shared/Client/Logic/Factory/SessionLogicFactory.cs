@@ -89,7 +89,6 @@ public class SessionLogicFactory
             _appConfig.Fido2Handler);
         var loginLogicFactory = new LoginLogicFactory(loginHandlerFactory, controllerLoginApi, actionCenter);
         var connectedLogicFactory = new ConnectedLogicFactory(tokenProvider, certificateProvider, controllerApi, deviceClaimsHandler, actionCenter, _appConfig, _createVpnDriver(), _providerHandlerFactory, sessionDetailsHandler, _logPackageHandler, _overrideSrcIpProvider);
-        var profileLogic = await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory, _appConfig, _versionUpdateLogic, _statusProvider, sessionDetailsHandler, certificateProvider, _clientType, controllerApi, controllerLoginApi);
-        return profileLogic;
+        return await SessionLogic.CreateAsync(actionCenter, profile, tokenProvider, deviceClaimsHandler, loginLogicFactory, connectedLogicFactory, _appConfig, _versionUpdateLogic, _statusProvider, sessionDetailsHandler, certificateProvider, _clientType, controllerApi, controllerLoginApi);
     }
 }
