@@ -377,50 +377,50 @@ public class VpnProxySite
                         }
                 }
                 List<string> newRoutes = new List<string>();
-                int ptr = unpackedLen + unpackedPos;
-                while (unpackedPos < ptr)
+                int unpackedEnd = unpackedLen + unpackedPos;
+                while (unpackedPos < unpackedEnd)
                 {
-                    if (unpackedPos + 2 > ptr)
+                    if (unpackedPos + 2 > unpackedEnd)
                     {
-                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {unpackedPos}/{ptr}"));
+                        Log.Debug(_debugName.CreateCallerLog($"Short route data in ROUTES message, {unpackedPos}/{unpackedEnd}"));
                         break;
                     }
                     byte addrFam = unpackedData[unpackedPos];
-                    var prefx = unpackedData[unpackedPos + 1];
+                    var prefix = unpackedData[unpackedPos + 1];
                     unpackedPos += 2;
                     string newroute = null;
-                    if (addrFam == IpRouteInet4 && prefx < 33)
+                    if (addrFam == IpRouteInet4 && prefix < 33)
                     {
-                        if (unpackedPos + 4 > ptr)
+                        if (unpackedPos + 4 > unpackedEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {unpackedPos}/{ptr}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv4 route data in ROUTES message, {unpackedPos}/{unpackedEnd}"));
                             break;
                         }
                         byte[] ipAddr = new byte[4];
                         Array.Copy(unpackedData, unpackedPos, ipAddr, 0, 4);
-                        if (Ip4 != null && prefx > 0)
+                        if (Ip4 != null && prefix > 0)
                         {
                             if (IsIP4Routeable(ipAddr))
                             {
-                                newroute = new IPAddress(ipAddr)?.ToString() + "/" + prefx.ToString();
+                                newroute = new IPAddress(ipAddr)?.ToString() + "/" + prefix.ToString();
                             }
                         }
                         unpackedPos += 4;
                     }
-                    else if (addrFam == IpRouteInet6 && prefx < 129)
+                    else if (addrFam == IpRouteInet6 && prefix < 129)
                     {
-                        if (unpackedPos + 16 > ptr)
+                        if (unpackedPos + 16 > unpackedEnd)
                         {
-                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {unpackedPos}/{ptr}"));
+                            Log.Debug(_debugName.CreateCallerLog($"Short IPv6 route data in ROUTES message, {unpackedPos}/{unpackedEnd}"));
                             break;
                         }
                         byte[] ipAddr = new byte[16];
                         Array.Copy(unpackedData, unpackedPos, ipAddr, 0, 16);
-                        if (Ip6 != null && prefx > 0)
+                        if (Ip6 != null && prefix > 0)
                         {
                             if (IsIP6Routeable(ipAddr))
                             {
-                                newroute = new IPAddress(ipAddr)?.ToString() + "/" + prefx.ToString();
+                                newroute = new IPAddress(ipAddr)?.ToString() + "/" + prefix.ToString();
                             }
                         }
                         unpackedPos += 16;
@@ -581,34 +581,34 @@ public class VpnProxySite
         List<string> staticRoutes = excluded ? ExcludedRoutes : Routes;
 
         // Remove:
-        foreach (var nr in oldRoutes)
+        foreach (var route in oldRoutes)
         {
-            if (!routes.Exists(x => x.Equals(nr)) && !staticRoutes.Exists(x => x.Equals(nr)))
+            if (!routes.Exists(x => x.Equals(route)) && !staticRoutes.Exists(x => x.Equals(route)))
             {
-                Log.Debug(_debugName.CreateCallerLog("Route '" + nr + "' was removed, removing from SdpProxy"));
+                Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was removed, removing from SdpProxy"));
                 if (excluded)
                 {
-                    _vpnDevice.RemoveSiteExcludedRoute(ProxySiteId, nr);
+                    _vpnDevice.RemoveSiteExcludedRoute(ProxySiteId, route);
                 }
                 else
                 {
-                    _vpnDevice.RemoveSiteRoute(ProxySiteId, nr);
+                    _vpnDevice.RemoveSiteRoute(ProxySiteId, route);
                 }
             }
         }
         // Add:
-        foreach (var nr in routes)
+        foreach (var route in routes)
         {
-            if (!oldRoutes.Exists(x => x.Equals(nr)) && !staticRoutes.Exists(x => x.Equals(nr)))
+            if (!oldRoutes.Exists(x => x.Equals(route)) && !staticRoutes.Exists(x => x.Equals(route)))
             {
-                Log.Debug(_debugName.CreateCallerLog("Route '" + nr + "' was added, updating in SdpProxy"));
+                Log.Debug(_debugName.CreateCallerLog("Route '" + route + "' was added, updating in SdpProxy"));
                 if (excluded)
                 {
-                    _vpnDevice.AddSiteExcludedRoute(ProxySiteId, nr);
+                    _vpnDevice.AddSiteExcludedRoute(ProxySiteId, route);
                 }
                 else
                 {
-                    _vpnDevice.AddSiteRoute(ProxySiteId, nr);
+                    _vpnDevice.AddSiteRoute(ProxySiteId, route);
                 }
             }
         }
@@ -660,28 +660,28 @@ public class VpnProxySite
             {
                 fragmentData[0] = VpnTypeCtrl;
                 fragmentData[1] = VpnSubTypeFragment;
-                var data = length - sentBytes;
-                if (data > MAX_FRAGMENT_DATA_LEN)
+                var dataLen = length - sentBytes;
+                if (dataLen > MAX_FRAGMENT_DATA_LEN)
                 {
-                    data = MAX_FRAGMENT_DATA_LEN;
+                    dataLen = MAX_FRAGMENT_DATA_LEN;
                 }
-                fragmentData[2] = (byte)((data + CTRL_FRAGMENT_HDR_SIZE) / 256);
-                fragmentData[3] = (byte)((data + CTRL_FRAGMENT_HDR_SIZE) % 256);
+                fragmentData[2] = (byte)((dataLen + CTRL_FRAGMENT_HDR_SIZE) / 256);
+                fragmentData[3] = (byte)((dataLen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 fragmentData[CTRL_MSG_HDR_SIZE] = VpnSubTypeJsonRpc;
                 fragmentData[CTRL_MSG_HDR_SIZE + 1] = packet[CTRL_MSG_HDR_SIZE];
-                int u32Remaining = length - sentBytes - data;
+                int u32Remaining = length - sentBytes - dataLen;
                 fragmentData[6] = (byte)((u32Remaining >> 24) & 0xff);
                 fragmentData[7] = (byte)((u32Remaining >> 16) & 0xff);
                 fragmentData[8] = (byte)((u32Remaining >> 8) & 0xff);
                 fragmentData[9] = (byte)(u32Remaining & 0xff);
-                Array.Copy(packet, 5 + sentBytes, fragmentData, 10, data);
-                var sent = SslWrapper.shim_write(_tunnel, fragmentData, 10 + data);
-                if (sent != (data + 10))
+                Array.Copy(packet, 5 + sentBytes, fragmentData, 10, dataLen);
+                var sent = SslWrapper.shim_write(_tunnel, fragmentData, 10 + dataLen);
+                if (sent != (dataLen + 10))
                 {
                     res = false;
                     break;
                 }
-                sentBytes += data;
+                sentBytes += dataLen;
             }
         }
         else
