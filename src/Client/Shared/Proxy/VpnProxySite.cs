@@ -272,13 +272,7 @@ public class VpnProxySite
 
     private static bool IsIP6Routeable(byte[] addr)
     {
-        byte limit_255 = 0xff;
-        byte limit_254 = 0xfe;
-        byte limit_32 = 0x20;
-        byte limit_1 = 0x01;
-        byte limit_2 = 0x02;
-
-        if (addr[0] == limit_255 || (addr[0] == limit_254 && (addr[1] & 0xc0) == 0x80) || (addr[0] == limit_32 && (addr[1] == limit_1 || addr[1] == limit_2)))
+        if (addr[0] == 0xff || (addr[0] == 0xfe && (addr[1] & 0xc0) == 0x80) || (addr[0] == 0x20 && (addr[1] == 0x01 || addr[1] == 0x02)))
         {
             return false;
         }
@@ -571,8 +565,7 @@ public class VpnProxySite
 
     private uint GetUInt32(byte[] x, int pos)
     {
-        uint result = ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | (uint)x[pos + 3];
-        return result;
+        return ((uint)x[pos] << 24) | ((uint)x[pos + 1] << 16) | ((uint)x[pos + 2] << 8) | (uint)x[pos + 3];
     }
 
     private void UpdateDynamicRoutes(List<string> routes, bool excluded)
