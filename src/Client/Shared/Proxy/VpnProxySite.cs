@@ -339,7 +339,7 @@ public class VpnProxySite
             case VpnSubTypeExcludedRoutes:
                 Log.Debug(_debugName.CreateCallerLog("ROUTES"));
                 if (!EntitlementBasedRouting) break;
-                byte compression = messageLen > 0 ? packet[4] : Uncompressed;
+                byte compression = messageLen > 0 ? packet[CTRL_MSG_HDR_SIZE] : Uncompressed;
                 Log.Debug(_debugName.CreateCallerLog($"Compression '{compression}'"));
 
                 byte[] unpackedData = packet;
