@@ -35,9 +35,9 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 
         public void SetCertificateThumbprint(string certificateThumbprint)
         {
-            var previousCetificateId = SelectedCertificate?.Id;
+            var previousCertificateId = SelectedCertificate?.Id;
             SelectedCertificate = Certificates?.Find(cert => cert.Id == certificateThumbprint);
-            if (previousCetificateId != SelectedCertificate?.Id)
+            if (previousCertificateId != SelectedCertificate?.Id)
             {
                 CleanPin = true;
             }
