@@ -15,7 +15,7 @@ namespace Shared.Client.App {
         private IServiceListener _serviceListener;
         public event Action OnServiceListenerReady;
 
-        public App(LogicFactory logicConfig, IServiceListenerFactory serviceListenerFactory) : base(logicConfig)
+        public App(LogicFactory logicFactory, IServiceListenerFactory serviceListenerFactory) : base(logicFactory)
         {
             _serviceListenerFactory = serviceListenerFactory;
         }
