@@ -652,7 +652,7 @@ public class SessionLogic : IStateLogic, ISessionLogic
 
         Log.Info("Collective failover triggered.");
 
-        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtAtInGroup();
+        var firstUnavailableAt = _statusProvider.GetFirstUnavailableAtInGroup();
         var minutesSinceAllProfilesFailed = (DateTimeOffset.Now - firstUnavailableAt).TotalMinutes;
 
         var retryProfileSwitchDelay = 1;
