@@ -480,7 +480,7 @@ namespace Shared.Client.Logic.Components.Ui
 
         public string HelpUrl => CurrentSessionLogic?.HelpUrl;
 
-        public ConnectionStatus ConnectionStatus => (ConnectionStatus)(CurrentSessionLogic?.ConnectionStatus ?? 0);
+        public ConnectionStatus ConnectionStatus => CurrentSessionLogic?.ConnectionStatus ?? ConnectionStatus.Idle;
 
         public bool Suspended => CurrentSessionLogic?.IsSuspended ?? false;
 
