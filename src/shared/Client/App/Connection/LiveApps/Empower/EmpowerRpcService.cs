@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.App.Connection.LiveApps.Empower.JsonRpc;
 using Shared.Client.App.Connection.LiveApps.Empower.View;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Debug;
@@ -514,6 +515,6 @@ public class EmpowerRpcService(StatusProvider statusProvider, EmpowerIncomingCon
             return;
 
         Log.Warn($"Web Client attempted an API that is not allowed.");
-        throw new RemoteInvocationException("Not allowed", -10, (object?)null);
+        throw new RemoteInvocationException("Not allowed", EmpowerJsonRpcReturnCodes.FunctionErrorReturnCode, (object?)null);
     }
 }
