@@ -36,7 +36,7 @@ public interface ITokenProvider
 
     TokenValidity ClaimsTokenValidity { get; set; }
 
-    (string certificateIssuer, string certificateThumbprint, string connectionUuid, string deviceId)? SendLogs { get; set; }
+    (string debugName, string id, string hostname, string zipPath)? SendLogs { get; set; }
 
     EntitlementToken GetEntitlementToken(string site);
 

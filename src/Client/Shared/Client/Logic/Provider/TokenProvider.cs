@@ -87,7 +87,7 @@ public class TokenProvider : ITokenProvider
         }
     }
 
-    public (string certificateIssuer, string certificateThumbprint, string connectionUuid, string deviceId)? SendLogs { get; set; }
+    public (string debugName, string id, string hostname, string zipPath)? SendLogs { get; set; }
 
     /// <param name="site">site id or name</param>
     public EntitlementToken? GetEntitlementToken(string site)
