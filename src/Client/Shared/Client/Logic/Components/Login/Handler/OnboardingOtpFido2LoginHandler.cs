@@ -104,13 +104,13 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 case Fido2Status.PinRequired:
                 {
                     _action.FIDO2PinRequired = true;
-                    _action.ErrorMessage = _fido2Handler.Error.Item1;
+                    _action.ErrorMessage = _fido2Handler.Error.message;
                     break;
                 }
                 case Fido2Status.Error:
                 {
                     // On-boarding client would not be able to continue if login failed for FIDO2, i.e. go back to login.
-                    _backToLoginError = new ErrorMessage(_fido2Handler.Error.Item1);
+                    _backToLoginError = new ErrorMessage(_fido2Handler.Error.message);
                     break;
                 }
                 case Fido2Status.Success:
@@ -120,9 +120,9 @@ namespace Shared.Client.Logic.Components.Login.Handler
                 }
                 case Fido2Status.WaitingForAuthenticator:
                 {
-                    if (!string.IsNullOrEmpty(_fido2Handler.Error.Item1))
+                    if (!string.IsNullOrEmpty(_fido2Handler.Error.message))
                     {
-                        _action.ErrorMessage = new ErrorMessage(_fido2Handler.Error.Item1);
+                        _action.ErrorMessage = new ErrorMessage(_fido2Handler.Error.message);
                     }
 
                     break;
@@ -206,7 +206,7 @@ namespace Shared.Client.Logic.Components.Login.Handler
             }
             else if (_fido2Handler.Status != Fido2Status.Success)
             {
-                await GoBackToLoginAsync(new ErrorMessage(_fido2Handler.Error.Item1 ?? DisplayMessages.FIDO2InternalError)).ConfigureAwait(false);
+                await GoBackToLoginAsync(new ErrorMessage(_fido2Handler.Error.message ?? DisplayMessages.FIDO2InternalError)).ConfigureAwait(false);
             }
             else
             {
