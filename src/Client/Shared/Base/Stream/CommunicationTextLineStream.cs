@@ -114,8 +114,6 @@ namespace Shared.Base.Stream
 
                 _readBuffer = unfitBuffer;
 
-                Array.Copy(messageInBytes, 0, buffer, offset, count);
-
                 return count;
             }
         }
